@@ -1,0 +1,34 @@
+using System;
+using System.Windows;
+using System.Windows.Controls;
+using static LittleHelper.CS.ReferenceReplacerClass;
+
+namespace LittleHelper.Prompts
+{
+    /// <summary>
+    /// Interaction logic for PDFInfoPrompt.xaml
+    /// </summary>
+    public partial class PDFInfoPrompt : Window
+    {
+        public PDFInfoPrompt()
+        {
+            InitializeComponent();
+
+
+        }
+
+        /// <summary>
+        /// This is async void because it is a WPF event handler. An exception thrown after the
+        /// await goes to the dispatcher, not to a caller.
+        /// </summary>
+        private async void OpenPDF_btn_Click(object sender, RoutedEventArgs e)
+        {
+            var job = await RalreNia.getJobInfoFromJobCode(JobCode.Text);
+            var mainFolder = RalreNia.ChooseSinglePDFFromJobFolder(job);
+            var pdfViewerApp = PdfSharp.Pdf.IO.PdfReader.Open(mainFolder);
+            
+
+
+        }
+    }
+}

@@ -1,0 +1,151 @@
+using System;
+using System.Diagnostics;
+using System.Linq;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
+using System.Collections.Generic;
+
+
+namespace LittleHelper
+{
+    public partial class Settings : Window
+    {
+        public Settings()
+        {
+            InitializeComponent();
+            //set data for web and spreadsheet listboxes
+
+            WebsiteListBox.DataContext = MainWindow.websiteList;
+            SpreadsheetListBox.DataContext = MainWindow.spreadsheetList;
+        }
+
+        public void LoadUI()
+        {
+        }
+
+        private void CloseButton_MouseDown(object sender, RoutedEventArgs e)
+        {
+            Hide();
+        }
+
+        private void AddWebsite_Click(object sender, RoutedEventArgs e)
+        {
+            WebsiteInfo websiteItem = new WebsiteInfo();
+            websiteItem.label = websiteLabelInput.Text;
+            websiteItem.websiteURL = websiteURLInput.Text;
+
+            // Validate the label and the URL
+            if (websiteItem.label != "" && Uri.IsWellFormedUriString(websiteItem.websiteURL, UriKind.Absolute))
+            {
+                MainWindow.websiteList.Add(websiteItem);
+            }
+            else
+            {
+                // Display an error message for invalid input
+                System.Windows.MessageBox.Show("Please try again");
+            }
+
+            // Clear the input fields
+            websiteURLInput.Text = "http://";
+            websiteLabelInput.Text = "";
+        }
+
+        private void RemoveWebsite_Click(object sender, RoutedEventArgs e)
+        {
+            bool found = false;
+            if (websiteLabelInput.Text != "" && websiteLabelInput.Text != null)
+            {
+                foreach (WebsiteInfo item in MainWindow.websiteList.ToList())
+                {
+                    if (item.label == websiteLabelInput.Text)
+                    {
+                        MainWindow.websiteList.Remove(item);
+                        found = true;
+                    }
+                }
+            }
+            else
+            {
+                System.Windows.MessageBox.Show("Please enter label to delete");
+                return;
+            }
+
+            if (!found)
+            {
+                System.Windows.MessageBox.Show("Please Check Label");
+                return;
+            }
+
+
+            // Clear the input fields
+            websiteLabelInput.Text = "";
+        }
+        private void SpreadsheetFileDialog_Click(object sender, RoutedEventArgs e)
+        {
+            System.Windows.Forms.OpenFileDialog file = new System.Windows.Forms.OpenFileDialog();
+            file.Multiselect = false;
+            if (file.ShowDialog() == System.Windows.Forms.DialogResult.OK)
+            {
+                // Get the filename of the selected file
+                spreadsheetURLInput.Text = file.FileName;
+            }
+        }
+
+        private void AddSpreadsheet_Click(object sender, RoutedEventArgs e)
+        {
+        }
+
+        private void RemoveSpreadsheet_Click(object sender, RoutedEventArgs e)
+        {
+
+        }
+        private void ColorBackground_Changed(object sender, RoutedPropertyChangedEventArgs<Color?> e)
+        {
+            System.Windows.Media.Color selectedBackgroudColor = (System.Windows.Media.Color)BackgroundColorPicker.SelectedColor;
+            string hexValue = "#" + selectedBackgroudColor.R.ToString("X2") + selectedBackgroudColor.G.ToString("X2") + selectedBackgroudColor.B.ToString("X2");
+
+            MainWindow.MainWindowInstance.UpdateAppearance();
+        }
+        private void ColorForeground_Changed(object sender, RoutedPropertyChangedEventArgs<Color?> e)
+        {
+            System.Windows.Media.Color selectedForegroundColor = (System.Windows.Media.Color)ForegrounddColorPicker.SelectedColor;
+            string hexValue = "#" + selectedForegroundColor.R.ToString("X2") + selectedForegroundColor.G.ToString("X2") + selectedForegroundColor.B.ToString("X2");
+            MainWindow.MainWindowInstance.UpdateAppearance();
+        }
+
+        private void changeToSiteTool_BTN_Click(object sender, RoutedEventArgs e)
+        {
+            System.Windows.Forms.DialogResult dialogResult = System.Windows.Forms.MessageBox.Show("Would you like to change to site tool?", "Check", System.Windows.Forms.MessageBoxButtons.YesNo);
+            if (dialogResult == System.Windows.Forms.DialogResult.Yes)
+            {
+                RalreNia.SetEnviroment(App.userInfoText, "SiteTools");
+
+                // Open the window
+                SiteToolsWindow siteToolsWindow = new SiteToolsWindow();
+                siteToolsWindow.Show();
+
+                this.Close();
+            }
+        }
+
+        private void FeatureCB_Click(object sender, RoutedEventArgs e)
+        {
+        }
+
+        private void Border_Loaded(object sender, RoutedEventArgs e)
+        {
+
+        }
+        private void OnNavigate(object sender, System.Windows.Navigation.RequestNavigateEventArgs e)
+        {
+            Process.Start(e.Uri.AbsoluteUri);
+            e.Handled = true;
+        }
+
+        private void OpenManual_BTN_Click(object sender, RoutedEventArgs e)
+        {
+            Process.Start(@"G:\\Little Helper\\Little Helper Manual and FAQ.pdf");
+        }
+    }
+}

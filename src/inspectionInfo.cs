@@ -1,0 +1,261 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows;
+
+using PdfSharp.Drawing;
+using PdfSharp.Drawing.Layout;
+using PdfSharp.Pdf;
+using PdfSharp.Pdf.IO;
+
+namespace LittleHelper
+{
+    /// <summary>
+    /// State of one inspection folder. SetInspectionInfo saves it as "Label#Key#Value" lines in
+    /// InspectionInfo.txt.
+    /// </summary>
+    public class inspectionInfo
+    {
+        public string jobNumber { get; set; }     
+        public string address { get; set; }
+        public string scope { get; set; }       //final, underfloor, pixieset, etc
+        public string department { get; set; }      //kitchen, bathroom/ldry, common, apt, etc
+
+        public string inspectionDateStandard { get; set; }
+        public string inspectionDateAdjusted { get; set; }
+        public bool inspectionCompleted { get; set; }
+
+        public string localInspectionFolder { get; set; }
+        public string localInspectionPhotoFolder { get; set; }
+        public string localInspectionSlipFile { get; set; }
+        public string localMarkupsFile { get; set; }
+        public string localSelectedMarkupsFile { get; set; }
+        public string inspectionInfoFile { get; set; }
+
+        public List<string> addTemplateStrings { get; set; }
+
+        public string emailRecipientsString { get; set; }
+        public string standardEmailRecipientsString { get; set; }
+
+        public void CreateNewInspection(jobInfo currentJobInfo, string installedFolder, string inspectionFolder)
+        {
+            //DECLARE VARIABLES
+            InspectionInfoWindow inspectionInfoWindow = new InspectionInfoWindow();
+            inspectionInfoWindow.jobInfoRefference = currentJobInfo;
+            inspectionInfoWindow.ShowDialog();
+            // Cancelling the dialog leaves every property unset and creates nothing on disk.
+            if(inspectionInfoWindow.inspectionToBeMade == false)
+            {
+                return;
+            }
+            jobNumber = currentJobInfo.jobNumber;
+            address = currentJobInfo.jobScope + currentJobInfo.jobClient;
+            department = inspectionInfoWindow.departmentRefference;
+
+            // The yy-MM-dd form sorts by date when used in folder and file names.
+            inspectionDateAdjusted = DateTime.Now.ToString("yy-MM-dd");
+            inspectionDateStandard = DateTime.Now.ToString("dd-MM-yy");
+
+            addTemplateStrings = inspectionInfoWindow.additionalTemplateList;
+
+            emailRecipientsString = inspectionInfoWindow.siteContactEmail;
+            standardEmailRecipientsString = inspectionInfoWindow.standardContactEmails;
+
+            string markupsPath = inspectionInfoWindow.inspectionDrawings;
+            string selectedMarkupsPath = inspectionInfoWindow.extraDrawings;
+            string inspectionSlipTemplatePath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\Resources\\Templates\\InspectionSlipTemplate.pdf";
+
+            scope = "Inspection";
+
+            // Example: job 1234 on a date written 24-03-05 gives "1234_Inspection 24-03-05". A
+            // second run on the same day reuses the folder, and the copies below overwrite its
+            // files.
+            localInspectionFolder = inspectionFolder + "\\" + currentJobInfo.jobNumber + "_" + scope + DateTime.Now.ToString(" yy-MM-dd");
+            localInspectionPhotoFolder = localInspectionFolder + "\\Photos";
+            if (!Directory.Exists(localInspectionFolder))
+            {
+                Directory.CreateDirectory(localInspectionFolder);
+            }
+            if (!Directory.Exists(localInspectionPhotoFolder))
+            {
+                Directory.CreateDirectory(localInspectionPhotoFolder);
+            }
+
+            localMarkupsFile = localInspectionFolder + "\\" + currentJobInfo.jobNumber + "_Markups.pdf";
+            localSelectedMarkupsFile = localInspectionFolder + "\\" + currentJobInfo.jobNumber + "_Selected Markups.pdf";
+            localInspectionSlipFile = localInspectionFolder + "\\" + currentJobInfo.jobNumber + "_" + scope + DateTime.Now.ToString(" yy-MM-dd") + ".pdf";
+
+            if (markupsPath != null)
+            {
+                File.Copy(markupsPath, localMarkupsFile, true);
+            }
+            else
+            {
+                localMarkupsFile = null;
+            }
+            if (selectedMarkupsPath != null)
+            {
+                File.Copy(selectedMarkupsPath, localSelectedMarkupsFile, true);
+            }
+            else
+            {
+                localSelectedMarkupsFile = null;
+            }
+            // This path is always non-null, so the slip template is always copied. A missing
+            // template file throws here.
+            if (inspectionSlipTemplatePath != null)
+            {
+                File.Copy(inspectionSlipTemplatePath, localInspectionSlipFile, true);
+            }
+            else
+            {
+                localInspectionSlipFile = null;
+            }
+
+            // Each extra template keeps its own file name, so two templates with the same name
+            // overwrite each other.
+            if (addTemplateStrings != null)
+            {
+                foreach (string additionalTemplate in addTemplateStrings)
+                {
+                    File.Copy(additionalTemplate, localInspectionFolder + "\\" + Path.GetFileName(additionalTemplate), true);
+                }
+            }
+
+            // Import mode allows the template page to be copied into a new document, which then
+            // replaces the copied slip file.
+            PdfDocument sourlipDocument = PdfReader.Open(localInspectionSlipFile, PdfDocumentOpenMode.Import);
+
+            PdfDocument editSlipDocument = new PdfDocument();
+            PdfPage clipPage = editSlipDocument.AddPage(sourlipDocument.Pages[0]);
+            XGraphics gfx = XGraphics.FromPdfPage(clipPage);
+            XFont font = new XFont("Times New Roman", 11, XFontStyleEx.Regular);
+            XTextFormatter tf = new XTextFormatter(gfx);
+
+            // The job number and date are drawn at fixed page positions that match the layout of
+            // the slip template.
+            XRect rect = new XRect(465, 110, 550, 127);
+            tf.DrawString(currentJobInfo.jobNumber, font, XBrushes.Black, rect, XStringFormats.TopLeft);
+
+            XRect rect2 = new XRect(105, 202, 175, 222);
+            tf.DrawString(DateTime.Now.ToString("dd-MM-yyyy"), font, XBrushes.Black, rect2, XStringFormats.TopLeft);
+
+
+            // Saving replaces the plain template copy with the stamped slip.
+            editSlipDocument.Save(localInspectionSlipFile);
+
+            SetInspectionInfo();
+
+            MessageBox.Show("Inspection Created");
+        }
+
+        public void OpenInspectionDocuments()
+        {
+            if (localInspectionSlipFile != null)
+            {
+                Process.Start(localInspectionSlipFile);
+            }
+            if (localMarkupsFile != null)
+            {
+                Process.Start(localMarkupsFile);
+            };
+            if (localSelectedMarkupsFile != null)
+            {
+                Process.Start(localSelectedMarkupsFile);
+            };
+            if (addTemplateStrings != null)
+            {
+                foreach (string additionalTemplate in addTemplateStrings)
+                {
+                    Process.Start(localInspectionFolder + "\\" + Path.GetFileName(additionalTemplate));
+                }
+            }
+        }
+
+        public void FinishInspection()
+        {
+        }
+
+        public void SetInspectionInfo()
+        {
+            // An existing info file is never rewritten here, so a rerun on the same day keeps the
+            // first run's values.
+            inspectionInfoFile = localInspectionFolder + "\\InspectionInfo.txt";
+
+            if (!File.Exists(inspectionInfoFile))
+            {
+                using (StreamWriter sw = File.CreateText(inspectionInfoFile))
+                {
+                    sw.WriteLine("Job Number#jobNumber#" + jobNumber);
+                    sw.WriteLine("Department#department#" + department);
+                    sw.WriteLine("Address#Address#" + address);
+                    sw.WriteLine("Scope#Scope#" + scope);
+                    sw.WriteLine("Inspection Date Standard#InsDateStandard#" + inspectionDateStandard);
+                    sw.WriteLine("Inspection Date Adjusted#InsDateAdjusted#" + inspectionDateAdjusted);
+                    sw.WriteLine("Inspection State#InspectionCompleted#" + inspectionCompleted);
+                    sw.WriteLine("Local Inspection Folder#InspectionFolder#" + localInspectionFolder);
+                    sw.WriteLine("Local Inspection Photo Folder#PhotoFolder#" + localInspectionPhotoFolder);
+                    sw.WriteLine("Local Inspection Slip File#InspectionSlip#" + localInspectionSlipFile);
+                    sw.WriteLine("Local Markups File#Markups#" + localMarkupsFile);
+                    sw.WriteLine("Local Selected Markups File#SelectedMarkups#" + localSelectedMarkupsFile);
+                    sw.WriteLine("Local Inspection Info File#InspectionInfo#" + inspectionInfoFile);
+                    sw.WriteLine("EmailList#EmailRecipientsString#" + emailRecipientsString);
+                    sw.WriteLine("Standard Emailing List#StandardEmailRecipientsString#" + standardEmailRecipientsString);
+                }
+            }
+        }
+
+        public void RefreshCompletedInInfo()
+        {
+            if(File.Exists(inspectionInfoFile))
+            {
+                string[] previousInfo = File.ReadAllLines(inspectionInfoFile);
+                // Indexes 3, 6 and 9 depend on the line order in SetInspectionInfo: Scope,
+                // Inspection State and Inspection Slip File. Reordering those writes breaks this
+                // method.
+                previousInfo[6] = "Inspection State#InspectionCompleted#" + inspectionCompleted.ToString();
+                previousInfo[3] = "Scope#Scope#" + scope;
+                // The slip name is rebuilt with today's date, so it differs from the created file
+                // when the refresh runs on a later day.
+                previousInfo[9] = "Local Inspection Slip File#InspectionSlip#" + localInspectionFolder + "\\" + jobNumber + "_" + scope + DateTime.Now.ToString(" yy-MM-dd") + ".pdf";
+                File.WriteAllLines(inspectionInfoFile, previousInfo);
+            }
+        }
+
+        public void FetchPhotos()
+        {
+            string PhoneFolderLocation = Environment.GetFolderPath(Environment.SpecialFolder.MyPictures) + "\\Camera Roll";
+            string phoneBackupFolderLocation = Environment.GetFolderPath(Environment.SpecialFolder.MyPictures) + "\\Inspection Backup";
+            if (!Directory.Exists(phoneBackupFolderLocation)) { Directory.CreateDirectory(phoneBackupFolderLocation); }
+
+            int currentImageNumber = 0;    //counter for renaming
+
+            string[] PhoneFolderFiles = Directory.GetFiles(PhoneFolderLocation, "*.jpg");
+            // Numbering continues from the jpgs already in the folder. With 3 there, the next
+            // import is Photo_3.jpg.
+            currentImageNumber = Directory.GetFiles(localInspectionPhotoFolder + "\\", "*.jpg").Count();
+            foreach (string file in PhoneFolderFiles)
+            {
+                // Overwrite is off, so a file name already in the backup folder throws and stops
+                // the import partway through.
+                File.Copy(file, phoneBackupFolderLocation + "\\" + Path.GetFileName(file), false);
+                // Move takes each photo off the phone folder, and the backup copy above is the
+                // only other copy left.
+                File.Move(file, localInspectionPhotoFolder + "\\" + "Photo_" + currentImageNumber.ToString() + ".jpg");
+
+                currentImageNumber = currentImageNumber + 1;
+            }
+
+            // Compares the next photo number with the count of all files in the photo folder, so
+            // any non-jpg file there also triggers the warning.
+            if (currentImageNumber != Directory.GetFiles(localInspectionPhotoFolder, "*", SearchOption.TopDirectoryOnly).Length)
+            {
+                MessageBox.Show("Photos not transfered correctly. Photos Should be in backup folder.");
+            }
+        }
+
+    }
+}
