@@ -1111,9 +1111,8 @@ Application State:
                 uid: App.CurrentAuth.LocalId,
                 idToken: App.CurrentAuth.IdToken,
                 email: emailForAccount,
-                operatorName: operatorName,
+                displayName: operatorName,
                 company: company,
-                machineName: Environment.MachineName,
                 windowsUser: Environment.UserName,
                 windowsDomain: Environment.UserDomainName
             ).ConfigureAwait(true);
@@ -1181,7 +1180,7 @@ Application State:
                 claim = await DeviceLicenseClient.ValidateDeviceAsync(
                     idToken: App.CurrentAuth.IdToken,
                     deviceId: App._UserPreferences.DeviceId,
-                    machineName: Environment.MachineName,
+                    deviceName: Environment.MachineName,
                     windowsUser: Environment.UserName,
                     windowsDomain: Environment.UserDomainName
                 ).ConfigureAwait(true);
@@ -1216,9 +1215,9 @@ Application State:
                     // Device limit reached: allow manage + continue
                     var manage = new ManageDevicesWindow(
                         idToken: App.CurrentAuth.IdToken,
-                        deviceId: App._UserPreferences.DeviceId,
-                        limit: claim.DeviceLimit,
-                        initialDevices: claim.Devices
+                        currentDeviceId: App._UserPreferences.DeviceId,
+                        deviceLimit: claim.DeviceLimit,
+                        devices: claim.Devices
                     )
                     {
                         Owner = owner
@@ -1234,7 +1233,7 @@ Application State:
                         claim = await DeviceLicenseClient.ValidateDeviceAsync(
                             idToken: App.CurrentAuth.IdToken,
                             deviceId: App._UserPreferences.DeviceId,
-                            machineName: Environment.MachineName,
+                            deviceName: Environment.MachineName,
                             windowsUser: Environment.UserName,
                             windowsDomain: Environment.UserDomainName
                         ).ConfigureAwait(true);

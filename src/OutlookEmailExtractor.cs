@@ -536,9 +536,9 @@ namespace LittleHelper
         {
             try
             {
-                // Attaches to a running Outlook instance before falling back to starting a new
-                // one.
-                return (Outlook.Application)Marshal.GetActiveObject("Outlook.Application");
+                // Outlook is a single-instance server, so this attaches to a running Outlook
+                // when there is one.
+                return new Outlook.Application();
             }
             catch
             {

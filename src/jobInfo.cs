@@ -236,7 +236,6 @@ namespace LittleHelper
 
             string? pathFromCache = App.AppServices.JobCache.FindOrDedupe(
                 jobNumber,
-                chooseCanonical: null,
                 log: msg => { /* optional debug logging */ }
             );
 
@@ -249,7 +248,6 @@ namespace LittleHelper
 
                 pathFromCache = App.AppServices.JobCache.FindOrDedupe(
                     jobNumber,
-                    chooseCanonical: null,
                     log: _ => { }
                 );
             }
@@ -542,7 +540,7 @@ namespace LittleHelper
                 }
 
                 // First attempt
-                var first = App.AppServices.JobCache.FindOrDedupe(jobNumber, chooseCanonical: null, log: _log);
+                var first = App.AppServices.JobCache.FindOrDedupe(jobNumber, log: _log);
                 // Unlike StartUpAsync, a hit is returned without checking that the folder still
                 // exists on disk.
                 if (!string.IsNullOrEmpty(first))
@@ -556,7 +554,7 @@ namespace LittleHelper
                 await App.AppServices.JobCacheRunner.RefreshForJobNumberWithProgressWindowAsync(jobNumber);
 
                 // Retry once
-                var second = App.AppServices.JobCache.FindOrDedupe(jobNumber, chooseCanonical: null, log: _log);
+                var second = App.AppServices.JobCache.FindOrDedupe(jobNumber, log: _log);
                 if (!string.IsNullOrEmpty(second))
                 {
                     Msg($"✅ Job folder found after refresh:\n\n{second}", "FOUND");

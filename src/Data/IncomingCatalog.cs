@@ -49,4 +49,10 @@ namespace LittleHelper.Data
         /// </summary>
         public string Tag { get; set; } = "";
     }
+
+    public enum FolderProcessStatus
+    {
+        Unprocessed,
+        Processed
+    }
 }

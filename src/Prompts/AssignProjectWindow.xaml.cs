@@ -177,7 +177,7 @@ namespace LittleHelper.Prompts
                 fields.Append(RalreNia.BuildEmailFieldRow(
                     "Job Folder",
                     RalreNia.BuildEmailButtonLink("Open Job Folder", assignment.JobFolderPath),
-                    isLast: true));
+                    lastRow: true));
 
             return RalreNia.BuildBrandedEmailShell(
                 "Project Assignment",

@@ -314,7 +314,7 @@ namespace LittleHelper.Prompts
                     linksBody.Append(RalreNia.BuildEmailLinkListRow(link.Label, link.Path));
                 // The links row is marked last only when present; otherwise no row in this email
                 // carries isLast.
-                fields.Append(RalreNia.BuildEmailFieldRow("Attachments / Links", linksBody.ToString(), isLast: true));
+                fields.Append(RalreNia.BuildEmailFieldRow("Attachments / Links", linksBody.ToString(), lastRow: true));
             }
 
             return RalreNia.BuildBrandedEmailShell(

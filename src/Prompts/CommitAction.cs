@@ -12,4 +12,10 @@ namespace LittleHelper.Prompts
         public string DestFilePath { get; set; }
         public bool WillOverwrite { get; set; }
     }
+
+    public enum CommitActionType
+    {
+        Copy,
+        Delete
+    }
 }

@@ -1,6 +1,5 @@
 using Google.Cloud.Firestore;
 using Google.Cloud.Firestore.V1;
-using LittleHelper.Class_Files;
 using LittleHelper.Scripts;
 using LittleHelper.Services;
 using Microsoft.Exchange.WebServices.Data;
@@ -393,4 +392,11 @@ namespace LittleHelper.Prompts
     }
 
   
+
+    public enum NodeKind
+    {
+        Area,
+        Scope,
+        Standard
+    }
 }

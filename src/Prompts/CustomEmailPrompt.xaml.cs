@@ -388,10 +388,9 @@ namespace LittleHelper.Prompts
                 // is reported separately below, with a hint about a hidden client prompt.
                 await LittleHelper.Scripts.EmailTemplateHelper.RunOnStaThreadAsync(() =>
                 {
-                    // Never pass mdiWindow from this prompt — we want a standalone
-                    // compose window so the user can quickly verify rendering.
+                    // A standalone compose window, so the user can quickly verify rendering.
                     RalreNia.CreateCustomEmail(toList, ccList, subject, body,
-                        MainWindow.MainWindowInstance?.currentJobInfo, mdiWindow: null);
+                        MainWindow.MainWindowInstance?.currentJobInfo);
                 }, timeoutMs: 10_000);
 
                 MessageBox.Show("Test email created successfully! Check your default email client.",

@@ -910,7 +910,9 @@ namespace LittleHelper.Prompts
         {
             InitOcrEngine();
 
-            using var pix = PixConverter.ToPix(bmp);
+            using var png = new System.IO.MemoryStream();
+            bmp.Save(png, System.Drawing.Imaging.ImageFormat.Png);
+            using var pix = Pix.LoadFromMemory(png.ToArray());
 
             // PageSegMode.SingleLine is good for codes / numbers / one-line text
             using var page = _ocrEngine!.Process(pix, PageSegMode.SingleLine);

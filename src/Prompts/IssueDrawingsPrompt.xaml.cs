@@ -369,11 +369,9 @@ namespace LittleHelper.Prompts
 
             // Wrap in the branded shell (light theme)
             return RalreNia.BuildBrandedEmailShell(
-                subTitle: _phase.Description + " – Submission",
-                contextLine: _project.JobNumber + " – " + _project.JobName,
-                innerHtml: inner.ToString(),
-                dark: false,
-                includeSignOff: false);
+                title: _phase.Description + " – Submission",
+                subtitle: _project.JobNumber + " – " + _project.JobName,
+                bodyHtml: inner.ToString());
         }
 
         /// <summary>

@@ -1,5 +1,4 @@
 using LittleHelper.Data;
-using LittleHelper.Helpers;
 using Ookii.Dialogs.Wpf;
 using System;
 using System.Collections.Generic;

@@ -44,4 +44,10 @@ namespace LittleHelper.Prompts
         [DataMember]
         public List<RefNode> Children { get; set; } = new List<RefNode>();
     }
+
+    public enum RefNodeType
+    {
+        Folder,
+        Item
+    }
 }

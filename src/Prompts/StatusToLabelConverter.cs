@@ -59,4 +59,38 @@ namespace LittleHelper.Prompts
         public string StrokeColor { get; set; }
         public double StrokeThickness { get; set; }
     }
+    public class RectangleInfo
+    {
+        public string Id { get; set; } = Guid.NewGuid().ToString("N");
+        public double X { get; set; }
+        public double Y { get; set; }
+        public double Width { get; set; }
+        public double Height { get; set; }
+        public string StrokeColor { get; set; }
+        public string FillColor { get; set; }
+        public double StrokeThickness { get; set; }
+    }
+
+    public class EllipseInfo
+    {
+        public string Id { get; set; } = Guid.NewGuid().ToString("N");
+        public double X { get; set; }
+        public double Y { get; set; }
+        public double Width { get; set; }
+        public double Height { get; set; }
+        public string StrokeColor { get; set; }
+        public string FillColor { get; set; }
+        public double StrokeThickness { get; set; }
+    }
+
+    /// <summary>
+    /// An arrow linking two tasks by their ids.
+    /// </summary>
+    public class ConnectorInfo
+    {
+        public string SourceId { get; set; }
+        public string TargetId { get; set; }
+        public string StrokeColor { get; set; }
+        public double StrokeThickness { get; set; }
+    }
 }

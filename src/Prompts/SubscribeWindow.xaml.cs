@@ -121,4 +121,11 @@ namespace LittleHelper.Prompts
             StatusText.Visibility = Visibility.Visible;
         }
     }
+
+    public enum SubscribeAction
+    {
+        Cancel,
+        Subscribe,
+        Logout
+    }
 }

@@ -1,11 +1,5 @@
-using LittleHelper.Assets;
-using LittleHelper.Assets.Components;
 using LittleHelper.Data;
-using LittleHelper.Helpers;
-using LittleHelper.Prompts.Resourcing;
-using LittleHelper.Prompts.Timesheet;
 using LittleHelper.Scripts;
-using LittleHelper.Views;
 using Google.Cloud.Firestore;
 using Microsoft.Web.WebView2.Core;
 using Ookii.Dialogs.Wpf;
@@ -14,6 +8,7 @@ using PdfSharp.Pdf;
 using PdfSharp.Pdf.Content.Objects;
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Dynamic;
 using System.Net.Http;
@@ -26,7 +21,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using System.Windows.Threading;
-using Views = global::LittleHelper.Views;
 using WinForms = global::System.Windows.Forms;
 
 namespace LittleHelper.Prompts
@@ -985,7 +979,43 @@ namespace LittleHelper.Prompts
         internal Border Account_MessageBorder;
         internal TextBlock Account_MessageText;
         internal TextBlock Account_UidText;
-        internal Grid LoadingOverlay;
+
+        public TimeSheetPrompt()
+        {
+            InitializeComponent();
+        }
+
+        /// <summary>
+        /// The user's project list: the project entries of the loaded user entries.
+        /// </summary>
+        public ObservableCollection<ProjectListInfo> projectListInfo => App._UserEntries.ProjectEntries;
+
+        private List<ResourceRecord> _allResources = new List<ResourceRecord>();
+        private List<CompanyTag> _allTags = new List<CompanyTag>();
+
+        public void ShowLoading(string message)
+        {
+            LoadingOverlay_TB.Text = message;
+            LoadingOverlay.Visibility = Visibility.Visible;
+        }
+
+        public void HideLoading()
+        {
+            LoadingOverlay.Visibility = Visibility.Collapsed;
+        }
+
+        /// <summary>
+        /// Opens a folder in Explorer; a blank or missing path is reported under the given label.
+        /// </summary>
+        private void OpenFolderInExplorer(string path, string label)
+        {
+            if (string.IsNullOrWhiteSpace(path) || !System.IO.Directory.Exists(path))
+            {
+                MessageBox.Show($"{label} not found:\n{path}", label, MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
+            RalreNia.OpenFolder(path);
+        }
 
         // ── Native input helpers ──────────────────────────────────────────────
         [DllImport("user32.dll")]
@@ -998,5 +1028,17 @@ namespace LittleHelper.Prompts
         /// </summary>
         [DllImport("user32.dll")]
         private static extern bool GetCursorPos(out POINT lpPoint);
+
+        [StructLayout(LayoutKind.Sequential)]
+        private struct POINT
+        {
+            public int X;
+            public int Y;
+        }
+
+        private enum GanttDragMode { None, Move, ResizeStart, ResizeEnd }
+        private enum FcDragMode { None, Move, ResizeStart, ResizeEnd }
+        private enum ResourceGridMode { Week, Day }
+        private enum CfgViewMode { Project, Resource }
     }
 }

@@ -100,7 +100,8 @@ namespace LittleHelper.Scripts
         {
             Cancel,
             Continue,
-            Logout
+            Logout,
+            Retry
         }
     }
 }

@@ -18,7 +18,7 @@ namespace LittleHelper.Scripts
         // Build placeholders from jobInfo
         public static Dictionary<string, string> BuildJobPlaceholders(jobInfo j)
         {
-            return PlaceholderBuilder.FromJob(j, allowLocalFallback: true);
+            return PlaceholderBuilder.FromJob(j, includeUserInfo: true);
         }
 
         // Apply placeholders to a string

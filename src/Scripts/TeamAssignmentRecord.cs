@@ -121,4 +121,16 @@ namespace LittleHelper.Scripts
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
         }
     }
+
+    /// <summary>
+    /// Stored as an integer (column default 0 = Pending).
+    /// </summary>
+    public enum AssignmentStatus
+    {
+        Pending = 0,
+        Seen,
+        Approved,
+        Declined,
+        Withdrawn
+    }
 }

@@ -86,7 +86,7 @@ namespace LittleHelper.Scripts
         public const char EntrySep = '|';
         public const char FieldSep = '#';
 
-        public static List<(string, string)> Decode(string raw)
+        public static List<(string Key, string Value)> Decode(string raw)
         {
             var pairs = new List<(string, string)>();
             if (string.IsNullOrWhiteSpace(raw)) return pairs;
@@ -165,5 +165,11 @@ namespace LittleHelper.Scripts
 
             return Encode(pairs);
         }
+    }
+
+    public enum SelectorType
+    {
+        Css,
+        XPath
     }
 }
