@@ -993,6 +993,24 @@ namespace LittleHelper.Prompts
         private List<ResourceRecord> _allResources = new List<ResourceRecord>();
         private List<CompanyTag> _allTags = new List<CompanyTag>();
 
+        /// <summary>
+        /// The company database of the folder linked in the preferences, opened on first use; null while
+        /// no folder is linked. The Company, Teams, Timesheet and Project space tabs all read it.
+        /// </summary>
+        private CompanyRepository Repo
+        {
+            get
+            {
+                string folder = App._UserPreferences.CompanyDbFolderPath;
+                if (_repo == null && !string.IsNullOrWhiteSpace(folder) && System.IO.Directory.Exists(folder))
+                {
+                    _repo = new CompanyRepository(folder);
+                    _repo.EnsureSchema();
+                }
+                return _repo;
+            }
+        }
+
         public void ShowLoading(string message)
         {
             LoadingOverlay_TB.Text = message;
