@@ -954,6 +954,17 @@ namespace LittleHelper
             catch { return ""; }
         }
 
+        /// <summary>
+        /// Writes the job's data to <main>\Little Helper\<job>_JobInfo.json, the file that
+        /// TryReadProjectQaFolderPath and the project-list lookup read it back from.
+        /// </summary>
+        public static void SaveProjectJobInfo(jobInfo ji)
+        {
+            string folder = Path.Combine(ji.mainFolderPath, "Little Helper");
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, ji.jobNumber + "_JobInfo.json"), JsonConvert.SerializeObject(ji, Formatting.Indented));
+        }
+
         // ==================== DEBUG LOGGING ====================
         // Logs each step of CreateCustomEmail_Debug with a timestamp and thread id.
         private static void LogStep(Action<string> log, string step)

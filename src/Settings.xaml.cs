@@ -94,16 +94,24 @@ namespace LittleHelper
 
         private void AddSpreadsheet_Click(object sender, RoutedEventArgs e)
         {
+            if (spreadsheetLabelInput.Text != "" && spreadsheetURLInput.Text != "")
+                MainWindow.spreadsheetList.Add(new QuickFileLink { label = spreadsheetLabelInput.Text, path = spreadsheetURLInput.Text });
+            else
+                System.Windows.MessageBox.Show("Please try again");
+            spreadsheetLabelInput.Text = spreadsheetURLInput.Text = "";
         }
 
         private void RemoveSpreadsheet_Click(object sender, RoutedEventArgs e)
         {
-
+            foreach (QuickFileLink item in MainWindow.spreadsheetList.Where(i => i.label == spreadsheetLabelInput.Text).ToList())
+                MainWindow.spreadsheetList.Remove(item);
+            spreadsheetLabelInput.Text = "";
         }
         private void ColorBackground_Changed(object sender, RoutedPropertyChangedEventArgs<Color?> e)
         {
             System.Windows.Media.Color selectedBackgroudColor = (System.Windows.Media.Color)BackgroundColorPicker.SelectedColor;
             string hexValue = "#" + selectedBackgroudColor.R.ToString("X2") + selectedBackgroudColor.G.ToString("X2") + selectedBackgroudColor.B.ToString("X2");
+            App._UserPreferences.backgroundColour = hexValue;
 
             MainWindow.MainWindowInstance.UpdateAppearance();
         }
@@ -111,6 +119,7 @@ namespace LittleHelper
         {
             System.Windows.Media.Color selectedForegroundColor = (System.Windows.Media.Color)ForegrounddColorPicker.SelectedColor;
             string hexValue = "#" + selectedForegroundColor.R.ToString("X2") + selectedForegroundColor.G.ToString("X2") + selectedForegroundColor.B.ToString("X2");
+            App._UserPreferences.foregroundColour = hexValue;
             MainWindow.MainWindowInstance.UpdateAppearance();
         }
 
@@ -124,18 +133,26 @@ namespace LittleHelper
                 // Open the window
                 SiteToolsWindow siteToolsWindow = new SiteToolsWindow();
                 siteToolsWindow.Show();
+                Application.Current.MainWindow = siteToolsWindow;
 
                 this.Close();
+                MainWindow.MainWindowInstance.Close();
             }
         }
 
+        // A toggle's place in its panel is its index in FeatureEnabled.
         private void FeatureCB_Click(object sender, RoutedEventArgs e)
         {
+            CheckBox toggle = (CheckBox)sender;
+            App._UserPreferences.FeatureEnabled[((Panel)toggle.Parent).Children.IndexOf(toggle)] = toggle.IsChecked == true;
+            MainWindow.MainWindowInstance.UpdateAppearance();
         }
 
         private void Border_Loaded(object sender, RoutedEventArgs e)
         {
-
+            var toggles = ((Panel)ShortcutCanvas.Children[0]).Children;
+            for (int i = 0; i < toggles.Count; i++)
+                ((CheckBox)toggles[i]).IsChecked = App._UserPreferences.FeatureEnabled[i];
         }
         private void OnNavigate(object sender, System.Windows.Navigation.RequestNavigateEventArgs e)
         {

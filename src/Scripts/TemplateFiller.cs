@@ -102,5 +102,37 @@ namespace LittleHelper.Scripts
 
             return result;
         }
+
+        /// <summary>
+        /// Copies each template into destFolder (an existing file of the same name is an error and
+        /// stays as it is) and fills the copy's placeholders from fields.
+        /// </summary>
+        public static FillResult FillCopies(IEnumerable<string> templatePaths, string destFolder, IDictionary<string, string> fields)
+        {
+            var result = new FillResult();
+            Directory.CreateDirectory(destFolder);
+            foreach (var template in templatePaths)
+            {
+                string file = Path.Combine(destFolder, Path.GetFileName(template));
+                try
+                {
+                    File.Copy(template, file);
+                    var ext = Path.GetExtension(file).ToLowerInvariant();
+                    int replaced = ext == ".docx" ? WordProcessor.ReplacePlaceholders(file, fields, true, false, false)
+                        : ext == ".pdf" ? PdfProcessor.ReplacePlaceholders(file, fields, true, false, false)
+                        : ExcelProcessor.ReplacePlaceholders(file, fields, true, false, false);
+                    if (replaced > 0)
+                    {
+                        result.FilesChanged++;
+                        result.TotalReplacements += replaced;
+                    }
+                }
+                catch (Exception ex)
+                {
+                    result.Errors.Add(new FillError { File = file, Message = ex.Message });
+                }
+            }
+            return result;
+        }
     }
 }

@@ -38,6 +38,7 @@ namespace Microsoft.Office.Interop.Outlook
         public PropertyAccessor PropertyAccessor { get; } = new PropertyAccessor();
         public void Display(object Modal = null) { }
         public void Save() { }
+        public void SaveAs(string Path, object Type = null) { }
     }
     public class AppointmentItem
     {
