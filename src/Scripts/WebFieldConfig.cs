@@ -91,9 +91,8 @@ namespace LittleHelper.Scripts
             var pairs = new List<(string, string)>();
             if (string.IsNullOrWhiteSpace(raw)) return pairs;
 
-            // Split ignores escaping, so a value holding an escaped "\|" is cut at that bar and
-            // its halves are read as separate entries.
-            foreach (var part in raw.Split(EntrySep))
+            // Only bars not escaped by Encode separate entries.
+            foreach (var part in System.Text.RegularExpressions.Regex.Split(raw, @"(?<!\\)\|"))
             {
                 var entry = part.Trim();
                 if (string.IsNullOrWhiteSpace(entry)) continue;

@@ -1,0 +1,128 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using ClosedXML.Excel;
+using DocumentFormat.OpenXml.Packaging;
+using DocumentFormat.OpenXml.Wordprocessing;
+using LittleHelper.Scripts;
+using PdfSharp.Drawing;
+using PdfSharp.Pdf;
+using Xunit;
+
+namespace LittleHelper.Tests
+{
+    /// <summary>The parts of the main window's jobs (5 to 22) that run without WPF.</summary>
+    public class MainWindowJobsTests : IDisposable
+    {
+        private readonly string _dir = Directory.CreateTempSubdirectory("lh-main-").FullName;
+        public void Dispose() => Directory.Delete(_dir, true);
+
+        private string Dir(params string[] parts) => Directory.CreateDirectory(Path.Combine(new[] { _dir }.Concat(parts).ToArray())).FullName;
+
+        // Job 5: the job box's lookup through the job-folder cache.
+        [Fact]
+        public void JobLookupPrefersTheFolderStartingWithTheNumberAndSkipsArchives()
+        {
+            string job = Dir("root", "2024", "Housing", "25509 Smith St");
+            Dir("root", "2024", "Jobs", "Lot 125509 Bold");
+            Dir("root", "2024", "Archive", "25510 Gone");
+            var cache = new JobFolderCache(new JobFolderCache.Options { Roots = { Path.Combine(_dir, "root") }, MaxDepth = 3, CacheFilePath = Path.Combine(_dir, "cache.json") });
+            cache.BuildContainersOnly();
+
+            Assert.Equal(job, cache.FindOrDedupe("25509"));
+            Assert.Equal("", cache.FindOrDedupe("25510"));
+            Assert.Equal("", cache.FindOrDedupe("99999"));
+            Assert.Equal("Smith St", jobInfo.GetFolderDescription(Path.GetFileName(job), "25509"));
+
+        }
+
+        // Jobs 5 and 16: each button's event is logged and read back by the time-saved window.
+        [Fact]
+        public void TrackedEventsAreReadBackAndFilteredByTime()
+        {
+            typeof(RalreNia).GetField("_analyticsDbPath", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)
+                .SetValue(null, Path.Combine(_dir, "analytics.db"));
+            RalreNia.TrackEvent("Folder_BTN", "25509");
+            RalreNia.TrackEvent(" ");
+
+            List<UsageEventInfo> events = null;
+            for (int i = 0; i < 100 && (events = RalreNia.GetUsageEvents()).Count == 0; i++) Thread.Sleep(50);
+
+            var e = Assert.Single(events);
+            Assert.Equal(("Folder_BTN", "25509"), (e.EventKey, e.ProjectId));
+            Assert.Single(RalreNia.GetUsageEvents(DateTime.UtcNow.AddMinutes(-5)));
+            Assert.Empty(RalreNia.GetUsageEvents(DateTime.UtcNow.AddMinutes(5)));
+        }
+
+        // Job 13: Lighten lays a translucent white veil over each page.
+        [Fact]
+        public void LightenCoversThePageWithSeventyPercentWhite()
+        {
+            var doc = new PdfDocument();
+            doc.AddPage();
+            using (var gfx = XGraphics.FromPdfPage(doc.Pages[0])) RalreNia.DrawRectangle(gfx, 1, 0.7f);
+            string lightened = Path.Combine(_dir, "light.pdf");
+            doc.Save(lightened);
+            Assert.Contains("/ExtGState/ca 0.698", File.ReadAllText(lightened));
+        }
+
+        // Job 17: chosen templates are copied into the job and their placeholders filled.
+        [Fact]
+        public void TemplatesAreCopiedIntoTheJobAndFilledWithoutTouchingTheTemplates()
+        {
+            string templates = Dir("Templates");
+            string docx = Path.Combine(templates, "Letter.docx");
+            using (var w = WordprocessingDocument.Create(docx, DocumentFormat.OpenXml.WordprocessingDocumentType.Document))
+                w.AddMainDocumentPart().Document = new Document(new Body(new Paragraph(new Run(new Text("Job {JobNumber} for {RecipientName}")))));
+            string xlsx = Path.Combine(templates, "Fee.xlsx");
+            using (var wb = new XLWorkbook()) { wb.AddWorksheet("Fee").Cell("A1").Value = "{JobNumber}"; wb.SaveAs(xlsx); }
+            var fields = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase) { ["JobNumber"] = "25509", ["RecipientName"] = "Ann" };
+            string job = Path.Combine(_dir, "25509 Smith St", "Correspondence");
+
+            var result = TemplateFiller.FillCopies(new[] { docx, xlsx }, job, fields);
+
+            Assert.Equal((2, 3, 0), (result.FilesChanged, result.TotalReplacements, result.Errors.Count));
+            using (var w = WordprocessingDocument.Open(Path.Combine(job, "Letter.docx"), false))
+                Assert.Equal("Job 25509 for Ann", w.MainDocumentPart.Document.Body.InnerText);
+            using (var wb = new XLWorkbook(Path.Combine(job, "Fee.xlsx"))) Assert.Equal("25509", wb.Worksheet(1).Cell("A1").GetString());
+            using (var wb = new XLWorkbook(xlsx)) Assert.Equal("{JobNumber}", wb.Worksheet(1).Cell("A1").GetString());
+
+            // A second run does not overwrite the filled copies.
+            var again = TemplateFiller.FillCopies(new[] { xlsx }, job, new Dictionary<string, string> { ["JobNumber"] = "1" });
+            Assert.Single(again.Errors);
+            using (var wb = new XLWorkbook(Path.Combine(job, "Fee.xlsx"))) Assert.Equal("25509", wb.Worksheet(1).Cell("A1").GetString());
+        }
+
+        // Job 19: web fields and custom variables survive an edit and a save with '#' and '|' in values.
+        [Theory]
+        [InlineData("Lot", "12", "Lot#12|Plan#SP1")]
+        [InlineData("Plan", "SP#2|B", "Lot#1|Plan#SP\\#2\\|B")]
+        [InlineData("lot", "7", "lot#7|Plan#SP1")]
+        public void WebFieldsUpsertInPlaceAndRoundTrip(string name, string value, string expected)
+        {
+            string stored = WebInfoDataHelper.Upsert("Lot#1|Plan#SP1", name, value);
+            Assert.Equal(expected, stored);
+            Assert.Equal(value, WebInfoDataHelper.Read(stored, name));
+            Assert.Null(WebInfoDataHelper.Read(stored, "Council"));
+        }
+
+        // Jobs 6 and 7: the placeholders and branded HTML the Outlook step receives.
+        [Fact]
+        public void EmailPlaceholdersFillBothBracketStylesAndJobFieldsWinOverWebFields()
+        {
+            var ji = new jobInfo { jobNumber = "25509", jobAddress = "1 Smith St", WebInfoData = "JobNumber#WRONG|Lot#12", CustomVarData = "Lot#99|Engineer#Bo" };
+            var tokens = PlaceholderBuilder.FromJob(ji, includeUserInfo: false);
+
+            Assert.Equal("25509 at 1 Smith St, lot 12 by Bo {Nope}",
+                PlaceholderBuilder.ApplyPlaceholders("{JobNumber} at [JobAddress], lot {Lot} by {Engineer} {Nope}", tokens));
+
+            string html = RalreNia.BuildBrandedEmailShell("A & B", null, "<b>body</b>", showFooter: false);
+            Assert.Contains("A &amp; B", html);
+            Assert.Contains("<b>body</b>", html);
+            Assert.DoesNotContain("generated by Little Helper", html);
+            Assert.Contains("generated by Little Helper", RalreNia.BuildBrandedEmailShell("t", "s", ""));
+        }
+    }
+}
