@@ -239,8 +239,8 @@ namespace LittleHelper
         private async void Pdf_Click(object sender, RoutedEventArgs e)
         {
             string tool = (string)((MenuItem)sender).Tag;
-            jobInfo j = tool == "Structural" || tool == "Civil" ? await JobAsync() : null;
-            if (j == null && (tool == "Structural" || tool == "Civil")) return;
+            jobInfo j = null;
+            if ((tool == "Structural" || tool == "Civil") && (j = await JobAsync()) == null) return;
             Track("Drawing_BTN");
             string path = tool switch
             {

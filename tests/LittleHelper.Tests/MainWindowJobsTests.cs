@@ -35,7 +35,6 @@ namespace LittleHelper.Tests
             Assert.Equal("", cache.FindOrDedupe("25510"));
             Assert.Equal("", cache.FindOrDedupe("99999"));
             Assert.Equal("Smith St", jobInfo.GetFolderDescription(Path.GetFileName(job), "25509"));
-
         }
 
         // Jobs 5 and 16: each button's event is logged and read back by the time-saved window.
@@ -45,7 +44,6 @@ namespace LittleHelper.Tests
             typeof(RalreNia).GetField("_analyticsDbPath", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)
                 .SetValue(null, Path.Combine(_dir, "analytics.db"));
             RalreNia.TrackEvent("Folder_BTN", "25509");
-            RalreNia.TrackEvent(" ");
 
             List<UsageEventInfo> events = null;
             for (int i = 0; i < 100 && (events = RalreNia.GetUsageEvents()).Count == 0; i++) Thread.Sleep(50);
