@@ -128,18 +128,12 @@ namespace LittleHelper
             menu.Show(WinForms.Cursor.Position);
         }
 
-        private async void Clipboard_BTN_Click(object sender, RoutedEventArgs e)
+        /// <summary>Copy path or copy job info; the button's name is its analytics key.</summary>
+        private async void Copy_Click(object sender, RoutedEventArgs e)
         {
             if (await JobAsync() is not jobInfo j) return;
-            Track("Clipboard_BTN");
-            Clipboard.SetText(j.mainFolderPath);
-        }
-
-        private async void JobInfo_BTN_Click(object sender, RoutedEventArgs e)
-        {
-            if (await JobAsync() is not jobInfo j) return;
-            Track("JobInfo_BTN");
-            Clipboard.SetText(j.jobNumberAndJobAddress);
+            Track(((Button)sender).Name);
+            Clipboard.SetText(sender == Clipboard_BTN ? j.mainFolderPath : j.jobNumberAndJobAddress);
         }
 
         // ---------- Email ----------

@@ -64,40 +64,7 @@ namespace LittleHelper.Scripts
                 .Where(p => new[] { ".docx", ".xlsx", ".xlsm", ".pdf" }
                     .Contains(Path.GetExtension(p).ToLowerInvariant())))
             {
-                // Each file is handled on its own: a failure is recorded in Errors and the loop
-                // moves on to the next file.
-                try
-                {
-                    var ext = Path.GetExtension(file).ToLowerInvariant();
-                    int replaced = 0;
-
-                    if (ext == ".docx")
-                    {
-                        replaced = WordProcessor.ReplacePlaceholders(
-                            file, placeholders, ignoreCase, createBackupOnChange, overwriteBackup);
-                    }
-                    else if (ext == ".xlsx" || ext == ".xlsm")
-                    {
-                        replaced = ExcelProcessor.ReplacePlaceholders(
-                            file, placeholders, ignoreCase, createBackupOnChange, overwriteBackup);
-                    }
-                    else if (ext == ".pdf")
-                    {
-                        replaced = PdfProcessor.ReplacePlaceholders(
-                            file, placeholders, ignoreCase, createBackupOnChange, overwriteBackup);
-                    }
-
-                    // Files with zero replacements are neither counted nor reported.
-                    if (replaced > 0)
-                    {
-                        result.FilesChanged++;
-                        result.TotalReplacements += replaced;
-                    }
-                }
-                catch (Exception ex)
-                {
-                    result.Errors.Add(new FillError { File = file, Message = ex.Message });
-                }
+                FillFile(file, placeholders, ignoreCase, createBackupOnChange, overwriteBackup, result);
             }
 
             return result;
@@ -114,25 +81,53 @@ namespace LittleHelper.Scripts
             foreach (var template in templatePaths)
             {
                 string file = Path.Combine(destFolder, Path.GetFileName(template));
-                try
-                {
-                    File.Copy(template, file);
-                    var ext = Path.GetExtension(file).ToLowerInvariant();
-                    int replaced = ext == ".docx" ? WordProcessor.ReplacePlaceholders(file, fields, true, false, false)
-                        : ext == ".pdf" ? PdfProcessor.ReplacePlaceholders(file, fields, true, false, false)
-                        : ExcelProcessor.ReplacePlaceholders(file, fields, true, false, false);
-                    if (replaced > 0)
-                    {
-                        result.FilesChanged++;
-                        result.TotalReplacements += replaced;
-                    }
-                }
+                try { File.Copy(template, file); }
                 catch (Exception ex)
                 {
                     result.Errors.Add(new FillError { File = file, Message = ex.Message });
+                    continue;
                 }
+                FillFile(file, fields, true, false, false, result);
             }
             return result;
+        }
+
+        private static void FillFile(string file, IDictionary<string, string> placeholders, bool ignoreCase, bool createBackupOnChange, bool overwriteBackup, FillResult result)
+        {
+            // Each file is handled on its own: a failure is recorded in Errors and the loop
+            // moves on to the next file.
+            try
+            {
+                var ext = Path.GetExtension(file).ToLowerInvariant();
+                int replaced = 0;
+
+                if (ext == ".docx")
+                {
+                    replaced = WordProcessor.ReplacePlaceholders(
+                        file, placeholders, ignoreCase, createBackupOnChange, overwriteBackup);
+                }
+                else if (ext == ".xlsx" || ext == ".xlsm")
+                {
+                    replaced = ExcelProcessor.ReplacePlaceholders(
+                        file, placeholders, ignoreCase, createBackupOnChange, overwriteBackup);
+                }
+                else if (ext == ".pdf")
+                {
+                    replaced = PdfProcessor.ReplacePlaceholders(
+                        file, placeholders, ignoreCase, createBackupOnChange, overwriteBackup);
+                }
+
+                // Files with zero replacements are neither counted nor reported.
+                if (replaced > 0)
+                {
+                    result.FilesChanged++;
+                    result.TotalReplacements += replaced;
+                }
+            }
+            catch (Exception ex)
+            {
+                result.Errors.Add(new FillError { File = file, Message = ex.Message });
+            }
         }
     }
 }
