@@ -238,6 +238,25 @@ namespace LittleHelper.Data
         }
 
         /// <summary>
+        /// Publishes the week to the company timesheet log under the given resource (the log Id is
+        /// the local EntryID, so publishing again updates the same rows), then marks it published here.
+        /// </summary>
+        public void PublishWeek(string weekStartIso, CompanyRepository company, string resourceId)
+        {
+            var entries = GetEntriesForWeek(weekStartIso);
+            foreach (var e in entries)
+                company.UpsertTimesheetLog(new LittleHelper.Scripts.TimesheetLogRecord
+                {
+                    Id = e.EntryID, ResourceId = resourceId, JobNumber = e.JobNumber, PhaseId = e.PhaseId,
+                    PhaseName = e.PhaseName, WeekStart = e.WeekStart, Mon = e.Mon, Tue = e.Tue, Wed = e.Wed,
+                    Thu = e.Thu, Fri = e.Fri, Sat = e.Sat, Sun = e.Sun, TotalHours = e.TotalTime, LastSaved = e.LastSaved
+                });
+            var ids = entries.Select(e => e.EntryID).ToList();
+            company.PublishTimesheetEntries(ids);
+            MarkPublished(ids, DateTime.UtcNow.ToString("o"));
+        }
+
+        /// <summary>
         /// Two-way merge by EntryID: an entry found in only one store is copied to the other. If
         /// both have it, the newer LastSaved wins. Deletions do not carry over; a deleted entry
         /// comes back from the other store.

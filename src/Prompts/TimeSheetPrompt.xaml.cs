@@ -484,12 +484,9 @@ namespace LittleHelper.Prompts
         internal Grid Timesheet_Tab;
         internal Button PrevWeek_Btn;
         internal Button WeekList_Btn;
-        internal TextBlock WeekDisplay_TB;
-        internal TextBlock WeekStatus_TB;
         internal Button Today_Btn;
         internal Button PublishWeek_BTN;
         internal Button NextWeek_Btn;
-        internal ListView TimesheetListView;
         internal TextBlock Mon_Header_Day;
         internal TextBlock Mon_Header_Date;
         internal TextBlock Tue_Header_Day;
@@ -504,15 +501,6 @@ namespace LittleHelper.Prompts
         internal TextBlock Sat_Header_Date;
         internal TextBlock Sun_Header_Day;
         internal TextBlock Sun_Header_Date;
-        internal Border Timesheet_FreeLimitBanner;
-        internal TextBlock Mon_Total_TB;
-        internal TextBlock Tue_Total_TB;
-        internal TextBlock Wed_Total_TB;
-        internal TextBlock Thu_Total_TB;
-        internal TextBlock Fri_Total_TB;
-        internal TextBlock Sat_Total_TB;
-        internal TextBlock Sun_Total_TB;
-        internal TextBlock Week_Total_TB;
         internal Button AddLine_Btn;
 
         // ── Tasks tab ─────────────────────────────────────────────────────────
@@ -550,9 +538,7 @@ namespace LittleHelper.Prompts
         internal Button ClearFilter_BTN;
         internal Button StatusHeaderButton;
         internal TextBlock StatusSortArrow;
-        internal ListView JobList_ListView;
         internal Border FilterActiveBanner;
-        internal Border Project_FreeLimitBanner;
         internal ListView InlineArchiveListView;
         internal ScrollViewer KanbanBoardContainer;
         internal ItemsControl KanbanItemsControl;
