@@ -113,9 +113,11 @@ namespace LittleHelper.Prompts
 
         private void TimesheetHours_LostFocus(object sender, RoutedEventArgs e)
         {
+            // The hours boxes bind with an explicit trigger, so the week is saved only when a box was edited.
             var box = (TextBox)sender;
-            box.GetBindingExpression(TextBox.TextProperty)?.UpdateSource();
-            if (box.DataContext is not TimeSheetEntry entry) return;
+            var hours = box.GetBindingExpression(TextBox.TextProperty);
+            if (hours == null || !hours.IsDirty || box.DataContext is not TimeSheetEntry entry) return;
+            hours.UpdateSource();
             entry.UpdateTimeSheetRowTotal();
             RefreshRow(TimesheetListView.ContainerFromElement(box));
             SaveTimesheetWeek();
@@ -175,14 +177,13 @@ namespace LittleHelper.Prompts
         private void PublishWeek_Click(object sender, RoutedEventArgs e)
         {
             string resourceId = App._UserPreferences.MyResourceId;
-            if (Repo == null || string.IsNullOrWhiteSpace(resourceId))
-            {
-                MessageBox.Show("Link a company database and choose your resource in the Company tab first.", "Publish week");
-                return;
-            }
             try
             {
-                SaveTimesheetWeek();
+                if (Repo == null || string.IsNullOrWhiteSpace(resourceId))
+                {
+                    MessageBox.Show("Link a company database and choose your resource in the Company tab first.", "Publish week");
+                    return;
+                }
                 _localTsRepo.PublishWeek(WeekIso, Repo, resourceId);
                 RefreshTimesheetSummary();
             }
