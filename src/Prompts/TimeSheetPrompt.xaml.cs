@@ -517,8 +517,6 @@ namespace LittleHelper.Prompts
 
         // ── Tasks tab ─────────────────────────────────────────────────────────
         internal Grid Tasks_Tab;
-        internal ScrollViewer MainScrollViewer;
-        internal Canvas Task_Canvas;
         internal Button HowToUse_BTN;
         internal Popup HowToUse_Popup;
         internal Button View1Button;
@@ -531,7 +529,6 @@ namespace LittleHelper.Prompts
         internal ToggleButton ToggleEllipseDrawing;
         internal ToggleButton ToggleTitlePlacement;
         internal ToggleButton ToggleArrowLinking;
-        internal Button SaveTaskButton;
         internal Border CurrentColor_Swatch;
 
         // ── Project tab ───────────────────────────────────────────────────────
@@ -840,7 +837,6 @@ namespace LittleHelper.Prompts
 
         // ── Settings tab ──────────────────────────────────────────────────────
         internal Grid Settings_Tab;
-        internal ScrollViewer SettingsScrollViewer;
         internal TextBlock NavAnchor_Features;
         internal CheckBox Briefcase_Feature_Toggle;
         internal CheckBox Folder_Feature_Toggle;
@@ -859,8 +855,6 @@ namespace LittleHelper.Prompts
         internal TextBlock NavAnchor_AppPresets;
         internal Button UpdatePresets_BTN;
         internal Button ManageTeam_BTN;
-        internal Button LoadProfile_BTN;
-        internal Button ExportProfile_BTN;
         internal Border Overlay_Presets;
         internal TextBlock NavAnchor_FolderPaths;
         internal TextBox ConstructionSubPathBox;
@@ -927,7 +921,6 @@ namespace LittleHelper.Prompts
         internal TextBox Status10LabelBox;
         internal Xceed.Wpf.Toolkit.ColorPicker Status10Picker;
         internal Border Overlay_StatusColours;
-        internal TextBlock NavAnchor_Form15;
         internal TreeView Tree;
         internal TextBox AreaBox;
         internal Button AddAreaButton;
@@ -965,20 +958,6 @@ namespace LittleHelper.Prompts
 
         // ── Account tab ───────────────────────────────────────────────────────
         internal Grid Account_Tab;
-        internal TextBlock Account_EmailText;
-        internal TextBlock Account_PlanText;
-        internal TextBlock Account_StatusText;
-        internal TextBlock Account_PaidUntilText;
-        internal TextBlock Account_DeviceSummaryText;
-        internal ListView Account_DevicesListView;
-        internal Border Account_TierSection;
-        internal Button Account_UpgradeButton;
-        internal Border Account_CancelSection;
-        internal TextBlock Account_CancelInfoText;
-        internal Button Account_CancelButton;
-        internal Border Account_MessageBorder;
-        internal TextBlock Account_MessageText;
-        internal TextBlock Account_UidText;
 
         public TimeSheetPrompt()
         {
