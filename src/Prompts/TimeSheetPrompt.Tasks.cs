@@ -54,21 +54,23 @@ namespace LittleHelper.Prompts
             }
         }
 
-        private void AddTask_Click(object sender, RoutedEventArgs e)
+        /// <summary>
+        /// A double-click on the canvas adds a task there; one on a task edits its text.
+        /// </summary>
+        private void Canvas_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
+            if (e.ClickCount != 2) return;
             var prompt = new TaskPrompt("") { Owner = this };
             if (prompt.ShowDialog() != true) return;
-            taskInfoEntries.Add(new TaskInfo
-            {
-                Text = prompt.Text, BackgroundColor = "#FFFFFFE0", Width = 160, Height = 80,
-                X = MainScrollViewer.HorizontalOffset + 20, Y = MainScrollViewer.VerticalOffset + 20
-            });
+            Point at = e.GetPosition(Task_Canvas);
+            taskInfoEntries.Add(new TaskInfo { Text = prompt.Text, BackgroundColor = "#FFFFFFE0", Width = 160, Height = 80, X = at.X, Y = at.Y });
             DrawTasks();
         }
 
         private void TaskBorder_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
             if (e.ClickCount != 2) return;
+            e.Handled = true;
             var task = (TaskInfo)((Border)sender).Tag;
             var prompt = new TaskPrompt(task.Text) { Owner = this };
             if (prompt.ShowDialog() != true) return;
