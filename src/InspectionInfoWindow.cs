@@ -50,6 +50,7 @@ namespace LittleHelper
         {
             this.departmentRefference = "HOUSING";
             this.siteContactEmail = this.ContactEmailTB.Text;
+            this.standardContactEmails = RalreNia.GetStandardEmailListForInspection(this.jobInfoRefference, RalreNia.GetBuilderNameFromJobCode(this.jobInfoRefference));
 
             inspectionToBeMade = true;
 

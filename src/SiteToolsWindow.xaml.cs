@@ -66,35 +66,7 @@ namespace LittleHelper
                 if (File.Exists(currentInspectionInfoPath))
                 {
 
-                    string[] lines = File.ReadAllLines(currentInspectionInfoPath);
-                    foreach (string line in lines)
-                    {
-
-                        // Each line is split on '#', with the key at index 1 and the value at
-                        // index 2. A stored line therefore has the shape "x#Address#12 Main St",
-                        // and any text before the first '#' is ignored.
-                        string[] pair = line.Split('#');
-
-                        if (pair[1] == "jobNumber") { i.jobNumber = pair[2]; }
-                        if (pair[1] == "Address") { i.address = pair[2]; }
-                        if (pair[1] == "Scope") { i.scope = pair[2]; }
-                        if (pair[1] == "InsDateStandard") { i.inspectionDateStandard = pair[2]; }
-                        if (pair[1] == "InsDateAdjusted") { i.inspectionDateAdjusted = pair[2]; }
-                        // bool.Parse accepts only "True" or "False" (case-insensitive). Any other
-                        // value throws and stops the whole load.
-                        if (pair[1] == "InspectionCompleted") { i.inspectionCompleted = bool.Parse(pair[2]); }
-                        if (pair[1] == "InspectionFolder") { i.localInspectionFolder = pair[2]; }
-                        if (pair[1] == "PhotoFolder") { i.localInspectionPhotoFolder = pair[2]; }
-                        // An empty value means no slip file. It is stored as null rather than as
-                        // an empty path.
-                        if (pair[1] == "InspectionSlip") { if (pair[2].Length > 0) { i.localInspectionSlipFile = pair[2]; } else { i.localInspectionSlipFile = null; } }
-                        if (pair[1] == "Markups") { if (pair[2].Length > 0) { i.localMarkupsFile = pair[2]; } else { i.localMarkupsFile = null; } }
-                        if (pair[1] == "SelectedMarkups") { if (pair[2].Length > 0) { i.localSelectedMarkupsFile = pair[2]; } else { i.localSelectedMarkupsFile = null; } }
-                        if (pair[1] == "InspectionInfo") { i.inspectionInfoFile = pair[2]; }
-                        if (pair[1] == "EmailRecipientsString") { i.emailRecipientsString = pair[2]; }
-                        if (pair[1] == "StandardEmailRecipientsString") { i.standardEmailRecipientsString = pair[2]; }
-
-                    }
+                    i.GetInspectionInfo(currentInspectionInfoPath);
 
                     // The completed flag alone decides which list an inspection goes into. An info
                     // file without that key counts as open.
@@ -121,10 +93,10 @@ namespace LittleHelper
             Close();
         }
 
-        private void AddInspection_Click(object sender, RoutedEventArgs e)
+        private async void AddInspection_Click(object sender, RoutedEventArgs e)
         {
 
-            SetJobInfo();
+            await SetJobInfo();
             if (currentJobInfo == null || !currentJobInfo.Valid) { return; }
 
             inspectionInfo i = new inspectionInfo();
@@ -133,10 +105,10 @@ namespace LittleHelper
 
         }
 
-        private void OpenJobFolder_Click(object sender, RoutedEventArgs e)
+        private async void OpenJobFolder_Click(object sender, RoutedEventArgs e)
         {
 
-            SetJobInfo();
+            await SetJobInfo();
             if (currentJobInfo == null || !currentJobInfo.Valid) { return; }
 
             RalreNia.OpenFolder(currentJobInfo.mainFolderPath);
@@ -148,7 +120,7 @@ namespace LittleHelper
         {
 
             // This URI scheme starts the Windows Camera app. It does not open a folder.
-            Process.Start("microsoft.windows.camera:");
+            Process.Start(new ProcessStartInfo("microsoft.windows.camera:") { UseShellExecute = true });
 
 
         }
@@ -182,7 +154,7 @@ namespace LittleHelper
 
         }
 
-        public async void SetJobInfo()
+        public async System.Threading.Tasks.Task SetJobInfo()
         {
 
             currentJobInfo = null;
@@ -259,27 +231,16 @@ namespace LittleHelper
                 w.ShowDialog();
 
                 inspectionScope = w.inspectionScope;
-                if (inspectionScope.Length <= 0) { MessageBox.Show("Please enter scope of inspection to continue"); }
+                if (string.IsNullOrEmpty(inspectionScope)) { MessageBox.Show("Please enter scope of inspection to continue"); }
                 else { loop = true; currentInspectionInfo.scope = inspectionScope; }
 
             }
 
 
-            // The slip is renamed to jobNumber_scope plus today's date in " yy-MM-dd" form. For
-            // job 1234 with scope Footings, that gives "1234_Footings yy-MM-dd.pdf" with the date
-            // filled in. The scope is used as typed inside the file name.
-            File.Move(currentInspectionInfo.localInspectionSlipFile, currentInspectionInfo.localInspectionFolder + @"\" + currentInspectionInfo.jobNumber + "_" + currentInspectionInfo.scope + DateTime.Now.ToString(" yy-MM-dd") + ".pdf");
-            // The stored path has to be updated to the new name, because the old file no longer
-            // exists after the move.
-            currentInspectionInfo.localInspectionSlipFile = currentInspectionInfo.localInspectionFolder + @"\" + currentInspectionInfo.jobNumber + "_" + currentInspectionInfo.scope + DateTime.Now.ToString(" yy-MM-dd") + ".pdf";
-
-
             currentInspectionInfo.FetchPhotos();
-
-            // The completed flag is set and written to the info file before the lists are swapped.
-            // A later LoadExistingInspections then sorts the inspection into the completed list.
-            currentInspectionInfo.inspectionCompleted = true;
-            currentInspectionInfo.RefreshCompletedInInfo();
+            // Finishing ends in the inspection email; Outlook's errors are shown, the inspection stays finished.
+            try { currentInspectionInfo.FinishInspection(); }
+            catch (System.Runtime.InteropServices.COMException ex) { MessageBox.Show("Outlook Error: " + ex.Message); }
             currentInspectionList.Remove(currentInspectionInfo);
             currentCompletedInspectionList.Add(currentInspectionInfo);
 
@@ -344,10 +305,6 @@ namespace LittleHelper
             foreach (inspectionInfo cci in currentCompletedInspectionList.ToList())
             {
 
-                // The label begins with a backslash and is appended after "Site Inspections\". An
-                // adjusted date d and scope Footings give the subfolder "d_Footings".
-                string inspectionFolderLabel = @"\" + cci.inspectionDateAdjusted + "_" + cci.scope;
-
                 jobInfo jobInfo = await RalreNia.getJobInfoFromJobCode(cci.jobNumber);
 
                 // If the job's main folder cannot be reached, the entry and its local files are
@@ -355,13 +312,8 @@ namespace LittleHelper
                 if (Directory.Exists(jobInfo.mainFolderPath))
                 {
 
-                    if (!Directory.Exists(jobInfo.constructionFolderPath)) { Directory.CreateDirectory(jobInfo.constructionFolderPath); }
-                    // The local folder is deleted only after this copy call returns, so the server
-                    // copy is made first.
-                    RalreNia.CopyDirectory(cci.localInspectionFolder, jobInfo.constructionFolderPath + @"\Site Inspections\" + inspectionFolderLabel, true);
-
+                    cci.UploadInspection(jobInfo);
                     currentCompletedInspectionList.Remove(cci);
-                    Directory.Delete(cci.localInspectionFolder, true);
 
                     MessageBox.Show(jobInfo.jobNumberAndJobAddress + " Inspection Uploaded.");
 

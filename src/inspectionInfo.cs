@@ -51,13 +51,7 @@ namespace LittleHelper
             {
                 return;
             }
-            jobNumber = currentJobInfo.jobNumber;
-            address = currentJobInfo.jobScope + currentJobInfo.jobClient;
             department = inspectionInfoWindow.departmentRefference;
-
-            // The yy-MM-dd form sorts by date when used in folder and file names.
-            inspectionDateAdjusted = DateTime.Now.ToString("yy-MM-dd");
-            inspectionDateStandard = DateTime.Now.ToString("dd-MM-yy");
 
             addTemplateStrings = inspectionInfoWindow.additionalTemplateList;
 
@@ -67,6 +61,23 @@ namespace LittleHelper
             string markupsPath = inspectionInfoWindow.inspectionDrawings;
             string selectedMarkupsPath = inspectionInfoWindow.extraDrawings;
             string inspectionSlipTemplatePath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\Resources\\Templates\\InspectionSlipTemplate.pdf";
+
+            CreateInspectionFiles(currentJobInfo, inspectionFolder, markupsPath, selectedMarkupsPath, inspectionSlipTemplatePath);
+
+            MessageBox.Show("Inspection Created");
+        }
+
+        /// <summary>
+        /// The file part of CreateNewInspection, after its dialog: folders, copies, the stamped slip and the info file.
+        /// </summary>
+        public void CreateInspectionFiles(jobInfo currentJobInfo, string inspectionFolder, string markupsPath, string selectedMarkupsPath, string inspectionSlipTemplatePath)
+        {
+            jobNumber = currentJobInfo.jobNumber;
+            address = currentJobInfo.jobScope + currentJobInfo.jobClient;
+
+            // The yy-MM-dd form sorts by date when used in folder and file names.
+            inspectionDateAdjusted = DateTime.Now.ToString("yy-MM-dd");
+            inspectionDateStandard = DateTime.Now.ToString("dd-MM-yy");
 
             scope = "Inspection";
 
@@ -148,35 +159,103 @@ namespace LittleHelper
             editSlipDocument.Save(localInspectionSlipFile);
 
             SetInspectionInfo();
-
-            MessageBox.Show("Inspection Created");
         }
 
         public void OpenInspectionDocuments()
         {
             if (localInspectionSlipFile != null)
             {
-                Process.Start(localInspectionSlipFile);
+                Process.Start(new ProcessStartInfo(localInspectionSlipFile) { UseShellExecute = true });
             }
             if (localMarkupsFile != null)
             {
-                Process.Start(localMarkupsFile);
+                Process.Start(new ProcessStartInfo(localMarkupsFile) { UseShellExecute = true });
             };
             if (localSelectedMarkupsFile != null)
             {
-                Process.Start(localSelectedMarkupsFile);
+                Process.Start(new ProcessStartInfo(localSelectedMarkupsFile) { UseShellExecute = true });
             };
             if (addTemplateStrings != null)
             {
                 foreach (string additionalTemplate in addTemplateStrings)
                 {
-                    Process.Start(localInspectionFolder + "\\" + Path.GetFileName(additionalTemplate));
+                    Process.Start(new ProcessStartInfo(localInspectionFolder + "\\" + Path.GetFileName(additionalTemplate)) { UseShellExecute = true });
                 }
             }
         }
 
+        /// <summary>
+        /// Renames the slip to jobNumber_scope plus today's date, stores the completed state, then
+        /// opens the inspection email with the slip and photos (its Outlook errors go to the caller).
+        /// </summary>
         public void FinishInspection()
         {
+            // The slip is renamed to jobNumber_scope plus today's date in " yy-MM-dd" form. For
+            // job 1234 with scope Footings, that gives "1234_Footings yy-MM-dd.pdf" with the date
+            // filled in. The scope is used as typed inside the file name.
+            File.Move(localInspectionSlipFile, localInspectionFolder + @"\" + jobNumber + "_" + scope + DateTime.Now.ToString(" yy-MM-dd") + ".pdf");
+            // The stored path has to be updated to the new name, because the old file no longer
+            // exists after the move.
+            localInspectionSlipFile = localInspectionFolder + @"\" + jobNumber + "_" + scope + DateTime.Now.ToString(" yy-MM-dd") + ".pdf";
+
+            // The completed flag is set and written to the info file before the lists are swapped.
+            // A later LoadExistingInspections then sorts the inspection into the completed list.
+            inspectionCompleted = true;
+            RefreshCompletedInInfo();
+
+            RalreNia.CreateInspectionEmail(emailRecipientsString?.Split(';'), standardEmailRecipientsString?.Split(';'), Path.GetFileNameWithoutExtension(localInspectionSlipFile) + " Inspection", "Please find attached the inspection slip and photos.<br>", Directory.GetFiles(localInspectionPhotoFolder).Prepend(localInspectionSlipFile).ToArray());
+        }
+
+        /// <summary>
+        /// Reads InspectionInfo.txt back, the counterpart of SetInspectionInfo.
+        /// </summary>
+        public void GetInspectionInfo(string currentInspectionInfoPath)
+        {
+            string[] lines = File.ReadAllLines(currentInspectionInfoPath);
+            foreach (string line in lines)
+            {
+
+                // Each line is split on '#', with the key at index 1 and the value at
+                // index 2. A stored line therefore has the shape "x#Address#12 Main St",
+                // and any text before the first '#' is ignored.
+                string[] pair = line.Split('#');
+
+                if (pair[1] == "jobNumber") { jobNumber = pair[2]; }
+                if (pair[1] == "Address") { address = pair[2]; }
+                if (pair[1] == "Scope") { scope = pair[2]; }
+                if (pair[1] == "InsDateStandard") { inspectionDateStandard = pair[2]; }
+                if (pair[1] == "InsDateAdjusted") { inspectionDateAdjusted = pair[2]; }
+                // bool.Parse accepts only "True" or "False" (case-insensitive). Any other
+                // value throws and stops the whole load.
+                if (pair[1] == "InspectionCompleted") { inspectionCompleted = bool.Parse(pair[2]); }
+                if (pair[1] == "InspectionFolder") { localInspectionFolder = pair[2]; }
+                if (pair[1] == "PhotoFolder") { localInspectionPhotoFolder = pair[2]; }
+                // An empty value means no slip file. It is stored as null rather than as
+                // an empty path.
+                if (pair[1] == "InspectionSlip") { if (pair[2].Length > 0) { localInspectionSlipFile = pair[2]; } else { localInspectionSlipFile = null; } }
+                if (pair[1] == "Markups") { if (pair[2].Length > 0) { localMarkupsFile = pair[2]; } else { localMarkupsFile = null; } }
+                if (pair[1] == "SelectedMarkups") { if (pair[2].Length > 0) { localSelectedMarkupsFile = pair[2]; } else { localSelectedMarkupsFile = null; } }
+                if (pair[1] == "InspectionInfo") { inspectionInfoFile = pair[2]; }
+                if (pair[1] == "EmailRecipientsString") { emailRecipientsString = pair[2]; }
+                if (pair[1] == "StandardEmailRecipientsString") { standardEmailRecipientsString = pair[2]; }
+
+            }
+        }
+
+        /// <summary>
+        /// Copies the inspection folder into the job's construction folder, then deletes it locally.
+        /// </summary>
+        public void UploadInspection(jobInfo jobInfo)
+        {
+            // The label begins with a backslash and is appended after "Site Inspections\". An
+            // adjusted date d and scope Footings give the subfolder "d_Footings".
+            string inspectionFolderLabel = @"\" + inspectionDateAdjusted + "_" + scope;
+
+            if (!Directory.Exists(jobInfo.constructionFolderPath)) { Directory.CreateDirectory(jobInfo.constructionFolderPath); }
+            // The local folder is deleted only after this copy call returns, so the server
+            // copy is made first.
+            RalreNia.CopyDirectory(localInspectionFolder, jobInfo.constructionFolderPath + @"\Site Inspections\" + inspectionFolderLabel, true);
+            Directory.Delete(localInspectionFolder, true);
         }
 
         public void SetInspectionInfo()

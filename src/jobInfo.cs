@@ -220,7 +220,7 @@ namespace LittleHelper
             try
             {
                 // Show loading overlay for entire job setup process
-                App.main.TimeSheetInstance.ShowLoading("Loading job...");
+                App.main?.TimeSheetInstance.ShowLoading("Loading job...");
 
                 // Yielding lets the loading overlay render before the cache lookup and refresh run
                 // on this same context.
@@ -261,6 +261,7 @@ namespace LittleHelper
             }
 
             mainFolderPath = pathFromCache;
+            splitJobNumber = SplitInputedJobNumber(jobNumber, jobNumberType);
 
             Valid = true;
             
@@ -294,7 +295,7 @@ namespace LittleHelper
             finally
             {
                 // Always hide loading overlay, even if there was an error
-                App.main.TimeSheetInstance.HideLoading();
+                App.main?.TimeSheetInstance.HideLoading();
             }
         }
 
