@@ -36,6 +36,9 @@ namespace LittleHelper
 
             inspectionFolder = installedFolder + @"\Inspections";
             InitializeComponent();
+            // As the second start window it is the application's main window, so closing the splash
+            // (ShutdownMode.OnMainWindowClose) does not end the program.
+            Application.Current.MainWindow = this;
 
             // The folder must exist before LoadExistingInspections runs, because
             // Directory.GetDirectories throws on a missing path.

@@ -1,0 +1,71 @@
+using System;
+using System.IO;
+using System.Runtime.InteropServices;
+using PdfSharp.Fonts;
+using PdfSharp.Pdf;
+using Xunit;
+
+namespace LittleHelper.Tests
+{
+    public class SiteToolsTests : IDisposable
+    {
+        // PDFsharp Core finds no fonts on Linux by itself: the slip's XFont is served from a TTF of this machine.
+        class OneFontResolver : IFontResolver
+        {
+            public FontResolverInfo ResolveTypeface(string familyName, bool isBold, bool isItalic) => new FontResolverInfo("DejaVuSans");
+            public byte[] GetFont(string faceName) => File.ReadAllBytes("/usr/share/fonts/truetype/dejavu/DejaVuSans.ttf");
+        }
+
+        readonly string root = Path.Combine(Path.GetTempPath(), "lh-sitetools-" + Guid.NewGuid().ToString("N"));
+
+        public SiteToolsTests()
+        {
+            Directory.CreateDirectory(root);
+            if (GlobalFontSettings.FontResolver == null) GlobalFontSettings.FontResolver = new OneFontResolver();
+        }
+
+        public void Dispose() => Directory.Delete(root, true);
+
+        string Template()
+        {
+            string path = Path.Combine(root, "InspectionSlipTemplate.pdf");
+            PdfDocument d = new PdfDocument();
+            d.AddPage();
+            d.Save(path);
+            return path;
+        }
+
+        [Fact]
+        public void InspectionIsCreatedReadBackFinishedAndUploaded()
+        {
+            var created = new inspectionInfo { emailRecipientsString = "site@example.com" };
+            created.CreateInspectionFiles(new jobInfo { jobNumber = "1234" }, Path.Combine(root, "Inspections"), null, null, Template());
+
+            // Read back the way SiteToolsWindow.LoadExistingInspections does.
+            var loaded = new inspectionInfo();
+            loaded.GetInspectionInfo(created.inspectionInfoFile);
+            Assert.Equal(("1234", "Inspection", false), (loaded.jobNumber, loaded.scope, loaded.inspectionCompleted));
+            Assert.Equal(created.localInspectionSlipFile, loaded.localInspectionSlipFile);
+            Assert.Null(loaded.localMarkupsFile);
+            Assert.Equal("site@example.com", loaded.emailRecipientsString);
+            Assert.True(PdfSharp.Pdf.IO.PdfReader.Open(loaded.localInspectionSlipFile).PageCount == 1);
+
+            // Finish: the slip is renamed, the state stored, and the email ends in Outlook's absence.
+            loaded.scope = "Footings";
+            Assert.Throws<COMException>(() => loaded.FinishInspection());
+            string slip = loaded.localInspectionFolder + @"\1234_Footings" + DateTime.Now.ToString(" yy-MM-dd") + ".pdf";
+            Assert.True(File.Exists(slip));
+            var finished = new inspectionInfo();
+            finished.GetInspectionInfo(created.inspectionInfoFile);
+            Assert.Equal(("Footings", true, slip), (finished.scope, finished.inspectionCompleted, finished.localInspectionSlipFile));
+
+            // Upload into the job's construction folder, then the local folder is gone.
+            File.WriteAllText(Path.Combine(finished.localInspectionFolder, "Photo_0.jpg"), "jpg");
+            var job = new jobInfo { constructionFolderPath = Path.Combine(root, "Job", "Construction") };
+            finished.UploadInspection(job);
+            string uploaded = job.constructionFolderPath + @"\Site Inspections\\" + finished.inspectionDateAdjusted + "_Footings";
+            Assert.True(File.Exists(Path.Combine(uploaded, "Photo_0.jpg")));
+            Assert.False(Directory.Exists(finished.localInspectionFolder));
+        }
+    }
+}
