@@ -69,7 +69,7 @@ namespace LittleHelper
         public List<jobInfo> testlist;
 
         public bool Valid;
-        public string[] splitJobNumber;
+        public string[] splitJobNumber => SplitInputedJobNumber(jobNumber, jobNumberType);
 
         // Clean properties for binding
         public ProjectInfo Project { get; set; }
@@ -261,7 +261,6 @@ namespace LittleHelper
             }
 
             mainFolderPath = pathFromCache;
-            splitJobNumber = SplitInputedJobNumber(jobNumber, jobNumberType);
 
             Valid = true;
             
