@@ -48,7 +48,7 @@ namespace LittleHelper.Tests
             Assert.Equal(created.localInspectionSlipFile, loaded.localInspectionSlipFile);
             Assert.Null(loaded.localMarkupsFile);
             Assert.Equal("site@example.com", loaded.emailRecipientsString);
-            Assert.True(PdfSharp.Pdf.IO.PdfReader.Open(loaded.localInspectionSlipFile).PageCount == 1);
+            Assert.Equal(1, PdfSharp.Pdf.IO.PdfReader.Open(loaded.localInspectionSlipFile).PageCount);
 
             // Finish: the slip is renamed, the state stored, and the email ends in Outlook's absence.
             loaded.scope = "Footings";
