@@ -69,7 +69,7 @@ namespace LittleHelper
         public List<jobInfo> testlist;
 
         public bool Valid;
-        public string[] splitJobNumber;
+        public string[] splitJobNumber => SplitInputedJobNumber(jobNumber, jobNumberType);
 
         // Clean properties for binding
         public ProjectInfo Project { get; set; }
@@ -220,7 +220,7 @@ namespace LittleHelper
             try
             {
                 // Show loading overlay for entire job setup process
-                App.main.TimeSheetInstance.ShowLoading("Loading job...");
+                App.main?.TimeSheetInstance.ShowLoading("Loading job...");
 
                 // Yielding lets the loading overlay render before the cache lookup and refresh run
                 // on this same context.
@@ -294,7 +294,7 @@ namespace LittleHelper
             finally
             {
                 // Always hide loading overlay, even if there was an error
-                App.main.TimeSheetInstance.HideLoading();
+                App.main?.TimeSheetInstance.HideLoading();
             }
         }
 
