@@ -234,6 +234,8 @@ namespace LittleHelper
             try
             {
                 Current.ShutdownMode = ShutdownMode.OnExplicitShutdown;
+                // PDFsharp Core finds no fonts by itself: inspectionInfo's XFont needs the Windows fonts.
+                PdfSharp.Fonts.GlobalFontSettings.UseWindowsFontsUnderWindows = true;
 
                 // 1) Splash (UI) - wrap in try-catch
                 try

@@ -22,7 +22,7 @@ namespace LittleHelper
         public static string ProjectId = "your-firebase-project-id";
 
         private static string BaseUrl =>
-            $"https://firestore.googleapis.com/v1/projects/{ProjectId}/databases/(default)/documents";
+            Scripts.CloudEndpoints.Url($"https://firestore.googleapis.com/v1/projects/{ProjectId}/databases/(default)/documents");
 
         /// <summary>
         /// Existing doc: access is granted when AccessLevel is above zero. Missing doc (404): a

@@ -18,7 +18,7 @@ namespace LittleHelper
             using (var http = new HttpClient())
             {
                 http.Timeout = TimeSpan.FromSeconds(5);
-                HttpResponseMessage resp = await http.GetAsync(FirestoreManifestUrl);
+                HttpResponseMessage resp = await http.GetAsync(Scripts.CloudEndpoints.Url(FirestoreManifestUrl));
                 string body = await resp.Content.ReadAsStringAsync();
                 if (!resp.IsSuccessStatusCode)
                     throw new Exception($"HTTP {(int)resp.StatusCode} {resp.ReasonPhrase}");

@@ -68,7 +68,7 @@ namespace LittleHelper.Scripts
 
                 // The four device fields go as a JSON object body; null arguments become JSON
                 // nulls.
-                var resp = await http.PostAsync(ValidateDeviceUrl,
+                var resp = await http.PostAsync(CloudEndpoints.Url(ValidateDeviceUrl),
                     new StringContent(payload.ToString(), Encoding.UTF8, "application/json"));
 
                 var body = await resp.Content.ReadAsStringAsync();
@@ -109,7 +109,7 @@ namespace LittleHelper.Scripts
 
                 // Unlike validation, this is a GET with no body; the same fallbacks of limit 1 and
                 // count 0 apply.
-                var resp = await http.GetAsync(ListDevicesUrl);
+                var resp = await http.GetAsync(CloudEndpoints.Url(ListDevicesUrl));
                 var body = await resp.Content.ReadAsStringAsync();
                 if (!resp.IsSuccessStatusCode)
                     throw new Exception("Failed to load devices:\n\n" + body);
@@ -142,7 +142,7 @@ namespace LittleHelper.Scripts
                 http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", idToken);
 
                 var payload = new JObject { ["deviceId"] = deviceId };
-                var resp = await http.PostAsync(RemoveDeviceUrl,
+                var resp = await http.PostAsync(CloudEndpoints.Url(RemoveDeviceUrl),
                     new StringContent(payload.ToString(), Encoding.UTF8, "application/json"));
 
                 var body = await resp.Content.ReadAsStringAsync();

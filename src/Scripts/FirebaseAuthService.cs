@@ -15,8 +15,8 @@ namespace LittleHelper.Scripts
     {
         public static string ApiKey = "your-firebase-web-api-key";
 
-        private static string IdentityUrl => "https://identitytoolkit.googleapis.com/v1";
-        private static string TokenUrl => "https://securetoken.googleapis.com/v1";
+        private static string IdentityUrl => CloudEndpoints.Url("https://identitytoolkit.googleapis.com/v1");
+        private static string TokenUrl => CloudEndpoints.Url("https://securetoken.googleapis.com/v1");
 
         private static readonly HttpClient Http = new HttpClient { Timeout = TimeSpan.FromSeconds(15) };
 

@@ -30,7 +30,7 @@ namespace LittleHelper.Scripts
 
             // The body is an empty JSON object; the user is identified only by the bearer token.
             var content = new StringContent("{}", Encoding.UTF8, "application/json");
-            var resp = await http.PostAsync(CreateCheckoutSessionUrl, content);
+            var resp = await http.PostAsync(CloudEndpoints.Url(CreateCheckoutSessionUrl), content);
 
             var body = await resp.Content.ReadAsStringAsync();
             if (!resp.IsSuccessStatusCode)
@@ -69,7 +69,7 @@ namespace LittleHelper.Scripts
                 new AuthenticationHeaderValue("Bearer", firebaseIdToken);
 
             var content = new StringContent("{}", Encoding.UTF8, "application/json");
-            var resp = await http.PostAsync(CancelSubscriptionUrl, content);
+            var resp = await http.PostAsync(CloudEndpoints.Url(CancelSubscriptionUrl), content);
 
             var body = await resp.Content.ReadAsStringAsync();
             if (!resp.IsSuccessStatusCode)

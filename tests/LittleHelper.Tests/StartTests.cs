@@ -1,0 +1,104 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading.Tasks;
+using LittleHelper.Scripts;
+using Xunit;
+
+namespace LittleHelper.Tests
+{
+    public class StartTests
+    {
+        private static readonly Lazy<HttpListener> StandIn = new Lazy<HttpListener>(() =>
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            CloudEndpoints.BaseAddress = $"http://127.0.0.1:{port}";
+            return CloudStandIn.Start($"http://127.0.0.1:{port}/");
+        });
+
+        [Fact]
+        public async Task SignUpSignInRefreshAndWrongPasswordRefused()
+        {
+            _ = StandIn.Value;
+            var email = Guid.NewGuid().ToString("N") + "@test.example";
+
+            var created = await FirebaseAuthService.CreateUserAsync(email, "secret1");
+            var signedIn = await FirebaseAuthService.SignInWithEmailPasswordAsync(email, "secret1");
+            var refreshed = await FirebaseAuthService.RefreshIdTokenAsync(signedIn.RefreshToken);
+
+            Assert.False(string.IsNullOrEmpty(created.IdToken));
+            Assert.Equal(created.LocalId, signedIn.LocalId);
+            Assert.Equal(created.LocalId, refreshed.LocalId);
+            Assert.False(string.IsNullOrEmpty(refreshed.IdToken));
+            var wrong = await Assert.ThrowsAsync<Exception>(() => FirebaseAuthService.SignInWithEmailPasswordAsync(email, "wrong12"));
+            Assert.Equal("INVALID_PASSWORD", wrong.Message);
+            var again = await Assert.ThrowsAsync<Exception>(() => FirebaseAuthService.CreateUserAsync(email, "secret1"));
+            Assert.Equal("EMAIL_EXISTS", again.Message);
+        }
+
+        [Fact]
+        public async Task AgreementsAreKeptAndTheLicenceRefuses()
+        {
+            _ = StandIn.Value;
+            var uid = Guid.NewGuid().ToString("N");
+
+            Assert.Equal((false, false), await FirestoreLicenseService.GetAgreementStatusAsync(uid, "t"));
+            await FirestoreLicenseService.RecordAgreementAcceptanceAsync(uid, "t", true, true);
+            Assert.Equal((true, true), await FirestoreLicenseService.GetAgreementStatusAsync(uid, "t"));
+
+            var lic = await FirestoreLicenseService.CheckLicenseAsync(uid, "t", "a@b.c", "A", "C", "u", "d");
+            Assert.False(lic.Allowed);
+            Assert.False(lic.CreatedNew);
+        }
+
+        [Theory]
+        [InlineData("1.0.11", "1.0.12", "1.0.11", true, false)]
+        [InlineData("1.0.11", "1.0.12", "1.0.12", true, true)]
+        [InlineData("1.0.11", "1.0.11", "", false, false)]
+        [InlineData("1.0.11", "bad", "bad", false, false)]
+        [InlineData("1.0.11", "1.0.9", "1.0.10", false, false)]
+        public void UpdateRules(string current, string latest, string min, bool available, bool forced)
+        {
+            Assert.Equal(available, UpdateService.IsUpdateAvailable(current, latest));
+            Assert.Equal(forced, UpdateService.IsForcedUpdate(current, min));
+        }
+
+        [Fact]
+        public async Task InstallerWithWrongSha256IsRefused()
+        {
+            var file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".exe");
+            File.WriteAllText(file, "installer");
+            try
+            {
+                var ex = await Assert.ThrowsAsync<Exception>(() =>
+                    UpdateInstaller.DownloadInstallerAsync(new Uri(file).AbsoluteUri, new string('0', 64), null));
+                Assert.Contains("SHA256", ex.Message);
+            }
+            finally { File.Delete(file); }
+        }
+
+        [Fact]
+        public void SetupFileGivesTheDefaults()
+        {
+            var dir = Path.Combine(Path.GetDirectoryName(typeof(SetupFileReader).Assembly.Location), "Setup");
+            Directory.CreateDirectory(dir);
+            try
+            {
+                File.WriteAllText(Path.Combine(dir, "setup.json"),
+                    "{\"ProjectRoots\":[{\"Directory\":\"P:/Jobs\",\"MaxIndexDepth\":2}],\"CorrespondenceSubPath\":\"Corr\"}");
+                var setup = SetupFileReader.TryLoad();
+                Assert.Equal("P:/Jobs", setup.ProjectRoots[0].Directory);
+                Assert.Equal(2, setup.ProjectRoots[0].MaxIndexDepth);
+                Assert.Equal("Corr", setup.CorrespondenceSubPath);
+
+                File.WriteAllText(Path.Combine(dir, "setup.json"), "{ not json");
+                Assert.Null(SetupFileReader.TryLoad());
+            }
+            finally { Directory.Delete(dir, true); }
+        }
+    }
+}
