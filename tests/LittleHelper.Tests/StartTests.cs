@@ -56,6 +56,51 @@ namespace LittleHelper.Tests
         }
 
         [Theory]
+        [InlineData(0, "active", null, false)]
+        [InlineData(1, "active", null, true)]
+        [InlineData(1, "trialing", 5, true)]
+        [InlineData(1, "active", -1, false)]
+        [InlineData(1, "canceled", 5, true)]
+        [InlineData(1, "canceled", -1, false)]
+        [InlineData(1, "", null, true)]
+        [InlineData(1, "past_due", null, false)]
+        public void EntitlementRule(int accessLevel, string status, int? paidUntilDays, bool entitled)
+        {
+            var info = new AccountInfo
+            {
+                AccessLevel = accessLevel,
+                Status = status,
+                PaidUntilUtc = paidUntilDays.HasValue ? DateTime.UtcNow.AddDays(paidUntilDays.Value) : (DateTime?)null
+            };
+            Assert.Equal(entitled, App.IsUserEntitled(info));
+            Assert.False(App.IsUserEntitled(null));
+        }
+
+        [Fact]
+        public void PreferencesSaveKeepsABackupAndLoadReadsThemBack()
+        {
+            App.UserInfoFolderLocation = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            var handler = new SaveAndLoadHandler();
+            try
+            {
+                handler.LoadUserPreferences(); // no files: fresh preferences, first run still to do
+                Assert.False(App._UserPreferences.HasCompletedFirstRun);
+                Assert.Equal(3, App._UserPreferences.MaxIndexDepth);
+
+                App._UserPreferences = new UserPreferences { Company = "First" };
+                handler.SaveUserPreferences();
+                App._UserPreferences = new UserPreferences { Company = "Second" };
+                handler.SaveUserPreferences();
+                App._UserPreferences = null;
+                handler.LoadUserPreferences();
+
+                Assert.Equal("Second", App._UserPreferences.Company);
+                Assert.Contains("First", File.ReadAllText(Path.Combine(App.UserInfoFolderLocation, "UserPreferences.json.backup")));
+            }
+            finally { Directory.Delete(App.UserInfoFolderLocation, true); }
+        }
+
+        [Theory]
         [InlineData("1.0.11", "1.0.12", "1.0.11", true, false)]
         [InlineData("1.0.11", "1.0.12", "1.0.12", true, true)]
         [InlineData("1.0.11", "1.0.11", "", false, false)]
