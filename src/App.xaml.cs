@@ -535,6 +535,7 @@ namespace LittleHelper
                 {
                     var site = new SiteToolsWindow();
                     win = site;
+                    Current.MainWindow = site;
                     site.Show();
                 }
                 else

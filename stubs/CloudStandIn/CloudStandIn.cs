@@ -1,90 +1,83 @@
 // Stand-in for the cloud services the program calls, which can't be had here: the Firebase Auth REST API (sign-up,
 // sign-in with a password, password-reset email, secure-token refresh), Firestore's REST documents, the device
 // licensing functions and the Stripe billing functions. It serves them on 127.0.0.1 under one base address; the
-// program reaches it when LITTLEHELPER_CLOUD holds that address (Scripts/CloudEndpoints.cs), each service's address
-// as written following the base: http://127.0.0.1:8085/identitytoolkit.googleapis.com/v1/accounts:signUp, ...
-// Accounts and Firestore documents are kept in memory while it runs. The licence always refuses (AccessLevel is
-// always 0), there is no update manifest, and billing and devices answer unpaid and refuse.
+// program reaches it when LITTLEHELPER_CLOUD holds that address (src/Scripts/CloudEndpoints.cs), each service's
+// address as written following the base: http://127.0.0.1:8085/identitytoolkit.googleapis.com/v1/accounts:signUp, ...
+// Accounts and Firestore documents are kept in memory while it runs. The licence always refuses (AccessLevel always
+// reads 0), there is no update manifest, and billing and devices answer unpaid and refuse.
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Net;
-using System.Text;
+using System.Linq;
 using System.Text.Json.Nodes;
-using System.Threading.Tasks;
 using System.Web;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
 
 public static class CloudStandIn
 {
     public static void Main(string[] args)
-    {
-        var prefix = args.Length > 0 ? args[0] : "http://127.0.0.1:8085/";
-        Start(prefix);
-        Console.WriteLine("Cloud stand-in on " + prefix + " (Ctrl+C stops it)");
-        Task.Delay(-1).Wait();
-    }
+        => Start(args.Length > 0 ? args[0] : "http://127.0.0.1:8085").WaitForShutdown();
 
     private static readonly Dictionary<string, (string Uid, string Password)> Accounts = new();
     private static readonly Dictionary<string, string> RefreshTokens = new(); // token -> uid
     private static readonly Dictionary<string, JsonObject> Documents = new();  // path -> fields
 
-    public static HttpListener Start(string prefix)
+    public static IHost Start(string url)
     {
-        var listener = new HttpListener();
-        listener.Prefixes.Add(prefix);
-        listener.Start();
-        Task.Run(async () =>
+        var builder = WebApplication.CreateSlimBuilder();
+        builder.Logging.ClearProviders();
+        var app = builder.Build();
+        app.Urls.Add(url);
+        app.Run(async ctx =>
         {
-            while (listener.IsListening)
-            {
-                var ctx = await listener.GetContextAsync();
-                try { Handle(ctx); }
-                catch (Exception ex) { Reply(ctx, 500, Error(500, ex.Message)); }
-            }
+            var body = await new StreamReader(ctx.Request.Body).ReadToEndAsync();
+            (int status, JsonObject json) answer;
+            lock (Accounts) answer = Answer(ctx.Request.Method, ctx.Request.Path.Value.TrimStart('/'), ctx.Request.Query, body);
+            ctx.Response.StatusCode = answer.status;
+            ctx.Response.ContentType = "application/json";
+            await ctx.Response.WriteAsync(answer.json.ToJsonString());
         });
-        return listener;
+        app.Start();
+        Console.WriteLine("Cloud stand-in on " + url);
+        return app;
     }
 
-    private static void Handle(HttpListenerContext ctx)
+    private static (int, JsonObject) Answer(string method, string path, IQueryCollection query, string body)
     {
-        var req = ctx.Request;
-        var path = Uri.UnescapeDataString(req.Url.AbsolutePath).TrimStart('/');
         var host = path.Split('/')[0];
-        var body = new StreamReader(req.InputStream).ReadToEnd();
-        lock (Accounts)
-        {
-            if (host == "identitytoolkit.googleapis.com") Auth(ctx, path.Substring(path.LastIndexOf('/') + 1), JsonNode.Parse(body).AsObject());
-            else if (host == "securetoken.googleapis.com") Refresh(ctx, HttpUtility.ParseQueryString(body)["refresh_token"]);
-            else if (host == "firestore.googleapis.com") Firestore(ctx, path.Substring(path.IndexOf("/documents/") + 11), body);
-            else if (host.StartsWith("validatedevice."))
-                Reply(ctx, 200, new JsonObject { ["allowed"] = false, ["reason"] = "No active subscription.", ["deviceLimit"] = 0, ["deviceCount"] = 0, ["devices"] = new JsonArray() });
-            else if (host.EndsWith(".licensing.example") || host.EndsWith(".payments.example"))
-                Reply(ctx, 402, Error(402, "No active subscription: this stand-in takes no payment and grants no licence."));
-            else Reply(ctx, 404, Error(404, "Not found."));
-        }
+        if (host == "identitytoolkit.googleapis.com") return Auth(path.Substring(path.LastIndexOf('/') + 1), JsonNode.Parse(body).AsObject());
+        if (host == "securetoken.googleapis.com") return Refresh(HttpUtility.ParseQueryString(body)["refresh_token"]);
+        if (host == "firestore.googleapis.com") return Firestore(method, path.Substring(path.IndexOf("/documents/") + 11), query, body);
+        if (host.StartsWith("validatedevice."))
+            return (200, new JsonObject { ["allowed"] = false, ["reason"] = "No active subscription.", ["deviceLimit"] = 0, ["deviceCount"] = 0, ["devices"] = new JsonArray() });
+        if (host.EndsWith(".licensing.example") || host.EndsWith(".payments.example"))
+            return Error(402, "No active subscription: this stand-in takes no payment and grants no licence.");
+        return Error(404, "Not found.");
     }
 
-    private static void Auth(HttpListenerContext ctx, string action, JsonObject b)
+    private static (int, JsonObject) Auth(string action, JsonObject b)
     {
         string email = (string)b["email"], password = (string)b["password"];
         Accounts.TryGetValue(email ?? "", out var acct);
         if (action == "accounts:signUp")
         {
-            if (acct.Uid != null) { Reply(ctx, 400, Error(400, "EMAIL_EXISTS")); return; }
-            if ((password ?? "").Length < 6) { Reply(ctx, 400, Error(400, "WEAK_PASSWORD : Password should be at least 6 characters")); return; }
+            if (acct.Uid != null) return Error(400, "EMAIL_EXISTS");
+            if ((password ?? "").Length < 6) return Error(400, "WEAK_PASSWORD : Password should be at least 6 characters");
             Accounts[email] = acct = (Guid.NewGuid().ToString("N"), password);
         }
-        else if (acct.Uid == null) { Reply(ctx, 400, Error(400, "EMAIL_NOT_FOUND")); return; }
-        if (action == "accounts:sendOobCode") { Reply(ctx, 200, new JsonObject { ["email"] = email }); return; }
-        if (action == "accounts:signInWithPassword" && acct.Password != password) { Reply(ctx, 400, Error(400, "INVALID_PASSWORD")); return; }
-        var refresh = NewRefreshToken(acct.Uid);
-        Reply(ctx, 200, new JsonObject { ["idToken"] = "id-" + acct.Uid, ["refreshToken"] = refresh, ["expiresIn"] = "3600", ["localId"] = acct.Uid, ["email"] = email });
+        else if (acct.Uid == null) return Error(400, "EMAIL_NOT_FOUND");
+        if (action == "accounts:sendOobCode") return (200, new JsonObject { ["email"] = email });
+        if (action == "accounts:signInWithPassword" && acct.Password != password) return Error(400, "INVALID_PASSWORD");
+        return (200, new JsonObject { ["idToken"] = "id-" + acct.Uid, ["refreshToken"] = NewRefreshToken(acct.Uid), ["expiresIn"] = "3600", ["localId"] = acct.Uid, ["email"] = email });
     }
 
-    private static void Refresh(HttpListenerContext ctx, string token)
+    private static (int, JsonObject) Refresh(string token)
     {
-        if (token == null || !RefreshTokens.TryGetValue(token, out var uid)) { Reply(ctx, 400, Error(400, "INVALID_REFRESH_TOKEN")); return; }
-        Reply(ctx, 200, new JsonObject { ["id_token"] = "id-" + uid, ["refresh_token"] = NewRefreshToken(uid), ["expires_in"] = "3600", ["user_id"] = uid, ["token_type"] = "Bearer" });
+        if (token == null || !RefreshTokens.TryGetValue(token, out var uid)) return Error(400, "INVALID_REFRESH_TOKEN");
+        return (200, new JsonObject { ["id_token"] = "id-" + uid, ["refresh_token"] = NewRefreshToken(uid), ["expires_in"] = "3600", ["user_id"] = uid, ["token_type"] = "Bearer" });
     }
 
     private static string NewRefreshToken(string uid)
@@ -94,17 +87,16 @@ public static class CloudStandIn
         return token;
     }
 
-    private static void Firestore(HttpListenerContext ctx, string doc, string body)
+    private static (int, JsonObject) Firestore(string method, string doc, IQueryCollection query, string body)
     {
         var exists = Documents.TryGetValue(doc, out var fields) && !doc.StartsWith("AppUpdates/");
-        if (ctx.Request.HttpMethod == "PATCH")
+        if (method == "PATCH")
         {
-            var query = ctx.Request.QueryString;
-            if (query["currentDocument.exists"] == "false" && exists) { Reply(ctx, 409, Error(409, "Document already exists: " + doc)); return; }
+            if (query["currentDocument.exists"] == "false" && exists) return Error(409, "Document already exists: " + doc);
             var sent = JsonNode.Parse(body)["fields"]?.AsObject() ?? new JsonObject();
-            var mask = query.GetValues("updateMask.fieldPaths");
-            if (mask == null || !exists) fields = new JsonObject();
-            foreach (var f in mask ?? PropertyNames(sent))
+            var mask = query["updateMask.fieldPaths"];
+            if (mask.Count == 0 || !exists) fields = new JsonObject();
+            foreach (var f in mask.Count > 0 ? mask.ToArray() : sent.Select(p => p.Key).ToArray())
             {
                 fields.Remove(f);
                 if (sent[f] != null) fields[f] = sent[f].DeepClone();
@@ -112,25 +104,12 @@ public static class CloudStandIn
             Documents[doc] = fields;
             exists = true;
         }
-        if (!exists) { Reply(ctx, 404, Error(404, "Document not found: " + doc)); return; }
+        if (!exists) return Error(404, "Document not found: " + doc);
         // The licence always refuses: AccessLevel reads 0 however it was written.
         if (fields["AccessLevel"] != null) fields["AccessLevel"] = new JsonObject { ["integerValue"] = "0" };
-        Reply(ctx, 200, new JsonObject { ["name"] = doc, ["fields"] = fields.DeepClone() });
+        return (200, new JsonObject { ["name"] = doc, ["fields"] = fields.DeepClone() });
     }
 
-    private static IEnumerable<string> PropertyNames(JsonObject o)
-    {
-        foreach (var p in o) yield return p.Key;
-    }
-
-    private static JsonObject Error(int code, string message) => new JsonObject { ["error"] = new JsonObject { ["code"] = code, ["message"] = message } };
-
-    private static void Reply(HttpListenerContext ctx, int status, JsonObject json)
-    {
-        var bytes = Encoding.UTF8.GetBytes(json.ToJsonString());
-        ctx.Response.StatusCode = status;
-        ctx.Response.ContentType = "application/json";
-        ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
-        ctx.Response.Close();
-    }
+    private static (int, JsonObject) Error(int code, string message)
+        => (code, new JsonObject { ["error"] = new JsonObject { ["code"] = code, ["message"] = message } });
 }

@@ -10,14 +10,14 @@ namespace LittleHelper.Tests
 {
     public class StartTests
     {
-        private static readonly Lazy<HttpListener> StandIn = new Lazy<HttpListener>(() =>
+        private static readonly Lazy<object> StandIn = new Lazy<object>(() =>
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
             CloudEndpoints.BaseAddress = $"http://127.0.0.1:{port}";
-            return CloudStandIn.Start($"http://127.0.0.1:{port}/");
+            return CloudStandIn.Start(CloudEndpoints.BaseAddress);
         });
 
         [Fact]
