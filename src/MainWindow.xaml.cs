@@ -12,7 +12,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using WinForms = System.Windows.Forms;
 
-[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("LittleHelper.Tests")]
 
 namespace LittleHelper
 {
