@@ -72,21 +72,16 @@ namespace LittleHelper.Prompts
         {
             string folder = CompanyDbPath_TB.Text.Trim();
             if (!System.IO.Directory.Exists(folder)) { CompanyGate_Status_TB.Text = "Folder not found."; return; }
-            if (_companyDbConnecting) return;
-            _companyDbConnecting = true;
             try
             {
                 LinkCompanyFolder(folder);
-                _companyDbUnreachable = false;
                 CompanyGate_Status_TB.Text = "Connected.";
                 ShowCompanyGate();
             }
             catch (Exception ex)
             {
-                _companyDbUnreachable = true;
                 CompanyGate_Status_TB.Text = "Could not open the database: " + ex.Message;
             }
-            finally { _companyDbConnecting = false; }
         }
 
         private void WhoSearch_TextChanged(object sender, TextChangedEventArgs e)
@@ -117,7 +112,6 @@ namespace LittleHelper.Prompts
             }
             App._UserPreferences.MyResourceId = me.Id;
             App._SaveAndLoadHandler.SaveUserPreferences();
-            WhoStatus_TB.Text = "";
             ShowCompanyGate();
         }
 
@@ -244,12 +238,9 @@ namespace LittleHelper.Prompts
         private void ShowCompany(CompanyRecord c)
         {
             Proposal_CompanyName_TB.Tag = c;
-            if (c != null)
-            {
-                Proposal_CompanyAbn_TB.Text = c.Abn;
-                Proposal_CompanyPhone_TB.Text = c.Phone;
-                Proposal_CompanyEmail_TB.Text = c.Email;
-            }
+            Proposal_CompanyAbn_TB.Text = c?.Abn ?? "";
+            Proposal_CompanyPhone_TB.Text = c?.Phone ?? "";
+            Proposal_CompanyEmail_TB.Text = c?.Email ?? "";
             Proposal_CompanyResults_Panel.Visibility = Visibility.Collapsed;
         }
 
@@ -347,27 +338,18 @@ namespace LittleHelper.Prompts
 
         // ── Bookable resources and bookings ──────────────────────────────────
 
-        private static DateTime MondayOf(DateTime d) => d.Date.AddDays(-(((int)d.DayOfWeek + 6) % 7));
-
         private void ViewAvailability_Click(object sender, RoutedEventArgs e)
         {
-            _resourceGridWeekStart = MondayOf(ResourceWeek_DP.SelectedDate ?? DateTime.Today);
+            _resourceGridWeekStart = TeamService.GetMondayOfWeek(ResourceWeek_DP.SelectedDate ?? DateTime.Today);
             var picked = ResourcePicker_Panel.Children.OfType<CheckBox>().Where(c => c.IsChecked == true).Select(c => (BookableResourceRecord)c.Tag).ToList();
             ResourceAvailability_Host.Children.Clear();
             ResourceAvailability_Host.Children.Add(new TextBlock { Text = $"Week of {_resourceGridWeekStart:ddd d MMM yyyy}", FontWeight = FontWeights.SemiBold });
             if (picked.Count == 0) { ResourceAvailability_Host.Children.Add(new TextBlock { Text = "Tick one or more resources." }); return; }
             var names = picked.ToDictionary(r => r.Id, r => r.Name);
             foreach (var b in Repo.GetBookingsForResources(names.Keys, _resourceGridWeekStart.ToUniversalTime(), _resourceGridWeekStart.AddDays(7).ToUniversalTime()))
-            {
-                var row = new DockPanel { Margin = new Thickness(0, 2, 0, 0) };
-                var del = new Button { Content = "Delete", Padding = new Thickness(6, 0, 6, 0) };
-                del.Click += (s, a) => { Repo.DeleteBooking(b.Id); ViewAvailability_Click(s, a); };
-                DockPanel.SetDock(del, Dock.Right);
-                row.Children.Add(del);
-                var start = DateTime.Parse(b.StartUtc).ToLocalTime();
-                row.Children.Add(new TextBlock { Text = $"{start:ddd d MMM HH:mm}–{DateTime.Parse(b.EndUtc).ToLocalTime():HH:mm}  {names[b.BookableResourceId]}: {b.Title} ({b.BookedByName})" });
-                ResourceAvailability_Host.Children.Add(row);
-            }
+                ResourceAvailability_Host.Children.Add(EditorRow(
+                    $"{DateTime.Parse(b.StartUtc):ddd d MMM HH:mm}–{DateTime.Parse(b.EndUtc):HH:mm}  {names[b.BookableResourceId]}: {b.Title} ({b.BookedByName})",
+                    ("Delete", () => { Repo.DeleteBooking(b.Id); ViewAvailability_Click(null, null); })));
         }
 
         private void BookResource_Click(object sender, RoutedEventArgs e)

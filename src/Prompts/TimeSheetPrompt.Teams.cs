@@ -97,12 +97,11 @@ namespace LittleHelper.Prompts
             bool member = TeamService.IsMember(folder, team.TeamId, MyId);
             Teams_Status_TB.Text = member ? "" : "Join the team to map your statuses to its master statuses.";
             if (!member) return;
-            var mappings = TeamService.GetStatusMappings(folder, team.TeamId, MyId);
             var choices = new[] { new TeamMasterStatusRecord { Id = "", Label = "(none)" } }.Concat(masters).ToList();
             var labels = new StatusToLabelConverter();
             for (int i = 0; i <= 10; i++)
             {
-                string mapped = mappings.FirstOrDefault(mp => mp.LocalStatusIndex == i)?.MasterStatusId ?? "";
+                string mapped = TeamService.ResolveMasterStatus(folder, team.TeamId, MyId, i)?.Id;
                 var pick = new ComboBox { ItemsSource = choices, Tag = i, Width = 180, SelectedItem = choices.FirstOrDefault(c => c.Id == mapped) ?? choices[0] };
                 var row = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 2, 0, 0) };
                 row.Children.Add(new TextBlock { Text = (string)labels.Convert(i, typeof(string), null, null), Width = 140, VerticalAlignment = VerticalAlignment.Center });
@@ -180,7 +179,7 @@ namespace LittleHelper.Prompts
 
         private void ShowResourcingTeams()
         {
-            if (_resourcingWeekStart == default) _resourcingWeekStart = MondayOf(DateTime.Today);
+            if (_resourcingWeekStart == default) _resourcingWeekStart = DateTime.Today;
             var teams = TeamService.GetTeamsForResource(TeamDbFolder, MyId);
             if (teams.Count == 0) teams = TeamService.GetAllTeams(TeamDbFolder);
             cmbResourcingTeam.ItemsSource = new object[] { "All my teams" }.Concat(teams).ToList();
@@ -194,7 +193,7 @@ namespace LittleHelper.Prompts
 
         private void ResourcingPrevWeek_Click(object sender, RoutedEventArgs e) { _resourcingWeekStart = _resourcingWeekStart.AddDays(-7); LoadResourcing(); }
         private void ResourcingNextWeek_Click(object sender, RoutedEventArgs e) { _resourcingWeekStart = _resourcingWeekStart.AddDays(7); LoadResourcing(); }
-        private void ResourcingToday_Click(object sender, RoutedEventArgs e) { _resourcingWeekStart = MondayOf(DateTime.Today); LoadResourcing(); }
+        private void ResourcingToday_Click(object sender, RoutedEventArgs e) { _resourcingWeekStart = DateTime.Today; LoadResourcing(); }
 
         private List<TeamRecord> ResourcingTeams =>
             _editableResourcingTeam != null ? new List<TeamRecord> { _editableResourcingTeam } : cmbResourcingTeam.Items.OfType<TeamRecord>().ToList();

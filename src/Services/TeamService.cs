@@ -500,7 +500,7 @@ namespace LittleHelper.Services
             }
         }
 
-        private static DateTime GetMondayOfWeek(DateTime date)
+        internal static DateTime GetMondayOfWeek(DateTime date)
         {
             // Adding 7 before the modulo keeps Sunday non-negative: Sunday is 0, so (0 - 1 + 7) %
             // 7 = 6 and the week steps back six days to Monday; Monday gives 0.
