@@ -579,11 +579,6 @@ namespace LittleHelper.Prompts
         internal Grid ProjectSpace_Grid;
         internal TextBox PI_JobNumber_TB;
         internal TextBox PI_JobName_TB;
-        internal TextBox PI_JobAddress_TB;
-        internal TextBox PI_JobPostcode_TB;
-        internal TextBox PI_JobLot_TB;
-        internal TextBox PI_JobCouncil_TB;
-        internal TextBox PI_JobScope_TB;
         internal TextBox PI_JobClient_TB;
         internal TextBox PI_Department_TB;
         internal TextBox PI_MainFolderPath_TB;
@@ -594,10 +589,8 @@ namespace LittleHelper.Prompts
         internal TextBox PI_MarkupsFolder_TB;
         internal TextBox PI_IncomingFolder_TB;
         internal TextBox PI_QASubfolder_TB;
-        internal TextBox PI_IssuedFolder_TB;
         internal ScrollViewer JobTask_ScrollViewer;
         internal Canvas JobTask_Canvas;
-        internal Button PI_GetInfoFromOnline_BTN;
         internal Button PI_OpenInMap_BTN;
         internal StackPanel QuickTools_ProButtons;
         internal Button Who_SendEmail_BTN;
@@ -629,9 +622,6 @@ namespace LittleHelper.Prompts
         internal Canvas Gantt_Canvas;
         internal ScrollViewer Deliv_ListScrollViewer;
         internal ItemsControl Deliv_ItemsControl;
-        internal Button Who_AddCategory_BTN;
-        internal TextBlock Who_Status_TB;
-        internal TextBox Who_Client_CompanyName_TB;
         internal TextBox Who_Client_BusinessNo_TB;
         internal TextBox Who_Client_Phone_TB;
         internal TextBox Who_Client_Email_TB;
@@ -639,7 +629,6 @@ namespace LittleHelper.Prompts
         internal TextBox Who_Client_CityState_TB;
         internal TextBox Who_Client_Postcode_TB;
         internal ItemsControl Who_KeyContactsPanel;
-        internal ItemsControl Who_CategoriesPanel;
 
         // ── Company tab ───────────────────────────────────────────────────────
         internal Grid Company_Tab;
@@ -733,7 +722,6 @@ namespace LittleHelper.Prompts
         internal Grid Forecast_InnerGrid;
         internal Canvas Forecast_Canvas;
         internal StackPanel Forecast_Summary_Panel;
-        internal TextBlock TimeTab_Summary_TB;
         internal CheckBox TimeTab_ShowDraft_CB;
         internal StackPanel CostRollup_Panel;
         internal TextBlock CostRollup_NoForecast_TB;
@@ -813,9 +801,7 @@ namespace LittleHelper.Prompts
         internal TextBlock CrmContactDateSortArrow;
         internal Button CrmStatusHeaderBtn;
         internal TextBlock CrmStatusSortArrow;
-        internal ListView CRM_ListView;
         internal Border FilterCRMActiveBanner;
-        internal Border CRM_FreeLimitBanner;
         internal Button ExportCRM_BTN;
         internal Button ImportCRM_BTN;
         internal Button ImportCRMInfo_BTN;
