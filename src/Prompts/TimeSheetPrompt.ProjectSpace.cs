@@ -9,6 +9,9 @@ using System.IO;
 using System.Linq;
 using System.Windows;
 
+// The tests call the internal file processors that TemplateFiller.ProcessFolder uses.
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("LittleHelper.Tests")]
+
 namespace LittleHelper.Prompts
 {
     public partial class TimeSheetPrompt
