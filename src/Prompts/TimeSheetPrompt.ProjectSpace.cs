@@ -17,9 +17,9 @@ namespace LittleHelper.Prompts
     public partial class TimeSheetPrompt
     {
         private ProjectRecord _psProject;
+        private ForecastData _psForecast;
 
         private void ProjectSpaceTab_Loaded(object sender, RoutedEventArgs e) => RefreshProjectSpace();
-        private void ProjectSpaceTab_IsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e) { if (IsVisible) RefreshProjectSpace(); }
         private void ProjectSpaceRefresh_Click(object sender, RoutedEventArgs e) => RefreshProjectSpace();
 
         /// <summary>Shows the loaded job's details, who's who, forecast phases and booked time.</summary>
@@ -33,23 +33,24 @@ namespace LittleHelper.Prompts
             PI_JobCouncil_TB.Text = ji?.jobCouncil ?? "";
             PI_JobScope_TB.Text = ji?.F15Scope ?? "";
             PI_IssuedFolder_TB.Text = ji?.IssuedFolderPath ?? "";
+            Who_Client_CompanyName_TB.Text = ji?.jobClient ?? "";
             Who_CategoriesPanel.ItemsSource = null;
             Who_CategoriesPanel.ItemsSource = ji?.WhoCategories;
-            _psProject = null; _forecastData = null;
+            _psProject = null; _psForecast = null;
             PS_Phase_CMB.ItemsSource = null; PS_Issued_IC.ItemsSource = null; PS_TimeLog_IC.ItemsSource = null;
             if (Repo == null || ji == null) { TimeTab_Summary_TB.Text = Repo == null ? "No company database linked." : ""; return; }
             _psProject = Repo.GetProjects(showArchived: true, search: ji.jobNumber).FirstOrDefault(p => p.JobNumber == ji.jobNumber);
-            _forecastData = _psProject == null ? null : JObject.Parse(_psProject.DetailJson ?? "{}")["Forecast"]?.ToObject<ForecastData>();
-            PS_Phase_CMB.ItemsSource = _forecastData?.Phases;
-            PS_Phase_CMB.SelectedItem = _forecastData?.CurrentPhase;
+            _psForecast = _psProject == null ? null : JObject.Parse(_psProject.DetailJson ?? "{}")["Forecast"]?.ToObject<ForecastData>();
+            PS_Phase_CMB.ItemsSource = _psForecast?.Phases;
+            PS_Phase_CMB.SelectedItem = _psForecast?.CurrentPhase;
             if (_psProject != null) PS_Issued_IC.ItemsSource = Repo.GetIssuedDrawings(_psProject.Id);
             var log = Repo.GetTimesheetLogForJob(ji.jobNumber);
-            _allResources = Repo.GetResources();
-            foreach (var l in log) l.ResourceName = _allResources.FirstOrDefault(r => r.Id == l.ResourceId)?.Name ?? "";
+            var resources = Repo.GetResources();
+            foreach (var l in log) l.ResourceName = resources.FirstOrDefault(r => r.Id == l.ResourceId)?.Name ?? "";
             PS_TimeLog_IC.ItemsSource = log;
-            var f = JobCost.Figures(log, _allResources, _forecastData);
+            var f = JobCost.Figures(log, resources, _psForecast);
             TimeTab_Summary_TB.Text = $"{f.Hours:0.##} h booked, cost {f.Cost:C0}" +
-                (_forecastData == null ? " (no forecast)" : $" of forecast {f.ForecastFee:C0} ({f.Cost - f.ForecastFee:+#,0;-#,0;0} over)");
+                (_psForecast == null ? " (no forecast)" : $" of forecast {f.ForecastFee:C0}, {f.ForecastFee - f.Cost:C0} left");
         }
 
         private void SaveCurrentJobInfo()
@@ -199,7 +200,7 @@ namespace LittleHelper.Prompts
             if (win.ShowDialog() != true) return;
             ((ForecastPhase)PS_Phase_CMB.SelectedItem).Gates.Add(win.Gate);
             var detail = JObject.Parse(_psProject.DetailJson ?? "{}");
-            detail["Forecast"] = JToken.FromObject(_forecastData);
+            detail["Forecast"] = JToken.FromObject(_psForecast);
             Repo.UpdateProjectDetailJson(_psProject.Id, detail.ToString(Formatting.None));
             if (MessageBox.Show("Gate added. Submit it for review now?", "Design gate", MessageBoxButton.YesNo) == MessageBoxResult.Yes)
                 new AssignTaskWindow(CurrentProjectListInfo(), win.Gate) { Owner = this }.ShowDialog();

@@ -41,7 +41,7 @@ namespace LittleHelper.Scripts
             // ArcGIS REST query: point in council boundary
             // geometry=lon,lat &inSR=4326 => WGS84
             var url =
-                $"{LgaQueryUrl}?geometry={lon.ToString(CultureInfo.InvariantCulture)}," +
+                $"{CloudEndpoints.Url(LgaQueryUrl)}?geometry={lon.ToString(CultureInfo.InvariantCulture)}," +
                 $"{lat.ToString(CultureInfo.InvariantCulture)}" +
                 $"&geometryType=esriGeometryPoint&inSR=4326&spatialRel=esriSpatialRelIntersects" +
                 $"&outFields=lga,lga_code&returnGeometry=false&f=json";
@@ -76,7 +76,7 @@ namespace LittleHelper.Scripts
         public async Task<LotPlanResult> GetLotPlanFromPointAsync(double lat, double lon)
         {
             var url =
-                $"{ParcelQueryUrl}?geometry={lon.ToString(CultureInfo.InvariantCulture)}," +
+                $"{CloudEndpoints.Url(ParcelQueryUrl)}?geometry={lon.ToString(CultureInfo.InvariantCulture)}," +
                 $"{lat.ToString(CultureInfo.InvariantCulture)}" +
                 $"&geometryType=esriGeometryPoint&inSR=4326&spatialRel=esriSpatialRelIntersects" +
                 $"&outFields=lot,plan,lotplan&returnGeometry=false&f=json";
@@ -139,7 +139,7 @@ namespace LittleHelper.Scripts
             }
 
             var url =
-        AddressQueryUrl +
+        CloudEndpoints.Url(AddressQueryUrl) +
         "?where=" + Uri.EscapeDataString(where) +
         "&outFields=latitude,longitude,lotplan,address" +
         "&returnGeometry=false&resultRecordCount=5&f=json";
@@ -175,7 +175,7 @@ namespace LittleHelper.Scripts
         public async Task<PostcodeResult> GetPostcodeFromPointAsync(double lat, double lon)
         {
             var url =
-                $"{PostcodeQueryUrl}?geometry={lon.ToString(CultureInfo.InvariantCulture)}," +
+                $"{CloudEndpoints.Url(PostcodeQueryUrl)}?geometry={lon.ToString(CultureInfo.InvariantCulture)}," +
                 $"{lat.ToString(CultureInfo.InvariantCulture)}" +
                 $"&geometryType=esriGeometryPoint&inSR=4326&spatialRel=esriSpatialRelIntersects" +
                 $"&outFields=pc_pid&returnGeometry=false&f=json";
