@@ -38,7 +38,7 @@ namespace LittleHelper.Prompts
             Who_CategoriesPanel.ItemsSource = ji?.WhoCategories;
             _psProject = null; _psForecast = null;
             PS_Phase_CMB.ItemsSource = null; PS_Issued_IC.ItemsSource = null; PS_TimeLog_IC.ItemsSource = null;
-            if (Repo == null || ji == null) { TimeTab_Summary_TB.Text = Repo == null ? "No company database linked." : ""; return; }
+            if (Repo == null || ji == null) { PS_TimeSummary_TB.Text = Repo == null ? "No company database linked." : ""; return; }
             _psProject = Repo.GetProjects(showArchived: true, search: ji.jobNumber).FirstOrDefault(p => p.JobNumber == ji.jobNumber);
             _psForecast = _psProject == null ? null : JObject.Parse(_psProject.DetailJson ?? "{}")["Forecast"]?.ToObject<ForecastData>();
             PS_Phase_CMB.ItemsSource = _psForecast?.Phases;
@@ -49,7 +49,7 @@ namespace LittleHelper.Prompts
             foreach (var l in log) l.ResourceName = resources.FirstOrDefault(r => r.Id == l.ResourceId)?.Name ?? "";
             PS_TimeLog_IC.ItemsSource = log;
             var f = JobCost.Figures(log, resources, _psForecast);
-            TimeTab_Summary_TB.Text = $"{f.Hours:0.##} h booked, cost {f.Cost:C0}" +
+            PS_TimeSummary_TB.Text = $"{f.Hours:0.##} h booked, cost {f.Cost:C0}" +
                 (_psForecast == null ? " (no forecast)" : $" of forecast {f.ForecastFee:C0}, {f.ForecastFee - f.Cost:C0} left");
         }
 

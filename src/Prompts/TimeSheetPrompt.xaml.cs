@@ -722,6 +722,7 @@ namespace LittleHelper.Prompts
         internal Grid Forecast_InnerGrid;
         internal Canvas Forecast_Canvas;
         internal StackPanel Forecast_Summary_Panel;
+        internal TextBlock TimeTab_Summary_TB;
         internal CheckBox TimeTab_ShowDraft_CB;
         internal StackPanel CostRollup_Panel;
         internal TextBlock CostRollup_NoForecast_TB;
