@@ -546,11 +546,6 @@ namespace LittleHelper.Prompts
         internal Grid ProjectSpace_Grid;
         internal TextBox PI_JobNumber_TB;
         internal TextBox PI_JobName_TB;
-        internal TextBox PI_JobAddress_TB;
-        internal TextBox PI_JobPostcode_TB;
-        internal TextBox PI_JobLot_TB;
-        internal TextBox PI_JobCouncil_TB;
-        internal TextBox PI_JobScope_TB;
         internal TextBox PI_JobClient_TB;
         internal TextBox PI_Department_TB;
         internal TextBox PI_MainFolderPath_TB;
@@ -561,10 +556,8 @@ namespace LittleHelper.Prompts
         internal TextBox PI_MarkupsFolder_TB;
         internal TextBox PI_IncomingFolder_TB;
         internal TextBox PI_QASubfolder_TB;
-        internal TextBox PI_IssuedFolder_TB;
         internal ScrollViewer JobTask_ScrollViewer;
         internal Canvas JobTask_Canvas;
-        internal Button PI_GetInfoFromOnline_BTN;
         internal Button PI_OpenInMap_BTN;
         internal StackPanel QuickTools_ProButtons;
         internal Button Who_SendEmail_BTN;
@@ -596,9 +589,6 @@ namespace LittleHelper.Prompts
         internal Canvas Gantt_Canvas;
         internal ScrollViewer Deliv_ListScrollViewer;
         internal ItemsControl Deliv_ItemsControl;
-        internal Button Who_AddCategory_BTN;
-        internal TextBlock Who_Status_TB;
-        internal TextBox Who_Client_CompanyName_TB;
         internal TextBox Who_Client_BusinessNo_TB;
         internal TextBox Who_Client_Phone_TB;
         internal TextBox Who_Client_Email_TB;
@@ -606,7 +596,6 @@ namespace LittleHelper.Prompts
         internal TextBox Who_Client_CityState_TB;
         internal TextBox Who_Client_Postcode_TB;
         internal ItemsControl Who_KeyContactsPanel;
-        internal ItemsControl Who_CategoriesPanel;
 
         // ── Company tab ───────────────────────────────────────────────────────
         internal Grid Company_Loading_Grid;
@@ -691,9 +680,7 @@ namespace LittleHelper.Prompts
         internal TextBlock CrmContactDateSortArrow;
         internal Button CrmStatusHeaderBtn;
         internal TextBlock CrmStatusSortArrow;
-        internal ListView CRM_ListView;
         internal Border FilterCRMActiveBanner;
-        internal Border CRM_FreeLimitBanner;
         internal Button ExportCRM_BTN;
         internal Button ImportCRM_BTN;
         internal Button ImportCRMInfo_BTN;
