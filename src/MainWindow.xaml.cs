@@ -262,11 +262,16 @@ namespace LittleHelper
             RalreNia.OpenFolder(folder);
         }
 
+        private void DocGenerator_BTN_Click(object sender, RoutedEventArgs e)
+        {
+            new DocumentGeneratorWindow(currentJobInfo) { Owner = this }.Show();
+        }
+
         private async void Form15_BTN_Click(object sender, RoutedEventArgs e)
         {
             if (await JobAsync() is not jobInfo j) return;
             // The window writes its results into j (F15Scope, F12Scope, F15Standards, F15ReferencedDoc).
-            var w = new GenerateForm15Window(j.F15Scope, j.F15ReferencedDoc, j, new ObservableCollection<TreeNode>(), j.F15Standards) { Owner = this };
+            var w = new GenerateForm15Window(j.F15Scope, j.F15ReferencedDoc, j, TimeSheetPrompt.ParseForm15Areas(App._UserPreferences.Form15TreeText), j.F15Standards) { Owner = this };
             if (w.ShowDialog() == true) RalreNia.SaveProjectJobInfo(j);
         }
 

@@ -1753,7 +1753,9 @@ namespace LittleHelper
                 lines[0] = $@"Enviroment@enviroment@{enviromentString}";
                 File.WriteAllLines(infoTextFile, lines);
             }
-
+            // The start window is chosen from the preferences, so the choice is kept there too.
+            App._UserPreferences.startEnviroment = enviromentString;
+            App._SaveAndLoadHandler.SaveUserPreferences();
         }
 
         public static void SetServerString(string infoTextFile, string serverStringString)

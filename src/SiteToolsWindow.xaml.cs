@@ -36,9 +36,8 @@ namespace LittleHelper
 
             inspectionFolder = installedFolder + @"\Inspections";
             InitializeComponent();
-            // As the second start window it is the application's main window, so closing the splash
-            // (ShutdownMode.OnMainWindowClose) does not end the program.
-            Application.Current.MainWindow = this;
+            // The inspection's standard recipient lists are read from the server.
+            App.serverString = RalreNia.GetServerString(App.userInfoText);
 
             // The folder must exist before LoadExistingInspections runs, because
             // Directory.GetDirectories throws on a missing path.

@@ -10,7 +10,6 @@ using System.Linq;
 using System.Windows;
 
 // The tests call the internal file processors that TemplateFiller.ProcessFolder uses.
-[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("LittleHelper.Tests")]
 
 namespace LittleHelper.Prompts
 {
@@ -115,7 +114,7 @@ namespace LittleHelper.Prompts
         }
 
         /// <summary>The Form 15 tree text: an unindented line is an area, an indented one a scope, one indented deeper a standard.</summary>
-        private static ObservableCollection<TreeNode> ParseForm15Areas(string text)
+        internal static ObservableCollection<TreeNode> ParseForm15Areas(string text)
         {
             var areas = new ObservableCollection<TreeNode>();
             TreeNode scope = null;
