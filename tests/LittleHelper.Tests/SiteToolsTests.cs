@@ -7,6 +7,7 @@ using Xunit;
 
 namespace LittleHelper.Tests
 {
+    [Collection("App state")]
     public class SiteToolsTests : IDisposable
     {
         // PDFsharp Core finds no fonts on Linux by itself: the slip's XFont is served from a TTF of this machine.
@@ -66,6 +67,20 @@ namespace LittleHelper.Tests
             string uploaded = job.constructionFolderPath + @"\Site Inspections\\" + finished.inspectionDateAdjusted + "_Footings";
             Assert.True(File.Exists(Path.Combine(uploaded, "Photo_0.jpg")));
             Assert.False(Directory.Exists(finished.localInspectionFolder));
+        }
+
+        [Theory]
+        [InlineData("old@example.com\nsite@example.com;boss@example.com", "site@example.com;boss@example.com")]
+        [InlineData(null, "")]
+        public void StandardRecipientsAreTheLastLineOfTheJobsListFile(string list, string recipients)
+        {
+            // The list sits under \\server\DATA\...; on Linux that composed path is one file name in the current folder.
+            App.serverString = Guid.NewGuid().ToString("N");
+            var job = new jobInfo { jobNumber = "1234", mainFolderPath = @"P:\Jobs\Acme Homes\1234 Shed" };
+            string file = @"\\" + App.serverString + @"\DATA\Admin\LittleHelper Refferences\Emails\" + job.splitJobNumber[1] + ".txt";
+            if (list != null) File.WriteAllText(file, list);
+            try { Assert.Equal(recipients, RalreNia.GetStandardEmailListForInspection(job, RalreNia.GetBuilderNameFromJobCode(job))); }
+            finally { File.Delete(file); }
         }
     }
 }

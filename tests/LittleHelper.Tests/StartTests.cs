@@ -8,6 +8,7 @@ using Xunit;
 
 namespace LittleHelper.Tests
 {
+    [Collection("App state")]
     public class StartTests
     {
         private static readonly Lazy<object> StandIn = new Lazy<object>(() =>

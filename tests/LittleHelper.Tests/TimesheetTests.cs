@@ -1,5 +1,6 @@
 using LittleHelper.Data;
 using LittleHelper.Prompts;
+using LittleHelper.Scripts;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -9,6 +10,7 @@ using Xunit;
 
 namespace LittleHelper.Tests
 {
+    [Collection("App state")]
     public class TimesheetTests : IDisposable
     {
         private readonly string _dir = Path.Combine(Path.GetTempPath(), "lh-ts-" + Guid.NewGuid().ToString("N"));
@@ -114,6 +116,23 @@ namespace LittleHelper.Tests
             float before = DateTime.Now.DayOfWeek == DayOfWeek.Monday ? 1 : DateTime.Now.DayOfWeek == DayOfWeek.Sunday ? 2 : 0;
             Assert.Equal(before + 1.5f, days[DateTime.Now.DayOfWeek]);
             Assert.Equal(4.5f, entry.TotalTime);
+        }
+
+        [Theory]
+        [InlineData(null, null, 2, true)]
+        [InlineData(null, null, 3, false)]
+        [InlineData("free", "active", 3, false)]
+        [InlineData("pro", "active", 3, true)]
+        [InlineData("pro", "past_due", 3, false)]
+        public void FreePlanStopsAtThreeAndAPaidPlanHasNoCap(string plan, string status, int count, bool allowed)
+        {
+            App.CurrentAccount = plan == null ? null : new AccountInfo { Plan = plan, Status = status, AccessLevel = 1 };
+            try
+            {
+                Assert.Equal((allowed, allowed, allowed),
+                    (FeatureGate.CanAddTimesheetEntry(count), FeatureGate.CanAddProject(count), FeatureGate.CanAddCrmEntry(count)));
+            }
+            finally { App.CurrentAccount = null; }
         }
     }
 }
