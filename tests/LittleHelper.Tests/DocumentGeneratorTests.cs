@@ -29,10 +29,8 @@ namespace LittleHelper.Tests
             return string.Join("|", doc.MainDocumentPart.Document.Body.Elements<Paragraph>().Select(p => p.InnerText));
         }
 
-        // Shaped as BuildJobTokens shapes them; BuildJobTokens itself also reads App._UserPreferences, whose
-        // WPF App type cannot load here.
         private static Dictionary<string, string> Tokens(string number, string name) =>
-            new Dictionary<string, string> { ["{JobNumber}"] = number, ["{JobName}"] = name };
+            DocumentGeneratorEngine.BuildJobTokens(new jobInfo { jobNumber = number, jobName = name });
 
         [Fact]
         public void TickedSectionsAreGeneratedInTheSavedOrderAndStyleWithTheJobsTokens()
