@@ -9,11 +9,15 @@ using DocumentFormat.OpenXml.Wordprocessing;
 using LittleHelper.Scripts;
 using PdfSharp.Drawing;
 using PdfSharp.Pdf;
+using PdfSharp.Pdf.IO;
 using Xunit;
 
 namespace LittleHelper.Tests
 {
-    /// <summary>The parts of the main window's jobs (5 to 22) that run without WPF.</summary>
+    /// <summary>The parts of the main window's jobs (5 to 22) that run without WPF windows.</summary>
+    // Not here: the sub-folder shortcut tree (every ToolStripMenuItem asks USER32 for the screen's DPI) and the
+    // Bluebeam markup reading (private methods of the BluebeamExtractor window).
+    [Collection("App state")]
     public class MainWindowJobsTests : IDisposable
     {
         private readonly string _dir = Directory.CreateTempSubdirectory("lh-main-").FullName;
@@ -35,6 +39,21 @@ namespace LittleHelper.Tests
             Assert.Equal("", cache.FindOrDedupe("25510"));
             Assert.Equal("", cache.FindOrDedupe("99999"));
             Assert.Equal("Smith St", jobInfo.GetFolderDescription(Path.GetFileName(job), "25509"));
+        }
+
+        // Job 5: a lookup is saved with the containers and read back at the next start.
+        [Fact]
+        public void JobCacheIsReadBackAtTheNextStart()
+        {
+            string job = Dir("root", "2024", "25509 Smith St");
+            var options = new JobFolderCache.Options { Roots = { Path.Combine(_dir, "root") }, MaxDepth = 2, CacheFilePath = Path.Combine(_dir, "cache", "job_cache.json") };
+            var first = new JobFolderCache(options);
+            first.BuildContainersOnly();
+            first.FindOrDedupe("25509");
+
+            var next = new JobFolderCache(options);
+            Assert.True(next.LoadIfExists());
+            Assert.Equal((1, job), (next.ContainerCount, next.TryGet("25509")));
         }
 
         // Jobs 5 and 16: each button's event is logged and read back by the time-saved window.
@@ -64,6 +83,22 @@ namespace LittleHelper.Tests
             string lightened = Path.Combine(_dir, "light.pdf");
             doc.Save(lightened);
             Assert.Contains("/ExtGState/ca 0.698", File.ReadAllText(lightened));
+        }
+
+        // Job 13: Combine joins every page of the chosen PDFs, in order, into one file.
+        [Fact]
+        public void CombineJoinsEveryPageOfTheChosenPdfs()
+        {
+            string Pdf(string name, int pages)
+            {
+                using var doc = new PdfDocument();
+                for (int i = 0; i < pages; i++) doc.AddPage().Width = XUnit.FromPoint(100 * pages);
+                doc.Save(Path.Combine(_dir, name));
+                return Path.Combine(_dir, name);
+            }
+            using var combined = PdfReader.Open(RalreNia.CombinePDFSetFiles(new[] { Pdf("a.pdf", 1), Pdf("b.pdf", 2) }), PdfDocumentOpenMode.Import);
+            Assert.Equal(new[] { 100.0, 200, 200 }, combined.Pages.Cast<PdfPage>().Select(p => p.Width.Point));
+            Assert.Null(RalreNia.CombinePDFSetFiles(new string[0]));
         }
 
         // Job 17: chosen templates are copied into the job and their placeholders filled.
@@ -104,6 +139,34 @@ namespace LittleHelper.Tests
             Assert.Equal(expected, stored);
             Assert.Equal(value, WebInfoDataHelper.Read(stored, name));
             Assert.Null(WebInfoDataHelper.Read(stored, "Council"));
+        }
+
+        // Job 19: the preset custom variables fill only the names the job lacks; the first of a name wins.
+        [Fact]
+        public void CustomVariablesAreSeededFromThePresets()
+        {
+            var saved = App._UserPreferences;
+            try
+            {
+                App._UserPreferences = new UserPreferences { CustomVarDefinitions = {
+                    new CustomVarDefinition { Name = "Lot", DefaultValue = "1" }, new CustomVarDefinition { Name = "Engineer", DefaultValue = "Bo" },
+                    new CustomVarDefinition { Name = "engineer", DefaultValue = "X" }, new CustomVarDefinition { Name = " ", DefaultValue = "Y" } } };
+                var ji = new jobInfo { CustomVarData = "Lot#12" };
+                RalreNia.SeedCustomVarData(ji);
+                Assert.Equal(new[] { ("Lot", "12"), ("Engineer", "Bo") }, WebInfoDataHelper.Decode(ji.CustomVarData));
+            }
+            finally { App._UserPreferences = saved; }
+        }
+
+        // Jobs 18 and 19: the job's data is saved in <main>/Little Helper/<job>_JobInfo.json and read back from there.
+        [Fact]
+        public void JobInfoIsSavedInTheJobFolderAndItsQaFolderReadBack()
+        {
+            RalreNia.SaveProjectJobInfo(new jobInfo { mainFolderPath = _dir, jobNumber = "25509", QAFolderPath = " Q:\\QA ", SubTasks = { new Prompts.SubTaskInfo { DueDate = DateTime.Today } } });
+            Assert.Equal("Q:\\QA", RalreNia.TryReadProjectQaFolderPath(_dir, "25509"));
+            Assert.Equal("", RalreNia.TryReadProjectQaFolderPath(_dir, "25510"));
+            File.WriteAllText(Path.Combine(_dir, "Little Helper", "25510_JobInfo.json"), "{");
+            Assert.Equal("", RalreNia.TryReadProjectQaFolderPath(_dir, "25510"));
         }
 
         // Jobs 6 and 7: the placeholders and branded HTML the Outlook step receives.

@@ -15,6 +15,7 @@ using Xunit;
 
 namespace LittleHelper.Tests
 {
+    [Collection("App state")]
     public class ProjectSpaceTests
     {
         /// <summary>Answers every request with the given status and body and keeps the asked address.</summary>
@@ -91,25 +92,30 @@ namespace LittleHelper.Tests
             if (ok) Assert.Equal((lat, lon), (la, lo));
         }
 
-        // TemplateFiller.ProcessFolder adds the user's own placeholders from App._UserPreferences, and App (a WPF
-        // Application) can't load here; so its checks run through it and its files through the processors it calls.
+        // Job 25, set up the job folder: the job's and the user's values go into every Word, Excel and PDF file below it.
         [Fact]
-        public void JobFolderWordExcelAndPdfFilesGetTheJobsValues()
+        public void SetUpJobFolderFillsWordExcelAndPdfFilesBelowIt()
         {
             var dir = Directory.CreateTempSubdirectory().FullName;
-            var tokens = PlaceholderBuilder.FromJob(new jobInfo { mainFolderPath = dir, jobNumber = "J123", jobName = "Shed" }, includeUserInfo: false);
-            string docx = Path.Combine(dir, "a.docx"), xlsx = Path.Combine(dir, "b.xlsx"), pdf = Path.Combine(dir, "c.pdf");
+            var qa = Directory.CreateDirectory(Path.Combine(dir, "QA")).FullName;
+            string docx = Path.Combine(dir, "a.docx"), xlsx = Path.Combine(qa, "b.xlsx"), pdf = Path.Combine(qa, "c.pdf");
             using (var d = WordprocessingDocument.Create(docx, DocumentFormat.OpenXml.WordprocessingDocumentType.Document))
-                (d.AddMainDocumentPart().Document = new Document(new Body(new Paragraph(new Run(new Text("Job {JobNumber} {Unknown}")))))).Save();
+                (d.AddMainDocumentPart().Document = new Document(new Body(new Paragraph(new Run(new Text("Job {JobNumber} by {MyName} {Unknown}")))))).Save();
             using (var wb = new XLWorkbook()) { wb.AddWorksheet("S").Cell(1, 1).Value = "{JobNumber} {JobName}"; wb.SaveAs(xlsx); }
             File.WriteAllBytes(pdf, Pdf("/Type /Annot /Subtype /FreeText /Rect [0 0 100 20] /Contents ({JobNumber})"));
-
-            Assert.Equal(1, WordProcessor.ReplacePlaceholders(docx, tokens, false, true, true));
-            Assert.Equal(2, ExcelProcessor.ReplacePlaceholders(xlsx, tokens, false, true, true));
-            Assert.Equal(1, PdfProcessor.ReplacePlaceholders(pdf, tokens, false, true, true));
-            using (var d = WordprocessingDocument.Open(docx, false)) Assert.Equal("Job J123 {Unknown}", d.MainDocumentPart.Document.Body.InnerText);
+            File.WriteAllText(Path.Combine(dir, "~$a.docx"), "Word's lock file");
+            var saved = App._UserPreferences;
+            try
+            {
+                App._UserPreferences = new UserPreferences { ContactNameFull = "Kim Lee" };
+                var r = TemplateFiller.ProcessFolder(new jobInfo { mainFolderPath = dir, jobNumber = "J123", jobName = "Shed" });
+                Assert.Equal((3, 5, 0), (r.FilesChanged, r.TotalReplacements, r.Errors.Count));
+            }
+            finally { App._UserPreferences = saved; }
+            using (var d = WordprocessingDocument.Open(docx, false)) Assert.Equal("Job J123 by Kim Lee {Unknown}", d.MainDocumentPart.Document.Body.InnerText);
             using (var wb = new XLWorkbook(xlsx)) Assert.Equal("J123 Shed", wb.Worksheet(1).Cell(1, 1).GetString());
             Assert.Contains("(J123)", Encoding.Latin1.GetString(File.ReadAllBytes(pdf)));
+            Assert.True(File.Exists(docx + ".bak"));
         }
 
         [Fact]
