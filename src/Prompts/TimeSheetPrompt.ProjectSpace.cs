@@ -9,8 +9,6 @@ using System.IO;
 using System.Linq;
 using System.Windows;
 
-// The tests call the internal file processors that TemplateFiller.ProcessFolder uses.
-
 namespace LittleHelper.Prompts
 {
     public partial class TimeSheetPrompt
