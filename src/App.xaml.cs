@@ -236,6 +236,8 @@ namespace LittleHelper
                 Current.ShutdownMode = ShutdownMode.OnExplicitShutdown;
                 // PDFsharp Core finds no fonts by itself: inspectionInfo's XFont needs the Windows fonts.
                 PdfSharp.Fonts.GlobalFontSettings.UseWindowsFontsUnderWindows = true;
+                // .NET has code page 1252 only through this provider; the Bluebeam extractor reads PDFs with it.
+                System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
 
                 // 1) Splash (UI) - wrap in try-catch
                 try
