@@ -87,8 +87,7 @@ namespace LittleHelper.Prompts
         {
             if (!FeatureGate.CanAddTimesheetEntry(_weekEntries.Count))
             {
-                Timesheet_FreeLimitBanner.Visibility = Visibility.Visible;
-                FeatureGate.ShowUpgradePrompt("More than 3 job lines a week");
+                FeatureGate.ShowUpgradePrompt($"More than {FeatureGate.FreeTimesheetEntriesPerWeek} job lines a week");
                 return;
             }
             if (projectListInfo.Count == 0) { MessageBox.Show("Add the job to the Projects tab first.", "Add job line"); return; }
@@ -233,7 +232,7 @@ namespace LittleHelper.Prompts
             if (!FeatureGate.CanAddProject(projectListInfo.Count))
             {
                 Project_FreeLimitBanner.Visibility = Visibility.Visible;
-                FeatureGate.ShowUpgradePrompt("More than 3 projects");
+                FeatureGate.ShowUpgradePrompt($"More than {FeatureGate.FreeProjectEntries} projects");
                 return;
             }
             var win = new AddProjectLineWindow { Owner = this };
