@@ -64,22 +64,31 @@ namespace LittleHelper.Tests
         }
 
         [Fact]
-        public void EntriesWithTasksAndShapesRoundTripUnchanged()
+        public void EntriesWithTasksAndShapesSavedAndLoadedBackUnchanged()
         {
-            var task = new TaskInfo { Text = "Check beams", BackgroundColor = "#FFFFFFE0", Width = 160, Height = 80, X = 20, Y = 30, IsTitle = true };
-            var entries = new UserEntries();
-            entries.taskInfoEntries.Add(task);
-            entries.lineInfoEntries.Add(new LineInfo { StartX = 1, StartY = 2, EndX = 3, EndY = 4, StrokeColor = "#FF000000", StrokeThickness = 2 });
-            entries.rectangleInfoEntries = new List<RectangleInfo> { new RectangleInfo { X = 5, Y = 6, Width = 7, Height = 8, StrokeColor = "#FF0000FF", FillColor = "#FFADD8E6", StrokeThickness = 1 } };
-            entries.ellipseInfoEntries.Add(new EllipseInfo { X = 9, Y = 10, Width = 11, Height = 12, StrokeColor = "#FF00FF00", StrokeThickness = 3 });
-            entries.connectorInfoEntries.Add(new ConnectorInfo { SourceId = task.Id, TargetId = "other", StrokeColor = "#FFFF0000", StrokeThickness = 2 });
+            string dir = Directory.CreateTempSubdirectory().FullName;
+            var handler = new SaveAndLoadHandler();
+            try
+            {
+                handler.LoadUserEntries(dir); // no file yet: fresh entries, saving allowed
+                UserEntries entries = App._UserEntries;
+                var task = new TaskInfo { Text = "Check beams", BackgroundColor = "#FFFFFFE0", Width = 160, Height = 80, X = 20, Y = 30, IsTitle = true };
+                entries.taskInfoEntries.Add(task);
+                entries.lineInfoEntries.Add(new LineInfo { StartX = 1, StartY = 2, EndX = 3, EndY = 4, StrokeColor = "#FF000000", StrokeThickness = 2 });
+                entries.rectangleInfoEntries = new List<RectangleInfo> { new RectangleInfo { X = 5, Y = 6, Width = 7, Height = 8, StrokeColor = "#FF0000FF", FillColor = "#FFADD8E6", StrokeThickness = 1 } };
+                entries.ellipseInfoEntries.Add(new EllipseInfo { X = 9, Y = 10, Width = 11, Height = 12, StrokeColor = "#FF00FF00", StrokeThickness = 3 });
+                entries.connectorInfoEntries.Add(new ConnectorInfo { SourceId = task.Id, TargetId = "other", StrokeColor = "#FFFF0000", StrokeThickness = 2 });
+                string json = JsonConvert.SerializeObject(entries);
 
-            string json = JsonConvert.SerializeObject(entries, Formatting.Indented);
-            UserEntries back = JsonConvert.DeserializeObject<UserEntries>(json);
+                handler.SaveUserEntries(dir);
+                App._UserEntries = null;
+                handler.LoadUserEntries(dir);
 
-            Assert.Equal(json, JsonConvert.SerializeObject(back, Formatting.Indented));
-            Assert.Equal(task.Id, back.connectorInfoEntries[0].SourceId);
-            Assert.Equal("#FFADD8E6", back.rectangleInfoEntries[0].FillColor);
+                Assert.Equal(json, JsonConvert.SerializeObject(App._UserEntries));
+                Assert.Equal(task.Id, App._UserEntries.connectorInfoEntries[0].SourceId);
+                Assert.Equal("#FFADD8E6", App._UserEntries.rectangleInfoEntries[0].FillColor);
+            }
+            finally { Directory.Delete(dir, true); }
         }
     }
 }

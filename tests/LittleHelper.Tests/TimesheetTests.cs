@@ -54,18 +54,6 @@ namespace LittleHelper.Tests
         }
 
         [Fact]
-        public void MarkPublishedFlagsOnlyTheGivenEntries()
-        {
-            var repo = Local("a");
-            repo.SaveEntriesForWeek("2026-12-07", new List<LocalTimesheetRecord> { Rec("1", "2026-12-07", 2), Rec("2", "2026-12-07", 3) });
-            repo.MarkPublished(new[] { "1", "unknown" }, "2026-12-13T00:00:00Z");
-
-            var byId = repo.GetAllEntries().ToDictionary(r => r.EntryID);
-            Assert.Equal((1, "2026-12-13T00:00:00Z"), (byId["1"].IsPublished, byId["1"].PublishedAt));
-            Assert.Equal(0, byId["2"].IsPublished);
-        }
-
-        [Fact]
         public void SyncCopiesMissingEntriesBothWaysAndTheNewerSaveWins()
         {
             var mine = Local("a");
@@ -91,6 +79,7 @@ namespace LittleHelper.Tests
             var local = Local("a");
             var company = new CompanyRepository(_dir);
             company.EnsureSchema();
+            local.SaveEntriesForWeek("2026-11-30", new List<LocalTimesheetRecord> { Rec("2", "2026-11-30", 3) });
             local.SaveEntriesForWeek("2026-12-07", new List<LocalTimesheetRecord> { Rec("1", "2026-12-07", 2) });
             local.PublishWeek("2026-12-07", company, "res-7");
             local.SaveEntriesForWeek("2026-12-07", new List<LocalTimesheetRecord> { Rec("1", "2026-12-07", 5) });
@@ -98,7 +87,9 @@ namespace LittleHelper.Tests
 
             var log = Assert.Single(company.GetTimesheetLogForWeek("2026-12-07"));
             Assert.Equal(("res-7", "J1", 5.0, 5.0, 1), (log.ResourceId, log.JobNumber, log.Mon, log.TotalHours, log.IsPublished));
-            Assert.Equal(1, Assert.Single(local.GetEntriesForWeek("2026-12-07")).IsPublished);
+            var byId = local.GetAllEntries().ToDictionary(r => r.EntryID);
+            Assert.Equal((1, 0), (byId["1"].IsPublished, byId["2"].IsPublished));
+            Assert.NotEqual("", byId["1"].PublishedAt);
         }
 
         [Fact]
