@@ -51,7 +51,7 @@ namespace LittleHelper.Prompts
             _localTsRepo.SaveEntriesForWeek(WeekIso, _weekEntries.Select(x => new LocalTimesheetRecord
             {
                 EntryID = x.EntryID, JobNumber = x.JobNumber ?? "", JobDescription = x.JobDescription ?? "", WeekStart = WeekIso,
-                PhaseId = x.PhaseId ?? "", PhaseName = x.PhaseName ?? "", Mon = x.Mon_Time, Tue = x.Tue_Time, Wed = x.Wed_Time,
+                PhaseId = x.PhaseId, PhaseName = x.PhaseName, Mon = x.Mon_Time, Tue = x.Tue_Time, Wed = x.Wed_Time,
                 Thu = x.Thu_Time, Fri = x.Fri_Time, Sat = x.Sat_Time, Sun = x.Sun_Time, TotalTime = x.TotalTime, LastSaved = now
             }).ToList());
             RefreshTimesheetSummary();
