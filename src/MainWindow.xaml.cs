@@ -12,7 +12,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using WinForms = System.Windows.Forms;
 
-
 namespace LittleHelper
 {
     /// <summary>
@@ -177,13 +176,8 @@ namespace LittleHelper
                 {
                     var import = new CrmImportDialog(mail, App._UserEntries.cRMEntries) { Owner = this };
                     if (import.ShowDialog() != true) return;
-                    foreach (var g in import.CompanyGroups.Where(g => g.Contacts.Any(c => c.IsSelected)))
-                    {
-                        var company = App._UserEntries.cRMEntries.FirstOrDefault(c => c.CompanyName == g.CompanyName);
-                        if (company == null) App._UserEntries.cRMEntries.Add(company = new CRMListInfo { CompanyName = g.CompanyName, EmailDomain = g.Domain });
-                        foreach (var c in g.Contacts.Where(c => c.IsSelected))
-                            company.Employees.Add(new EmployeeInfo { Name = c.Name, Email = c.Email, Position = c.Position });
-                    }
+                    if (CrmImport.Merge(import.CompanyGroups, App._UserEntries.cRMEntries, FeatureGate.CanAddCrmEntry).SkippedCompanies > 0)
+                        FeatureGate.ShowUpgradePrompt($"More than {FeatureGate.FreeCrmEntries} CRM entries");
                     RunSave();
                 }
             }
