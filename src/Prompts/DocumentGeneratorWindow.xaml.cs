@@ -1,5 +1,4 @@
 using LittleHelper.Scripts;
-using System.Diagnostics;
 using System.IO;
 using System.Windows;
 using System.Windows.Controls;
@@ -84,7 +83,7 @@ namespace LittleHelper.Prompts
             if (warnings.Count > 0)
                 MessageBox.Show(string.Join("\n", warnings), "Document Generator", MessageBoxButton.OK, MessageBoxImage.Warning);
             // The document is left in the temp folder, open in Word.
-            if (path != null) Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });
+            RalreNia.OpenFolder(path);
         }
     }
 }
