@@ -130,7 +130,7 @@ namespace LittleHelper.Tests
 
         // Job 19: web fields and custom variables survive an edit and a save with '#' and '|' in values.
         [Theory]
-        [InlineData("Lot", "12", "Lot#12|Plan#SP1")]
+        [InlineData("Zone", "R2", "Lot#1|Plan#SP1|Zone#R2")]
         [InlineData("Plan", "SP#2|B", "Lot#1|Plan#SP\\#2\\|B")]
         [InlineData("lot", "7", "lot#7|Plan#SP1")]
         public void WebFieldsUpsertInPlaceAndRoundTrip(string name, string value, string expected)
