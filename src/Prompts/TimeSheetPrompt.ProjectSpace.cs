@@ -50,14 +50,6 @@ namespace LittleHelper.Prompts
                 (_psForecast == null ? " (no forecast)" : $" of forecast {f.ForecastFee:C0}, {f.ForecastFee - f.Cost:C0} left");
         }
 
-        private void SaveCurrentJobInfo()
-        {
-            var ji = _currentJobInfo;
-            string dir = Path.Combine(ji.mainFolderPath, "Little Helper");
-            Directory.CreateDirectory(dir);
-            File.WriteAllText(Path.Combine(dir, ji.jobNumber + "_JobInfo.json"), JsonConvert.SerializeObject(ji, Formatting.Indented));
-        }
-
         private bool NeedJob(string title)
         {
             if (_currentJobInfo != null && _currentJobInfo.validated) return true;
@@ -86,7 +78,7 @@ namespace LittleHelper.Prompts
                 if (council.Success) ji.jobCouncil = council.Council;
                 if (lot.Success) ji.jobLotAddress = lot.LotPlan;
                 if (pc.Success) ji.jobPostcode = pc.Postcode;
-                SaveCurrentJobInfo();
+                RalreNia.SaveProjectJobInfo(ji);
                 RefreshProjectSpace();
                 MessageBox.Show(string.Join("\n", new[] { council.Error, lot.Error, pc.Error }.Where(x => x != null).DefaultIfEmpty("Council, lot/plan and postcode found.")), "Online lookup");
             }
@@ -107,7 +99,7 @@ namespace LittleHelper.Prompts
             var win = new ScopePickerWindow(ParseForm15Areas(App._UserPreferences.Form15TreeText), ji.F15Scope, ji.F15Standards) { Owner = this };
             if (win.ShowDialog() != true) return;
             ji.F15Scope = win.EndString1; ji.F15Standards = win.EndString2;
-            SaveCurrentJobInfo();
+            RalreNia.SaveProjectJobInfo(ji);
             RefreshProjectSpace();
         }
 
@@ -175,7 +167,7 @@ namespace LittleHelper.Prompts
 
         private void SaveWho(string status)
         {
-            SaveCurrentJobInfo();
+            RalreNia.SaveProjectJobInfo(_currentJobInfo);
             Who_Status_TB.Text = status;
             RefreshProjectSpace();
         }
@@ -221,8 +213,8 @@ namespace LittleHelper.Prompts
         /// <summary>Hours booked, their cost at each resource's hourly rate (0 for a resource not found), and the forecast fee.</summary>
         public static (double Hours, double Cost, double ForecastFee) Figures(IEnumerable<TimesheetLogRecord> log, IEnumerable<ResourceRecord> resources, ForecastData forecast)
         {
-            var rate = resources.GroupBy(r => r.Id).ToDictionary(g => g.Key, g => g.First().HourlyRate);
-            return (log.Sum(l => l.TotalHours), log.Sum(l => l.TotalHours * rate.GetValueOrDefault(l.ResourceId ?? "")), forecast?.TotalFee ?? 0);
+            var rate = resources.ToDictionary(r => r.Id, r => r.HourlyRate);
+            return (log.Sum(l => l.TotalHours), log.Sum(l => l.TotalHours * rate.GetValueOrDefault(l.ResourceId)), forecast?.TotalFee ?? 0);
         }
     }
 }
