@@ -522,9 +522,6 @@ namespace LittleHelper.Prompts
             ShowDbSettings();
         }
 
-        private void DbSettings_OpenFolder_Click(object sender, RoutedEventArgs e) =>
-            OpenFolderInExplorer(App._UserPreferences.CompanyDbFolderPath, "Company database folder");
-
         private void DbSettings_Resource_SelectionChanged(object sender, SelectionChangedEventArgs e) =>
             _dbSettingsPendingResource = DbSettings_Resource_CB.SelectedItem as ResourceRecord;
 

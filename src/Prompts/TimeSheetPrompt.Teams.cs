@@ -159,20 +159,16 @@ namespace LittleHelper.Prompts
             if (win.Assigned) RefreshAssignedBadge();
         }
 
-        /// <summary>This week's resourcing cells and the assignments for a job, as lines of text.</summary>
+        /// <summary>This week's resourcing cells for a job, as a line of text.</summary>
         private string JobResourcingSummary(string jobNumber)
         {
-            string folder = TeamDbFolder;
             var names = _allResources.ToDictionary(r => r.Id, r => r.Name);
             string[] days = { "Mon", "Tue", "Wed", "Thu", "Fri", "Sat", "Sun" };
-            var lines = TeamService.GetResourcingForJob(folder, jobNumber, DateTime.Today)
+            var lines = TeamService.GetResourcingForJob(TeamDbFolder, jobNumber, DateTime.Today)
                 .GroupBy(c => c.RowKey)
                 .Select(g => $"{(names.TryGetValue(g.Key, out var n) ? n : "Awaiting allocation")}: {string.Join(", ", g.Select(c => days[c.DayIndex]).Distinct())}")
                 .ToList();
-            var text = lines.Count == 0 ? "Not resourced this week." : "Resourced this week: " + string.Join("; ", lines);
-            foreach (var a in TeamService.LoadAssignmentsForProject(folder, jobNumber))
-                text += $"\nAssigned {a.FromName} → {a.ToName}: {a.StatusLabel}";
-            return text;
+            return lines.Count == 0 ? "Not resourced this week." : "Resourced this week: " + string.Join("; ", lines);
         }
 
         // ── Weekly resourcing sheet ──────────────────────────────────────────
