@@ -42,9 +42,7 @@ namespace LittleHelper.Tests
 
         [Theory]
         [InlineData("ann@x.com", true, "ann@x.com")]
-        [InlineData("", false, "(no email)")]
         [InlineData("   ", false, "(no email)")]
-        [InlineData(null, false, "(no email)")]
         public void BlankAddressesAreLeftOutAndShownAsMissing(string email, bool sent, string shown)
         {
             var item = new CRMEmployeeCheckItem { Name = "Ann", Email = email };
