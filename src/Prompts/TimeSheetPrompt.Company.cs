@@ -19,8 +19,8 @@ namespace LittleHelper.Prompts
         private string _companyStatusFilter = "All";
         private ResourceRecord _dbEditorEditingResource;
 
-        private string MyResourceName =>
-            _allResources.FirstOrDefault(r => r.Id == App._UserPreferences.MyResourceId)?.Name ?? Environment.UserName;
+        private ResourceRecord MyResource => _allResources.FirstOrDefault(r => r.Id == App._UserPreferences.MyResourceId);
+        private string MyResourceName => MyResource?.Name ?? Environment.UserName;
 
         private void CompanyTab_Loaded(object sender, RoutedEventArgs e)
         {
@@ -34,7 +34,7 @@ namespace LittleHelper.Prompts
         {
             bool linked = Repo != null;
             if (linked) LoadCompanyData();
-            bool known = linked && _allResources.Any(r => r.Id == App._UserPreferences.MyResourceId);
+            bool known = linked && MyResource != null;
             CompanyDbPath_TB.Text = App._UserPreferences.CompanyDbFolderPath;
             CompanyGate_WhoPanel.Visibility = linked && !known ? Visibility.Visible : Visibility.Collapsed;
             Company_Gate_Grid.Visibility = known ? Visibility.Collapsed : Visibility.Visible;
@@ -506,7 +506,7 @@ namespace LittleHelper.Prompts
         private void ShowDbSettings()
         {
             DbSettings_FolderPath_TB.Text = App._UserPreferences.CompanyDbFolderPath;
-            var me = _allResources.FirstOrDefault(r => r.Id == App._UserPreferences.MyResourceId);
+            var me = MyResource;
             DbSettings_CurrentResource_TB.Text = me?.Name ?? "(not set)";
             DbSettings_CurrentRole_TB.Text = me?.Role ?? "";
             DbSettings_Resource_CB.ItemsSource = _allResources;
