@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Runtime.InteropServices;
 using PdfSharp.Fonts;
-using PdfSharp.Pdf;
 using Xunit;
 
 namespace LittleHelper.Tests
@@ -27,20 +26,12 @@ namespace LittleHelper.Tests
 
         public void Dispose() => Directory.Delete(root, true);
 
-        string Template()
-        {
-            string path = Path.Combine(root, "InspectionSlipTemplate.pdf");
-            PdfDocument d = new PdfDocument();
-            d.AddPage();
-            d.Save(path);
-            return path;
-        }
-
         [Fact]
         public void InspectionIsCreatedReadBackFinishedAndUploaded()
         {
             var created = new inspectionInfo { emailRecipientsString = "site@example.com" };
-            created.CreateInspectionFiles(new jobInfo { jobNumber = "1234" }, Path.Combine(root, "Inspections"), null, null, Template());
+            created.CreateInspectionFiles(new jobInfo { jobNumber = "1234" }, Path.Combine(root, "Inspections"), null, null,
+                Path.Combine(Path.GetDirectoryName(typeof(inspectionInfo).Assembly.Location), "Resources", "Templates", "InspectionSlipTemplate.pdf"));
 
             // Read back the way SiteToolsWindow.LoadExistingInspections does.
             var loaded = new inspectionInfo();
