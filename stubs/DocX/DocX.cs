@@ -10,7 +10,7 @@ using DocumentFormat.OpenXml.Packaging;
 using W = DocumentFormat.OpenXml.Wordprocessing;
 namespace Xceed.Document.NET
 {
-    public enum MatchFormattingOptions { ExactMatch, SubsetMatch }
+    public enum MatchFormattingOptions { SubsetMatch }
     public class StringReplaceTextOptions { public string SearchValue { get; set; } public string NewValue { get; set; } public RegexOptions RegExOptions { get; set; } public MatchFormattingOptions FormattingToMatchOptions { get; set; } }
 
     public class Paragraph

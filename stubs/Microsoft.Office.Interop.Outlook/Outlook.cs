@@ -6,7 +6,7 @@ using System.Collections.Generic;
 namespace Microsoft.Office.Interop.Outlook
 {
     public enum OlItemType { olMailItem = 0, olAppointmentItem = 1 }
-    public enum OlMailRecipientType { olOriginator = 0, olTo = 1, olCC = 2, olBCC = 3 }
+    public enum OlMailRecipientType { olTo = 1, olCC = 2 }
     public class Application
     {
         public Application() { throw new System.Runtime.InteropServices.COMException("Retrieving the COM class factory for component {0006F03A-0000-0000-C000-000000000046} failed: Class not registered (0x80040154 (REGDB_E_CLASSNOTREG)).", unchecked((int)0x80040154)); }

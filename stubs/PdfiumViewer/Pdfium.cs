@@ -10,7 +10,7 @@ using PDFtoImage;
 using SkiaSharp;
 namespace PdfiumViewer
 {
-    [Flags] public enum PdfRenderFlags { None = 0, Annotations = 1 }
+    [Flags] public enum PdfRenderFlags { Annotations = 1 }
     public class PdfDocument : IDisposable
     {
         // PDFium is not thread-safe, so every call into it goes through this lock.
