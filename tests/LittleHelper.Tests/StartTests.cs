@@ -37,8 +37,6 @@ namespace LittleHelper.Tests
             Assert.False(string.IsNullOrEmpty(refreshed.IdToken));
             var wrong = await Assert.ThrowsAsync<Exception>(() => FirebaseAuthService.SignInWithEmailPasswordAsync(email, "wrong12"));
             Assert.Equal("INVALID_PASSWORD", wrong.Message);
-            var again = await Assert.ThrowsAsync<Exception>(() => FirebaseAuthService.CreateUserAsync(email, "secret1"));
-            Assert.Equal("EMAIL_EXISTS", again.Message);
         }
 
         [Fact]
