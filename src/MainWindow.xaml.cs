@@ -49,7 +49,7 @@ namespace LittleHelper
             Left = App._UserPreferences.xlocation;
             Top = App._UserPreferences.ylocation;
             Loaded += (s, e) => { if (!RalreNia.IsOnScreen(this)) { Left = 100; Top = 100; } };
-            if (App._UserPreferences.Pomodoro.OpenOnStartup && FeatureGate.CanUseExtras) Pomodoro_BTN_Click(Pomodoro_BTN, null);
+            if (App._UserPreferences.Pomodoro.OpenOnStartup) Pomodoro_BTN_Click(null, null);
         }
 
         /// <summary>Colours and the feature toggles of Settings.</summary>
@@ -134,26 +134,10 @@ namespace LittleHelper
             Clipboard.SetText(sender == Clipboard_BTN ? j.mainFolderPath : j.jobNumberAndJobAddress);
         }
 
-        /// <summary>
-        /// The Email (3), Phone (5) and Other (7) groups are Pro features; a free plan gets the upgrade prompt.
-        /// </summary>
-        private static bool ProAllowed(object sender)
-        {
-            var (allowed, feature) = (string)((FrameworkElement)sender).Tag switch
-            {
-                "3" => (FeatureGate.CanUseEmail, "Email"),
-                "5" => (FeatureGate.CanUsePhone, "Phone messages"),
-                _ => (FeatureGate.CanUseExtras, "Extras")
-            };
-            if (!allowed) FeatureGate.ShowUpgradePrompt(feature);
-            return allowed;
-        }
-
         // ---------- Email ----------
 
         private async void Email_BTN_Click(object sender, RoutedEventArgs e)
         {
-            if (!ProAllowed(sender)) return;
             if (await JobAsync() is not jobInfo j) return;
             Track("Email_BTN");
             var popup = new ProjectEmailSendPopup { Owner = this };
@@ -163,13 +147,11 @@ namespace LittleHelper
 
         private void EmailTemplates_BTN_Click(object sender, RoutedEventArgs e)
         {
-            if (!ProAllowed(sender)) return;
             new CustomEmailPrompt { Owner = this, mainWindowInstance = this }.ShowDialog();
         }
 
         private void StandardEmails_BTN_Click(object sender, RoutedEventArgs e)
         {
-            if (!ProAllowed(sender)) return;
             try { new StandardEmailListPrompt().Show(); }
             catch (Exception ex) { MessageBox.Show("Could not reach the email lists on the server:\n" + ex.Message); }
         }
@@ -207,7 +189,6 @@ namespace LittleHelper
         /// <summary>A saved phone message or note goes out as an email about the current job.</summary>
         private void Phone_BTN_Click(object sender, RoutedEventArgs e)
         {
-            if (!ProAllowed(sender)) return;
             var prompt = new PhoneMessagePrompt { Owner = this };
             prompt.ShowDialog();
             if (!prompt.toSaveOrNotToSave) return;
@@ -292,7 +273,6 @@ namespace LittleHelper
 
         private async void WebInfo_BTN_Click(object sender, RoutedEventArgs e)
         {
-            if (!ProAllowed(sender)) return;
             if (await JobAsync() is not jobInfo j) return;
             var v = new WebInfoViewer { Owner = this };
             v.Load(j.jobNumberAndJobAddress, j.WebInfoData, data => { j.WebInfoData = data; RalreNia.SaveProjectJobInfo(j); });
@@ -301,7 +281,6 @@ namespace LittleHelper
 
         private async void CustomVars_BTN_Click(object sender, RoutedEventArgs e)
         {
-            if (!ProAllowed(sender)) return;
             if (await JobAsync() is not jobInfo j) return;
             RalreNia.SeedCustomVarData(j);
             var v = new CustomVarViewer { Owner = this };
@@ -312,7 +291,6 @@ namespace LittleHelper
         /// <summary>An empty job box creates a Deltek project; a job number grabs that project's data.</summary>
         private async void Deltek_BTN_Click(object sender, RoutedEventArgs e)
         {
-            if (!ProAllowed(sender)) return;
             var prompt = new DeltekViewerPrompt { DeltekTarget = "Create" };
             if (MainTextbox.Text.Trim() != "")
             {
@@ -329,7 +307,6 @@ namespace LittleHelper
         /// <summary>The website and spreadsheet links kept in Settings.</summary>
         private void Links_BTN_Click(object sender, RoutedEventArgs e)
         {
-            if (!ProAllowed(sender)) return;
             var menu = new ContextMenu { PlacementTarget = Links_BTN };
             foreach (var w in websiteList)
             {
@@ -348,7 +325,6 @@ namespace LittleHelper
 
         private void Pomodoro_BTN_Click(object sender, RoutedEventArgs e)
         {
-            if (!ProAllowed(sender)) return;
             var timer = PomodoroTimerWindow.ActiveInstance ?? new PomodoroTimerWindow();
             timer.Show();
             timer.Activate();
@@ -356,7 +332,6 @@ namespace LittleHelper
 
         private void TimeSaved_BTN_Click(object sender, RoutedEventArgs e)
         {
-            if (!ProAllowed(sender)) return;
             new TimeSavedWindow { Owner = this }.Show();
         }
 
