@@ -57,8 +57,10 @@ namespace LittleHelper.Scripts
         }
         /// <summary>
         /// Order matters: index 0 backs ProjectDirectory, MaxIndexDepth and ExampleJobFolder, so
-        /// reordering or removing the first item changes what those return.
+        /// reordering or removing the first item changes what those return. A loaded file replaces the
+        /// list, so the first root the legacy setters make while reading is not kept beside the saved ones.
         /// </summary>
+        [Newtonsoft.Json.JsonProperty(ObjectCreationHandling = Newtonsoft.Json.ObjectCreationHandling.Replace)]
         public List<ProjectRoot> ProjectRoots { get; set; } = new List<ProjectRoot>();
 
         public List<SubFolderShortcutDefinition> SubFolderShortcuts { get; set; } = new List<SubFolderShortcutDefinition>();

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -95,6 +96,26 @@ namespace LittleHelper.Tests
 
                 Assert.Equal("Second", App._UserPreferences.Company);
                 Assert.Contains("First", File.ReadAllText(Path.Combine(App.UserInfoFolderLocation, "UserPreferences.json.backup")));
+            }
+            finally { Directory.Delete(App.UserInfoFolderLocation, true); }
+        }
+
+        [Fact]
+        public void PreferencesWithTwoRootsLoadBackTwoRootsEachTime()
+        {
+            App.UserInfoFolderLocation = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            var handler = new SaveAndLoadHandler();
+            try
+            {
+                App._UserPreferences = new UserPreferences { Company = "C" };
+                App._UserPreferences.ProjectRoots = new List<ProjectRoot> { new ProjectRoot { Directory = "P:/A" }, new ProjectRoot { Directory = "P:/B" } };
+                for (int i = 0; i < 2; i++)
+                {
+                    handler.SaveUserPreferences();
+                    handler.LoadUserPreferences();
+                }
+
+                Assert.Equal(new[] { "P:/A", "P:/B" }, App._UserPreferences.ProjectRoots.ConvertAll(r => r.Directory));
             }
             finally { Directory.Delete(App.UserInfoFolderLocation, true); }
         }
