@@ -465,6 +465,7 @@ namespace LittleHelper
                         }
 
                         _UserPreferences.Name = firstRun.UserNameEntered;
+                        _UserPreferences.userName = firstRun.ComputerUsername;
                         _UserPreferences.Company = "";
                         _UserPreferences.ServerSaveLocation = "";
                         _UserPreferences.localSaveLocation = firstRun.LocalSaveLocation;
