@@ -113,13 +113,11 @@ namespace LittleHelper.Prompts
         }
 
         /// <summary>
-        /// Always reads the Sign In tab's email box, even when Create Account is selected. Errors
-        /// here skip SanitizeErrorMessage and ErrorBorder, so they are written to ErrorText while
-        /// its border may stay collapsed.
+        /// Always reads the Sign In tab's email box, even when Create Account is selected.
         /// </summary>
         private async void ForgotPassword_Click(object sender, RoutedEventArgs e)
         {
-            ErrorText.Text = "";
+            ClearError();
             SetBusy(true);
 
             try
@@ -138,7 +136,7 @@ namespace LittleHelper.Prompts
             }
             catch (Exception ex)
             {
-                ErrorText.Text = ex.Message;
+                ShowError(ex.Message);
             }
             finally
             {
