@@ -688,7 +688,15 @@ namespace LittleHelper
         {
             try
             {
-                var win = new SubscribeWindow { Owner = Application.Current.MainWindow };
+                var win = new SubscribeWindow
+                {
+                    Owner = Application.Current.MainWindow,
+                    CheckEntitlement = async () =>
+                    {
+                        var acct = await FirestoreLicenseService.GetAccountInfoAsync(App.CurrentAuth.LocalId, idToken);
+                        return IsUserEntitled(acct);
+                    }
+                };
                 bool? ok = win.ShowDialog();
 
                 if (ok != true)

@@ -22,8 +22,7 @@ namespace LittleHelper.Prompts
 
         public SubscribeAction Action { get; private set; }
         /// <summary>
-        /// Without a delegate the check always reports inactive, so Refresh can never close this
-        /// window with success.
+        /// The entitlement check Refresh runs; App.RunSubscribeFlowFromApp hands it the account check.
         /// </summary>
         public Func<Task<bool>>? CheckEntitlement { get; set; }
 
