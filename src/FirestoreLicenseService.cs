@@ -237,7 +237,8 @@ namespace LittleHelper
                 return new Scripts.AccountInfo
                 {
                     Uid = uid,
-                    AccessLevel = GetInt("AccessLevel"),
+                    // While LITTLEHELPER_CLOUD points the program at another server, its licence reads as no access.
+                    AccessLevel = string.IsNullOrWhiteSpace(Scripts.CloudEndpoints.BaseAddress) ? GetInt("AccessLevel") : 0,
                     Email = GetString("Email"),
                     Plan = GetString("Plan") ?? "Pro",
                     Status = GetString("SubscriptionStatus") ?? "unknown",

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading.Tasks;
 using LittleHelper.Scripts;
 using Xunit;
@@ -53,6 +54,34 @@ namespace LittleHelper.Tests
             var lic = await FirestoreLicenseService.CheckLicenseAsync(uid, "t", "a@b.c", "A", "C", "u", "d");
             Assert.False(lic.Allowed);
             Assert.False(lic.CreatedNew);
+        }
+
+        [Fact]
+        public async Task AnotherServersAccessLevelOneLeavesThePlanFree()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            string before = CloudEndpoints.BaseAddress;
+            CloudEndpoints.BaseAddress = $"http://127.0.0.1:{port}";
+            var server = new HttpListener();
+            server.Prefixes.Add(CloudEndpoints.BaseAddress + "/");
+            server.Start();
+            _ = Task.Run(async () =>
+            {
+                var ctx = await server.GetContextAsync();
+                await ctx.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(
+                    "{\"fields\":{\"AccessLevel\":{\"integerValue\":\"1\"},\"SubscriptionStatus\":{\"stringValue\":\"active\"}}}"));
+                ctx.Response.Close();
+            });
+            try
+            {
+                App.CurrentAccount = await FirestoreLicenseService.GetAccountInfoAsync("uid", "t");
+                Assert.False(App.IsPaid);
+                Assert.False(FeatureGate.CanAddProject(3));
+            }
+            finally { server.Stop(); CloudEndpoints.BaseAddress = before; App.CurrentAccount = null; }
         }
 
         [Theory]
