@@ -49,7 +49,7 @@ namespace LittleHelper
             Left = App._UserPreferences.xlocation;
             Top = App._UserPreferences.ylocation;
             Loaded += (s, e) => { if (!RalreNia.IsOnScreen(this)) { Left = 100; Top = 100; } };
-            if (App._UserPreferences.Pomodoro.OpenOnStartup) Pomodoro_BTN_Click(null, null);
+            if (App._UserPreferences.Pomodoro.OpenOnStartup && FeatureGate.CanUseExtras) Pomodoro_BTN_Click(null, null);
         }
 
         /// <summary>Colours and the feature toggles of Settings.</summary>
@@ -134,10 +134,24 @@ namespace LittleHelper
             Clipboard.SetText(sender == Clipboard_BTN ? j.mainFolderPath : j.jobNumberAndJobAddress);
         }
 
+        /// <summary>
+        /// The Email, Phone and Other groups are Pro features; on the free plan the upgrade prompt shows and
+        /// the button stops.
+        /// </summary>
+        private static bool ProAllowed(bool allowed, string feature)
+        {
+            if (!allowed)
+            {
+                FeatureGate.ShowUpgradePrompt(feature);
+            }
+            return allowed;
+        }
+
         // ---------- Email ----------
 
         private async void Email_BTN_Click(object sender, RoutedEventArgs e)
         {
+            if (!ProAllowed(FeatureGate.CanUseEmail, "Email")) return;
             if (await JobAsync() is not jobInfo j) return;
             Track("Email_BTN");
             var popup = new ProjectEmailSendPopup { Owner = this };
@@ -147,11 +161,13 @@ namespace LittleHelper
 
         private void EmailTemplates_BTN_Click(object sender, RoutedEventArgs e)
         {
+            if (!ProAllowed(FeatureGate.CanUseEmail, "Email")) return;
             new CustomEmailPrompt { Owner = this, mainWindowInstance = this }.ShowDialog();
         }
 
         private void StandardEmails_BTN_Click(object sender, RoutedEventArgs e)
         {
+            if (!ProAllowed(FeatureGate.CanUseEmail, "Email")) return;
             try { new StandardEmailListPrompt().Show(); }
             catch (Exception ex) { MessageBox.Show("Could not reach the email lists on the server:\n" + ex.Message); }
         }
@@ -189,6 +205,7 @@ namespace LittleHelper
         /// <summary>A saved phone message or note goes out as an email about the current job.</summary>
         private void Phone_BTN_Click(object sender, RoutedEventArgs e)
         {
+            if (!ProAllowed(FeatureGate.CanUsePhone, "Phone messages")) return;
             var prompt = new PhoneMessagePrompt { Owner = this };
             prompt.ShowDialog();
             if (!prompt.toSaveOrNotToSave) return;
@@ -273,6 +290,7 @@ namespace LittleHelper
 
         private async void WebInfo_BTN_Click(object sender, RoutedEventArgs e)
         {
+            if (!ProAllowed(FeatureGate.CanUseExtras, "Extras")) return;
             if (await JobAsync() is not jobInfo j) return;
             var v = new WebInfoViewer { Owner = this };
             v.Load(j.jobNumberAndJobAddress, j.WebInfoData, data => { j.WebInfoData = data; RalreNia.SaveProjectJobInfo(j); });
@@ -281,6 +299,7 @@ namespace LittleHelper
 
         private async void CustomVars_BTN_Click(object sender, RoutedEventArgs e)
         {
+            if (!ProAllowed(FeatureGate.CanUseExtras, "Extras")) return;
             if (await JobAsync() is not jobInfo j) return;
             RalreNia.SeedCustomVarData(j);
             var v = new CustomVarViewer { Owner = this };
@@ -291,6 +310,7 @@ namespace LittleHelper
         /// <summary>An empty job box creates a Deltek project; a job number grabs that project's data.</summary>
         private async void Deltek_BTN_Click(object sender, RoutedEventArgs e)
         {
+            if (!ProAllowed(FeatureGate.CanUseExtras, "Extras")) return;
             var prompt = new DeltekViewerPrompt { DeltekTarget = "Create" };
             if (MainTextbox.Text.Trim() != "")
             {
@@ -307,6 +327,7 @@ namespace LittleHelper
         /// <summary>The website and spreadsheet links kept in Settings.</summary>
         private void Links_BTN_Click(object sender, RoutedEventArgs e)
         {
+            if (!ProAllowed(FeatureGate.CanUseExtras, "Extras")) return;
             var menu = new ContextMenu { PlacementTarget = Links_BTN };
             foreach (var w in websiteList)
             {
@@ -325,6 +346,7 @@ namespace LittleHelper
 
         private void Pomodoro_BTN_Click(object sender, RoutedEventArgs e)
         {
+            if (!ProAllowed(FeatureGate.CanUseExtras, "Extras")) return;
             var timer = PomodoroTimerWindow.ActiveInstance ?? new PomodoroTimerWindow();
             timer.Show();
             timer.Activate();
@@ -332,6 +354,7 @@ namespace LittleHelper
 
         private void TimeSaved_BTN_Click(object sender, RoutedEventArgs e)
         {
+            if (!ProAllowed(FeatureGate.CanUseExtras, "Extras")) return;
             new TimeSavedWindow { Owner = this }.Show();
         }
 
