@@ -1,15 +1,18 @@
 // Stand-in for the cloud services the program calls, which can't be had here: the Firebase Auth REST API (sign-up,
 // sign-in with a password, password-reset email, secure-token refresh), Firestore's REST documents, the device
-// licensing functions and the Stripe billing functions. It serves them on 127.0.0.1 under one base address; the
-// program reaches it when LITTLEHELPER_CLOUD holds that address (src/Scripts/CloudEndpoints.cs), each service's
-// address as written following the base: http://127.0.0.1:8085/identitytoolkit.googleapis.com/v1/accounts:signUp, ...
+// licensing functions, the Stripe billing functions and the Queensland spatial layers (address, council, parcel,
+// postcode; answered from the made-up parcels of parcels.json beside it). It serves them on 127.0.0.1 under one base
+// address; the program reaches it when LITTLEHELPER_CLOUD holds that address (src/Scripts/CloudEndpoints.cs), each
+// service's address as written following the base: http://127.0.0.1:8085/identitytoolkit.googleapis.com/v1/accounts:signUp, ...
 // Accounts and Firestore documents are kept in memory while it runs. The licence always refuses (AccessLevel always
 // reads 0), there is no update manifest, and billing and devices answer unpaid and refuse.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
 using System.Web;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
@@ -51,6 +54,7 @@ public static class CloudStandIn
         if (host == "identitytoolkit.googleapis.com") return Auth(path.Substring(path.LastIndexOf('/') + 1), JsonNode.Parse(body).AsObject());
         if (host == "securetoken.googleapis.com") return Refresh(HttpUtility.ParseQueryString(body)["refresh_token"]);
         if (host == "firestore.googleapis.com") return Firestore(method, path.Substring(path.IndexOf("/documents/") + 11), query, body);
+        if (host == "spatial-gis.information.qld.gov.au") return Spatial(query);
         if (host.StartsWith("validatedevice."))
             return (200, new JsonObject { ["allowed"] = false, ["reason"] = "No active subscription.", ["deviceLimit"] = 0, ["deviceCount"] = 0, ["devices"] = new JsonArray() });
         if (host.EndsWith(".licensing.example") || host.EndsWith(".payments.example"))
@@ -108,6 +112,33 @@ public static class CloudStandIn
         // The licence always refuses: AccessLevel reads 0 however it was written.
         if (fields["AccessLevel"] != null) fields["AccessLevel"] = new JsonObject { ["integerValue"] = "0" };
         return (200, new JsonObject { ["name"] = doc, ["fields"] = fields.DeepClone() });
+    }
+
+    // The address layer takes the parcels whose fields equal the where clause's parts, or whose address holds its LIKE
+    // text; the council, parcel and postcode layers take the parcel whose point is within 0.0005 degrees of the asked
+    // point. Each feature carries the asked outFields; no parcel gives the empty answer.
+    private static (int, JsonObject) Spatial(IQueryCollection query)
+    {
+        var parcels = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "parcels.json"))).AsArray();
+        string where = query["where"];
+        var features = new JsonArray();
+        foreach (var p in parcels.Where(p => where != null ? Matches(p, where) : Holds(p, query["geometry"].ToString())))
+            features.Add(new JsonObject { ["attributes"] = new JsonObject(query["outFields"].ToString().Split(',').Select(f => KeyValuePair.Create(f, p[f]?.DeepClone()))) });
+        return (200, new JsonObject { ["features"] = features });
+    }
+
+    private static bool Matches(JsonNode p, string where)
+    {
+        var like = Regex.Match(where, "LIKE '%(.*)%'");
+        if (like.Success) return ((string)p["address"]).Contains(like.Groups[1].Value.Replace("''", "'"));
+        return Regex.Matches(where, @"(\w+)\)? = '((?:[^']|'')*)'")
+            .All(m => string.Equals((string)p[m.Groups[1].Value], m.Groups[2].Value.Replace("''", "'"), StringComparison.OrdinalIgnoreCase));
+    }
+
+    private static bool Holds(JsonNode p, string geometry)
+    {
+        var lonLat = geometry.Split(',').Select(v => double.Parse(v, CultureInfo.InvariantCulture)).ToArray();
+        return Math.Abs((double)p["longitude"] - lonLat[0]) < 0.0005 && Math.Abs((double)p["latitude"] - lonLat[1]) < 0.0005;
     }
 
     private static (int, JsonObject) Error(int code, string message)

@@ -75,6 +75,20 @@ namespace LittleHelper.Tests
         }
 
         [Fact]
+        public async Task LookupAgainstTheStandInFindsTheDataFilesParcelOnly()
+        {
+            _ = StartTests.StandIn.Value;
+            var geo = new QLDGlobeHandler();
+            var a = await geo.GetCoordinatesFromAddressAsync("5 Bluegum Ct, Toowong, QLD 4066");
+            var council = await geo.GetCouncilFromPointAsync(a.Latitude, a.Longitude);
+            var lot = await geo.GetLotPlanFromPointAsync(a.Latitude, a.Longitude);
+            var pc = await geo.GetPostcodeFromPointAsync(a.Latitude, a.Longitude);
+            Assert.Equal(("Brisbane City", "5RP900205", "4066"), (council.Council, lot.LotPlan, pc.Postcode));
+            var none = await geo.GetCoordinatesFromAddressAsync("7 Bluegum Ct, Toowong, QLD 4066");
+            Assert.Equal("No address match found in QLD address layer.", none.Error);
+        }
+
+        [Fact]
         public async Task ServiceErrorThrows()
         {
             await Assert.ThrowsAsync<HttpRequestException>(() => Geo("", out _, HttpStatusCode.InternalServerError).GetLotPlanFromPointAsync(-27, 153));

@@ -13,7 +13,7 @@ namespace LittleHelper.Tests
     [Collection("App state")]
     public class StartTests
     {
-        private static readonly Lazy<object> StandIn = new Lazy<object>(() =>
+        internal static readonly Lazy<object> StandIn = new Lazy<object>(() =>
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
