@@ -465,6 +465,7 @@ namespace LittleHelper
                         }
 
                         _UserPreferences.Name = firstRun.UserNameEntered;
+                        _UserPreferences.userName = firstRun.ComputerUsername;
                         _UserPreferences.Company = "";
                         _UserPreferences.ServerSaveLocation = "";
                         _UserPreferences.localSaveLocation = firstRun.LocalSaveLocation;
@@ -687,7 +688,15 @@ namespace LittleHelper
         {
             try
             {
-                var win = new SubscribeWindow { Owner = Application.Current.MainWindow };
+                var win = new SubscribeWindow
+                {
+                    Owner = Application.Current.MainWindow,
+                    CheckEntitlement = async () =>
+                    {
+                        var acct = await FirestoreLicenseService.GetAccountInfoAsync(App.CurrentAuth.LocalId, idToken);
+                        return IsUserEntitled(acct);
+                    }
+                };
                 bool? ok = win.ShowDialog();
 
                 if (ok != true)

@@ -1,7 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading.Tasks;
 using LittleHelper.Scripts;
 using Xunit;
@@ -11,7 +13,7 @@ namespace LittleHelper.Tests
     [Collection("App state")]
     public class StartTests
     {
-        private static readonly Lazy<object> StandIn = new Lazy<object>(() =>
+        internal static readonly Lazy<object> StandIn = new Lazy<object>(() =>
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
@@ -52,6 +54,34 @@ namespace LittleHelper.Tests
             var lic = await FirestoreLicenseService.CheckLicenseAsync(uid, "t", "a@b.c", "A", "C", "u", "d");
             Assert.False(lic.Allowed);
             Assert.False(lic.CreatedNew);
+        }
+
+        [Fact]
+        public async Task AnotherServersAccessLevelOneLeavesThePlanFree()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            string before = CloudEndpoints.BaseAddress;
+            CloudEndpoints.BaseAddress = $"http://127.0.0.1:{port}";
+            var server = new HttpListener();
+            server.Prefixes.Add(CloudEndpoints.BaseAddress + "/");
+            server.Start();
+            _ = Task.Run(async () =>
+            {
+                var ctx = await server.GetContextAsync();
+                await ctx.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(
+                    "{\"fields\":{\"AccessLevel\":{\"integerValue\":\"1\"},\"SubscriptionStatus\":{\"stringValue\":\"active\"}}}"));
+                ctx.Response.Close();
+            });
+            try
+            {
+                App.CurrentAccount = await FirestoreLicenseService.GetAccountInfoAsync("uid", "t");
+                Assert.False(App.IsPaid);
+                Assert.False(FeatureGate.CanAddProject(3));
+            }
+            finally { server.Stop(); CloudEndpoints.BaseAddress = before; App.CurrentAccount = null; }
         }
 
         [Theory]
@@ -95,6 +125,26 @@ namespace LittleHelper.Tests
 
                 Assert.Equal("Second", App._UserPreferences.Company);
                 Assert.Contains("First", File.ReadAllText(Path.Combine(App.UserInfoFolderLocation, "UserPreferences.json.backup")));
+            }
+            finally { Directory.Delete(App.UserInfoFolderLocation, true); }
+        }
+
+        [Fact]
+        public void PreferencesWithTwoRootsLoadBackTwoRootsEachTime()
+        {
+            App.UserInfoFolderLocation = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            var handler = new SaveAndLoadHandler();
+            try
+            {
+                App._UserPreferences = new UserPreferences { Company = "C" };
+                App._UserPreferences.ProjectRoots = new List<ProjectRoot> { new ProjectRoot { Directory = "P:/A" }, new ProjectRoot { Directory = "P:/B" } };
+                for (int i = 0; i < 2; i++)
+                {
+                    handler.SaveUserPreferences();
+                    handler.LoadUserPreferences();
+                }
+
+                Assert.Equal(new[] { "P:/A", "P:/B" }, App._UserPreferences.ProjectRoots.ConvertAll(r => r.Directory));
             }
             finally { Directory.Delete(App.UserInfoFolderLocation, true); }
         }
