@@ -483,8 +483,9 @@ namespace LittleHelper
             jobInfo tempJobInfo = new jobInfo();
             tempJobInfo.jobNumber = jobNumber;
             // The fallback sets only the job number before the full load, so every other field
-            // comes from StartUpAsync.
+            // comes from StartUpAsync and then from what was saved in the job's folder.
             await tempJobInfo.StartUpAsync();
+            ReadProjectJobInfo(tempJobInfo);
             return tempJobInfo;
         }
 
@@ -526,48 +527,7 @@ namespace LittleHelper
                 };
 
                 // Fields that only live in the project's own JSON are read locally.
-                if (!string.IsNullOrWhiteSpace(ji.mainFolderPath) && Directory.Exists(ji.mainFolderPath))
-                {
-                    try
-                    {
-                        // The project's own file is read from <main>\Little
-                        // Helper\<jobNumber>_JobInfo.json.
-                        string jsonPath = Path.Combine(ji.mainFolderPath, "Little Helper",
-                                                       ji.jobNumber + "_JobInfo.json");
-                        if (File.Exists(jsonPath))
-                        {
-                            // JSON values only overwrite when they are non-blank, or non-empty for
-                            // lists. A partial or older file cannot wipe fields the list already
-                            // set.
-                            var fromJson = JsonConvert.DeserializeObject<jobInfo>(File.ReadAllText(jsonPath));
-                            if (fromJson != null)
-                            {
-                                if (!string.IsNullOrWhiteSpace(fromJson.jobName))    ji.jobName    = fromJson.jobName;
-                                if (!string.IsNullOrWhiteSpace(fromJson.jobAddress)) ji.jobAddress = fromJson.jobAddress;
-                                if (!string.IsNullOrWhiteSpace(fromJson.jobPostcode)) ji.jobPostcode = fromJson.jobPostcode;
-                                if (!string.IsNullOrWhiteSpace(fromJson.jobLotAddress)) ji.jobLotAddress = fromJson.jobLotAddress;
-                                if (!string.IsNullOrWhiteSpace(fromJson.jobCouncil)) ji.jobCouncil = fromJson.jobCouncil;
-                                if (!string.IsNullOrWhiteSpace(fromJson.CustomVarData)) ji.CustomVarData = fromJson.CustomVarData;
-                                if (fromJson.ProjectShortcuts != null && fromJson.ProjectShortcuts.Count > 0)
-                                    ji.ProjectShortcuts = fromJson.ProjectShortcuts;
-                                if (!string.IsNullOrWhiteSpace(fromJson.WebInfoData)) ji.WebInfoData = fromJson.WebInfoData;
-
-                                if (!string.IsNullOrWhiteSpace(fromJson.F15Scope)) ji.F15Scope = fromJson.F15Scope;
-                                if (!string.IsNullOrWhiteSpace(fromJson.F12Scope)) ji.F12Scope = fromJson.F12Scope;
-                                if (!string.IsNullOrWhiteSpace(fromJson.F15Standards)) ji.F15Standards = fromJson.F15Standards;
-                                if (!string.IsNullOrWhiteSpace(fromJson.F15ReferencedDoc)) ji.F15ReferencedDoc = fromJson.F15ReferencedDoc;
-
-                                if (fromJson.WhoCategories != null && fromJson.WhoCategories.Count > 0)
-                                    ji.WhoCategories = fromJson.WhoCategories;
-                                if (fromJson.Deliverables != null && fromJson.Deliverables.Count > 0)
-                                    ji.Deliverables = fromJson.Deliverables;
-                                if (fromJson.JobTasks != null && fromJson.JobTasks.Count > 0)
-                                    ji.JobTasks = fromJson.JobTasks;
-                            }
-                        }
-                    }
-                    catch (Exception) { /* defaults still come from the list above */ }
-                }
+                ReadProjectJobInfo(ji);
 
                 // Everything else comes straight from the already-loaded ProjectList row.
                 ji.ProgressAmount = pli.ProgressAmount;
@@ -627,6 +587,70 @@ namespace LittleHelper
             catch (Exception)
             {
                 return null;
+            }
+        }
+
+        /// <summary>
+        /// Reads back what was saved in the job's own folder: <main>\Little Helper\<job>_JobInfo.json
+        /// (SaveProjectJobInfo) and <job>_DeltekInfo.json (the Deltek viewer, on closing). Every
+        /// valid job comes through here, whether the project list or the folder index found it.
+        /// </summary>
+        internal static void ReadProjectJobInfo(jobInfo ji)
+        {
+            if (!string.IsNullOrWhiteSpace(ji.mainFolderPath) && Directory.Exists(ji.mainFolderPath))
+            {
+                try
+                {
+                    // The project's own file is read from <main>\Little
+                    // Helper\<jobNumber>_JobInfo.json.
+                    string jsonPath = Path.Combine(ji.mainFolderPath, "Little Helper",
+                                                   ji.jobNumber + "_JobInfo.json");
+                    if (File.Exists(jsonPath))
+                    {
+                        // JSON values only overwrite when they are non-blank, or non-empty for
+                        // lists. A partial or older file cannot wipe fields the lookup already
+                        // set.
+                        var fromJson = JsonConvert.DeserializeObject<jobInfo>(File.ReadAllText(jsonPath));
+                        if (fromJson != null)
+                        {
+                            if (!string.IsNullOrWhiteSpace(fromJson.jobName))    ji.jobName    = fromJson.jobName;
+                            if (!string.IsNullOrWhiteSpace(fromJson.jobAddress)) ji.jobAddress = fromJson.jobAddress;
+                            if (!string.IsNullOrWhiteSpace(fromJson.jobPostcode)) ji.jobPostcode = fromJson.jobPostcode;
+                            if (!string.IsNullOrWhiteSpace(fromJson.jobLotAddress)) ji.jobLotAddress = fromJson.jobLotAddress;
+                            if (!string.IsNullOrWhiteSpace(fromJson.jobCouncil)) ji.jobCouncil = fromJson.jobCouncil;
+                            if (!string.IsNullOrWhiteSpace(fromJson.jobClient)) ji.jobClient = fromJson.jobClient;
+                            if (!string.IsNullOrWhiteSpace(fromJson.CustomVarData)) ji.CustomVarData = fromJson.CustomVarData;
+                            if (fromJson.ProjectShortcuts != null && fromJson.ProjectShortcuts.Count > 0)
+                                ji.ProjectShortcuts = fromJson.ProjectShortcuts;
+                            if (!string.IsNullOrWhiteSpace(fromJson.WebInfoData)) ji.WebInfoData = fromJson.WebInfoData;
+
+                            if (!string.IsNullOrWhiteSpace(fromJson.F15Scope)) ji.F15Scope = fromJson.F15Scope;
+                            if (!string.IsNullOrWhiteSpace(fromJson.F12Scope)) ji.F12Scope = fromJson.F12Scope;
+                            if (!string.IsNullOrWhiteSpace(fromJson.F15Standards)) ji.F15Standards = fromJson.F15Standards;
+                            if (!string.IsNullOrWhiteSpace(fromJson.F15ReferencedDoc)) ji.F15ReferencedDoc = fromJson.F15ReferencedDoc;
+
+                            if (fromJson.WhoCategories != null && fromJson.WhoCategories.Count > 0)
+                                ji.WhoCategories = fromJson.WhoCategories;
+                            if (fromJson.Deliverables != null && fromJson.Deliverables.Count > 0)
+                                ji.Deliverables = fromJson.Deliverables;
+                            if (fromJson.JobTasks != null && fromJson.JobTasks.Count > 0)
+                                ji.JobTasks = fromJson.JobTasks;
+                        }
+                    }
+
+                    // The Deltek viewer saves its project, client and team blocks as
+                    // <job>_DeltekInfo.json beside it.
+                    string deltekPath = Path.Combine(ji.mainFolderPath, "Little Helper",
+                                                     ji.jobNumber + "_DeltekInfo.json");
+                    if (File.Exists(deltekPath))
+                    {
+                        JObject deltek = JObject.Parse(File.ReadAllText(deltekPath));
+                        ji.Project = deltek["project"]?.ToObject<jobInfo.ProjectInfo>();
+                        ji.Client = deltek["client"]?.ToObject<jobInfo.ClientInfo>();
+                        ji.Team = deltek["team"]?.ToObject<jobInfo.TeamInfo>();
+                    }
+                }
+                catch (Exception) { /* the lookup's own values stay */ }
             }
         }
 
@@ -956,7 +980,7 @@ namespace LittleHelper
 
         /// <summary>
         /// Writes the job's data to <main>\Little Helper\<job>_JobInfo.json, the file that
-        /// TryReadProjectQaFolderPath and the project-list lookup read it back from.
+        /// TryReadProjectQaFolderPath and the job lookup (ReadProjectJobInfo) read it back from.
         /// </summary>
         public static void SaveProjectJobInfo(jobInfo ji)
         {

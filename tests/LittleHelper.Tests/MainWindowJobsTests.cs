@@ -169,6 +169,39 @@ namespace LittleHelper.Tests
             Assert.Equal("", RalreNia.TryReadProjectQaFolderPath(_dir, "25510"));
         }
 
+        // Jobs 5, 19 and 20: a job found through the folder index gets back what was saved in its folder, and a
+        // later save keeps it. getJobInfoFromJobCode itself touches TimeSheetPrompt (a WPF window, which cannot load
+        // here), so the test takes the job as StartUpAsync leaves it and reads it back as the lookup then does.
+        [Fact]
+        public async System.Threading.Tasks.Task JobFoundByTheIndexReadsItsSavedDataBack()
+        {
+            Dir("root", "2024", "25509 Smith St");
+            var cache = new JobFolderCache(new JobFolderCache.Options { Roots = { Path.Combine(_dir, "root") }, MaxDepth = 2, CacheFilePath = Path.Combine(_dir, "cache.json") });
+            cache.BuildContainersOnly();
+            jobInfo LookUp()
+            {
+                var ji = new jobInfo { jobNumber = "25509", mainFolderPath = cache.FindOrDedupe("25509"), Valid = true };
+                RalreNia.ReadProjectJobInfo(ji);
+                return ji;
+            }
+
+            var first = LookUp();
+            first.WebInfoData = "Lot#12";
+            first.jobClient = "Bo Homes";
+            first.WhoCategories.Add(new Prompts.WhoCategory { CategoryName = "Builder", Contacts = { new Prompts.WhoContact { DisplayName = "Ann" } } });
+            RalreNia.SaveProjectJobInfo(first);
+            await DataManager.Default.SaveAsync(Path.Combine(first.mainFolderPath, "Little Helper", "25509_DeltekInfo.json"),
+                new Prompts.StructuredProjectPayload { project = { name = "Smith St units" }, client = { name = "Bo Homes Pty" } });
+
+            var again = LookUp();
+            Assert.Equal(("Lot#12", "Bo Homes", "Ann"), (again.WebInfoData, again.jobClient, again.WhoCategories.Single().Contacts.Single().DisplayName));
+            Assert.Equal(("Smith St units", "Bo Homes Pty"), (again.Project.Name, again.Client.Name));
+            again.CustomVarData = "Engineer#Bo";
+            RalreNia.SaveProjectJobInfo(again);
+            var last = LookUp();
+            Assert.Equal(("Lot#12", "Engineer#Bo", 1), (last.WebInfoData, last.CustomVarData, last.WhoCategories.Count));
+        }
+
         // Jobs 6 and 7: the placeholders and branded HTML the Outlook step receives.
         [Fact]
         public void EmailPlaceholdersFillBothBracketStylesAndJobFieldsWinOverWebFields()
