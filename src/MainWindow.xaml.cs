@@ -256,9 +256,10 @@ namespace LittleHelper
             RalreNia.OpenFolder(folder);
         }
 
-        private void DocGenerator_BTN_Click(object sender, RoutedEventArgs e)
+        private async void DocGenerator_BTN_Click(object sender, RoutedEventArgs e)
         {
-            new DocumentGeneratorWindow(currentJobInfo) { Owner = this }.Show();
+            if (await JobAsync() is not jobInfo j) return;
+            new DocumentGeneratorWindow(j) { Owner = this }.Show();
         }
 
         private async void Form15_BTN_Click(object sender, RoutedEventArgs e)
