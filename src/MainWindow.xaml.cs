@@ -186,13 +186,22 @@ namespace LittleHelper
 
         // ---------- Phone, calendar, timesheet ----------
 
-        /// <summary>A saved phone message or note goes out as an email about the current job.</summary>
-        private void Phone_BTN_Click(object sender, RoutedEventArgs e)
+        /// <summary>A saved phone message or note goes out as an email about the job in the job box, if any.</summary>
+        private async void Phone_BTN_Click(object sender, RoutedEventArgs e)
         {
             var prompt = new PhoneMessagePrompt { Owner = this };
             prompt.ShowDialog();
             if (!prompt.toSaveOrNotToSave) return;
-            try { RalreNia.CreateEmail(new string[0], new string[0], $"{prompt.SelectedNoteType}: {currentJobInfo?.jobNumberAndJobAddress}", prompt.phoneDescription); }
+            // A job box job that is not found (jobInfo shows its message) leaves the subject without a job,
+            // so the typed note is not lost.
+            jobInfo j = null;
+            if (MainTextbox.Text.Trim() != "")
+            {
+                j = await JobAsync();
+            }
+            // The typed note is plain text: encoded, with its line breaks kept, for the HTML body.
+            string body = System.Net.WebUtility.HtmlEncode(prompt.phoneDescription).Replace("\n", "<br>");
+            try { RalreNia.CreateEmail(new string[0], new string[0], $"{prompt.SelectedNoteType}: {j?.jobNumberAndJobAddress}", body); }
             catch (Exception ex) { MessageBox.Show("Could not start the email in Outlook:\n" + ex.Message); }
         }
 
