@@ -110,14 +110,23 @@ namespace LittleHelper
         {
             if (await JobAsync() is not jobInfo j) return;
             Track("Folder_BTN");
-            RalreNia.OpenFolder(j.mainFolderPath);
+            OpenJobFolder(j.mainFolderPath);
+        }
+
+        /// <summary>RalreNia.OpenFolder returns false for a missing path and leaves the message to its caller.</summary>
+        private void OpenJobFolder(string path)
+        {
+            if (!RalreNia.OpenFolder(path))
+            {
+                MessageBox.Show("Incorrect folder path:\n" + path, "Little Helper");
+            }
         }
 
         /// <summary>Sub-folder shortcuts of the preferences and the job's own shortcuts, grouped.</summary>
         private async void Folder_BTN_MouseRightButtonUp(object sender, MouseButtonEventArgs e)
         {
             if (await JobAsync() is not jobInfo j) return;
-            WinForms.ToolStripMenuItem Item(string label, string path) => new WinForms.ToolStripMenuItem(label, null, (s, a) => { Track("Folder_BTN"); RalreNia.OpenFolder(path); });
+            WinForms.ToolStripMenuItem Item(string label, string path) => new WinForms.ToolStripMenuItem(label, null, (s, a) => { Track("Folder_BTN"); OpenJobFolder(path); });
             var nodes = App._UserPreferences.SubFolderShortcuts.Select(s => (s.Label, s.ParentGroup, Item(s.Label, Path.Combine(j.mainFolderPath, s.RelativePath))))
                 .Concat(j.ProjectShortcuts.Select(s => (s.Label, s.ParentGroup, Item(s.Label, s.FullPath)))).ToList();
             RalreNia.InjectMissingGroupHeaders(nodes);
