@@ -254,6 +254,11 @@ namespace LittleHelper
                 "Structural" => RalreNia.GetCurrentStructuralDrawings(j),
                 _ => RalreNia.GetCurrentCivilDrawings(j)
             };
+            if (j != null && path == null)
+            {
+                MessageBox.Show("No current drawings were found for job " + j.jobNumber + ".", "Little Helper");
+                return;
+            }
             if (!RalreNia.OpenFolder(path) && path != null) MessageBox.Show("Could not open " + path);
         }
 

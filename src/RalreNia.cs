@@ -1307,7 +1307,7 @@ namespace LittleHelper
             else if (jobInfo.departmentReference == "JOBS")
             {
 
-                if (jobInfo.currentDrawingsFolderPathStructural != null)
+                if (!string.IsNullOrEmpty(jobInfo.currentDrawingsFolderPathStructural))
                 {
                     // Jobs merges every top-level PDF in the structural folder, in file-system
                     // order, into a single file.
@@ -1340,7 +1340,7 @@ namespace LittleHelper
         {
             string temporaryFile = null;
 
-            if (jobInfo.currentDrawingsFolderPathCivil != null)
+            if (!string.IsNullOrEmpty(jobInfo.currentDrawingsFolderPathCivil))
             {
                 // This merges every top-level PDF in the civil folder into TempCivil.pdf, under
                 // the same fixed-name rules as the structural merge.

@@ -101,6 +101,15 @@ namespace LittleHelper.Tests
             Assert.Null(RalreNia.CombinePDFSetFiles(new string[0]));
         }
 
+        // Job 13: a job without current structural or civil drawing folders (jobInfo starts them "") has none.
+        [Fact]
+        public void CurrentDrawingsOfAJobWithoutTheirFoldersAreNone()
+        {
+            var ji = new jobInfo { jobNumber = "25509", mainFolderPath = _dir, departmentReference = "JOBS" };
+            Assert.Null(RalreNia.GetCurrentCivilDrawings(ji));
+            Assert.Null(RalreNia.GetCurrentStructuralDrawings(ji));
+        }
+
         // Job 17: chosen templates are copied into the job and their placeholders filled.
         [Fact]
         public void TemplatesAreCopiedIntoTheJobAndFilledWithoutTouchingTheTemplates()
