@@ -15,7 +15,7 @@ namespace LittleHelper.Scripts
     ///   1. Read the raw PDF bytes as Latin-1 (byte-value = char-code, safe round-trip).
     ///   2. Walk every "N 0 obj … endobj" dictionary that is not followed by a stream.
     ///   3. Replace tokens in the literal or hex string values of those fields.
-    ///   4. Drop the /AP entry on modified FreeText annotations.
+    ///   4. Drop the /AP entry on modified FreeText and Widget annotations.
     ///   5. Append a PDF incremental-update section (new objects + new xref + trailer),
     ///      leaving the original bytes untouched.
     /// </summary>
@@ -102,6 +102,11 @@ namespace LittleHelper.Scripts
                             bool dvDirty = false; int dvCount = 0;
                             newText = ReplaceHexField(newText, "/DV", tokens, ignoreCase, ref dvDirty, ref dvCount);
                         }
+
+                        // The stored appearance would still show the old value, so /AP is dropped
+                        // here too.
+                        if (newText.Contains("/AP"))
+                            newText = RemoveApEntry(newText);
 
                         changedObjects[objNum] =
                             $"{objNum} 0 obj{newText}\nendobj";

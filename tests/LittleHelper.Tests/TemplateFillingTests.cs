@@ -82,18 +82,27 @@ namespace LittleHelper.Tests
             Assert.Equal(42, sheet.Cell(3, 1).GetValue<int>());
         }
 
-        [Fact]
-        public void PdfFillsAnnotationTextByIncrementalUpdate()
+        // A FreeText annotation and a form field (Widget): the new value, and no old appearance drawn over it.
+        [Theory]
+        [InlineData("/FreeText", "/Contents")]
+        [InlineData("/Widget", "/V")]
+        public void PdfFillsAnnotationTextByIncrementalUpdateAndDropsItsOldAppearance(string subtype, string field)
         {
             string path = Path.Combine(_dir, "form.pdf");
             using (var pdf = new PdfSharp.Pdf.PdfDocument())
             {
                 var page = pdf.AddPage();
+                var look = new PdfSharp.Pdf.PdfDictionary(pdf);
+                look.CreateStream(Encoding.Latin1.GetBytes("BT (Job {JobNumber}) Tj ET"));
+                pdf.Internals.AddObject(look);
+                var appearance = new PdfSharp.Pdf.PdfDictionary(pdf);
+                appearance.Elements["/N"] = look.Reference;
                 var annot = new PdfSharp.Pdf.PdfDictionary(pdf);
                 annot.Elements["/Type"] = new PdfSharp.Pdf.PdfName("/Annot");
-                annot.Elements["/Subtype"] = new PdfSharp.Pdf.PdfName("/FreeText");
+                annot.Elements["/Subtype"] = new PdfSharp.Pdf.PdfName(subtype);
                 annot.Elements["/Rect"] = new PdfSharp.Pdf.PdfArray(pdf, new PdfSharp.Pdf.PdfInteger(50), new PdfSharp.Pdf.PdfInteger(50), new PdfSharp.Pdf.PdfInteger(300), new PdfSharp.Pdf.PdfInteger(80));
-                annot.Elements["/Contents"] = new PdfSharp.Pdf.PdfString("Job {JobNumber}");
+                annot.Elements[field] = new PdfSharp.Pdf.PdfString("Job {JobNumber}");
+                annot.Elements["/AP"] = appearance;
                 pdf.Internals.AddObject(annot);
                 page.Elements["/Annots"] = new PdfSharp.Pdf.PdfArray(pdf, annot.Reference);
                 pdf.Save(path);
@@ -104,9 +113,9 @@ namespace LittleHelper.Tests
 
             byte[] after = File.ReadAllBytes(path);
             Assert.Equal(before, after.Take(before.Length).ToArray());
-            Assert.Contains("(Job 24-118)", Encoding.Latin1.GetString(after, before.Length, after.Length - before.Length));
             using var reopened = PdfSharp.Pdf.IO.PdfReader.Open(path, PdfSharp.Pdf.IO.PdfDocumentOpenMode.Import);
-            Assert.Equal(1, reopened.PageCount);
+            var filled = reopened.Pages[0].Elements.GetArray("/Annots").Elements.GetDictionary(0);
+            Assert.Equal(("Job 24-118", false), (filled.Elements.GetString(field), filled.Elements.ContainsKey("/AP")));
         }
     }
 }
