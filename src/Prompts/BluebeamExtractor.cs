@@ -78,7 +78,7 @@ namespace LittleHelper.Prompts
 
         /// <summary>
         /// Converts the displayed ratio (e.g. 200 in "1:200") to the PDF coordinate
-        /// scale factor (0.0003527778 / ratio) and updates the live scale label.
+        /// scale factor (0.0003527778 * ratio) and updates the live scale label.
         /// </summary>
         private void UpdateScalePtsLabel()
         {
@@ -188,9 +188,9 @@ namespace LittleHelper.Prompts
                 {
                     if (detectedScale > 0 && detectedScale < 1)
                     {
-                        // This inverts RatioToScale: the detected factor divided into the same
-                        // constant gives the ratio. With a factor of 0.0003527778 / 200 the
-                        // quotient is 200.
+                        // This inverts RatioToScale: the same constant divided by the detected
+                        // factor gives 1 / ratio. With a factor of 0.0003527778 * 200 the
+                        // ratio is 200.
                         double mmPerUnit = 0.0003527778 / detectedScale;  // mm per PDF user unit
                         int ratio = RoundToCommonScale(1.0 / mmPerUnit);  // e.g. 200
                         ScaleOverrideBox.Text = ratio.ToString();
@@ -1100,6 +1100,7 @@ namespace LittleHelper.Prompts
                     Date = date,
                     Page = pageStr,
                     Vertices = points,
+                    AreaLen = MarkupRow.MeasureAreaLen(type, points),
                     TextRotation = textRotation
                 });
             }
@@ -1460,11 +1461,11 @@ namespace LittleHelper.Prompts
 
         /// <summary>
         /// Converts a display ratio (e.g. 200 for "1:200") to the PDF coordinate
-        /// scale factor (0.0003527778 / 200 ≈ 0.0000017639).
+        /// scale factor (0.0003527778 * 200 ≈ 0.0705556 m per PDF unit).
         /// </summary>
         private static double RatioToScale(double ratioDenominator)
         {
-            return 0.0003527778 / ratioDenominator;
+            return 0.0003527778 * ratioDenominator;
         }
 
         private double ReadViewportScale(string raw,

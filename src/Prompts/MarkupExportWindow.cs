@@ -46,6 +46,37 @@ namespace LittleHelper.Prompts
         /// <summary>Human-readable one-liner: point count and first/last co-ordinate.</summary>
         public string VertexSummary => PointCount == 0 ? "—"
             : $"{PointCount} pts  {Vertices[0]}…{Vertices[PointCount - 1]}";
+
+        /// <summary>
+        /// The Area/Length column: a polygon's area or a polyline's length, from its vertices in
+        /// the scaled units; blank for other types.
+        /// </summary>
+        public static string MeasureAreaLen(string type, List<MarkupPoint> vertices)
+        {
+            double sum = 0;
+            if (type == "Polygon")
+            {
+                // Shoelace formula over the closed outline.
+                for (int i = 0; i < vertices.Count; i++)
+                {
+                    MarkupPoint a = vertices[i];
+                    MarkupPoint b = vertices[(i + 1) % vertices.Count];
+                    sum += a.X * b.Y - b.X * a.Y;
+                }
+                return (Math.Abs(sum) / 2.0).ToString("F4");
+            }
+            if (type == "PolyLine")
+            {
+                for (int i = 1; i < vertices.Count; i++)
+                {
+                    double dx = vertices[i].X - vertices[i - 1].X;
+                    double dy = vertices[i].Y - vertices[i - 1].Y;
+                    sum += Math.Sqrt(dx * dx + dy * dy);
+                }
+                return sum.ToString("F4");
+            }
+            return "";
+        }
     }
 
     /// <summary>Simple wrapper for a selectable subject entry.</summary>

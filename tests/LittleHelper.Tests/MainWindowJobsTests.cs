@@ -110,6 +110,17 @@ namespace LittleHelper.Tests
             Assert.Null(RalreNia.GetCurrentStructuralDrawings(ji));
         }
 
+        // Job 14: the Area/Length column of a 100 x 50 unit polygon and polyline at 1:200 (0.0705556 m a unit), from the
+        // vertices as the extractor scales them; its reading and RatioToScale are private to the window, which cannot
+        // load here.
+        [Fact]
+        public void BluebeamPolygonAreaAndPolylineLengthAreInScaledUnits()
+        {
+            var outline = new List<Prompts.MarkupPoint> { new(0, 0), new(7.0556, 0), new(7.0556, 3.5278), new(0, 3.5278) };
+            Assert.Equal(("24.8907", "17.6390", ""), (Prompts.MarkupRow.MeasureAreaLen("Polygon", outline),
+                Prompts.MarkupRow.MeasureAreaLen("PolyLine", outline), Prompts.MarkupRow.MeasureAreaLen("Line", outline)));
+        }
+
         // Job 17: chosen templates are copied into the job and their placeholders filled.
         [Fact]
         public void TemplatesAreCopiedIntoTheJobAndFilledWithoutTouchingTheTemplates()
