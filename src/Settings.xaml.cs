@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
@@ -156,13 +155,18 @@ namespace LittleHelper
         }
         private void OnNavigate(object sender, System.Windows.Navigation.RequestNavigateEventArgs e)
         {
-            Process.Start(e.Uri.AbsoluteUri);
+            RalreNia.OpenURL(e.Uri.AbsoluteUri);
             e.Handled = true;
         }
 
         private void OpenManual_BTN_Click(object sender, RoutedEventArgs e)
         {
-            Process.Start(@"G:\\Little Helper\\Little Helper Manual and FAQ.pdf");
+            string manualPath = @"G:\\Little Helper\\Little Helper Manual and FAQ.pdf";
+            // The manual is opened through the shell, as RalreNia opens files; false means it is not there.
+            if (!RalreNia.OpenFolder(manualPath))
+            {
+                System.Windows.MessageBox.Show("Could not find the manual at " + manualPath);
+            }
         }
     }
 }
