@@ -144,6 +144,45 @@ namespace LittleHelper.Prompts
             return html.ToString().Trim();
         }
 
+        /// <summary>
+        /// Turns the HTML that PlainTextToHtml made back into the plain text for the message box:
+        /// each paragraph's lines ("<br>" as a line break) and a blank line after it, each list
+        /// item as a "•" line, and the escaped characters unescaped.
+        /// </summary>
+        private static string HtmlToPlainText(string html)
+        {
+            if (string.IsNullOrEmpty(html))
+                return string.Empty;
+
+            var plain = new System.Text.StringBuilder();
+            foreach (var rawLine in html.Replace("\r\n", "\n").Split('\n'))
+            {
+                string line = rawLine.Trim();
+                if (line.StartsWith("<p>") && line.EndsWith("</p>"))
+                {
+                    string content = line.Substring(3, line.Length - 7);
+                    plain.AppendLine(content.Replace("<br>", Environment.NewLine));
+                    plain.AppendLine();
+                }
+                else if (line.StartsWith("<li>") && line.EndsWith("</li>"))
+                {
+                    plain.AppendLine("• " + line.Substring(4, line.Length - 9));
+                }
+                else if (line == "</ul>")
+                {
+                    plain.AppendLine();
+                }
+            }
+
+            // Only the three characters PlainTextToHtml escapes are unescaped, "&amp;" last, so a
+            // typed "&lt;" comes back as itself.
+            return plain.ToString()
+                        .Replace("&lt;", "<")
+                        .Replace("&gt;", ">")
+                        .Replace("&amp;", "&")
+                        .TrimEnd();
+        }
+
         private void PlainTextCheckBox_Changed(object sender, RoutedEventArgs e)
         {
             bool plain = IsPlainText;
@@ -183,7 +222,16 @@ namespace LittleHelper.Prompts
             TO_Textbox.Text = template.to;
             CC_Textbox.Text = template.cc;
             Subject_Textbox.Text = template.subjectLine;
-            Message_Textbox.Text = template.message;
+            // A plain-text template stores the converted HTML, so its plain text goes back into
+            // the box; Update converts it again.
+            if (template.isPlainText)
+            {
+                Message_Textbox.Text = HtmlToPlainText(template.message);
+            }
+            else
+            {
+                Message_Textbox.Text = template.message;
+            }
             // Setting IsChecked raises Checked or Unchecked, so the hint, tip opacity and message
             // label follow the loaded template without a separate call.
             PlainTextCheckBox.IsChecked = template.isPlainText;
