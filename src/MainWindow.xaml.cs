@@ -110,14 +110,23 @@ namespace LittleHelper
         {
             if (await JobAsync() is not jobInfo j) return;
             Track("Folder_BTN");
-            RalreNia.OpenFolder(j.mainFolderPath);
+            OpenJobFolder(j.mainFolderPath);
+        }
+
+        /// <summary>RalreNia.OpenFolder returns false for a missing path and leaves the message to its caller.</summary>
+        private void OpenJobFolder(string path)
+        {
+            if (!RalreNia.OpenFolder(path))
+            {
+                MessageBox.Show("Incorrect folder path:\n" + path, "Little Helper");
+            }
         }
 
         /// <summary>Sub-folder shortcuts of the preferences and the job's own shortcuts, grouped.</summary>
         private async void Folder_BTN_MouseRightButtonUp(object sender, MouseButtonEventArgs e)
         {
             if (await JobAsync() is not jobInfo j) return;
-            WinForms.ToolStripMenuItem Item(string label, string path) => new WinForms.ToolStripMenuItem(label, null, (s, a) => { Track("Folder_BTN"); RalreNia.OpenFolder(path); });
+            WinForms.ToolStripMenuItem Item(string label, string path) => new WinForms.ToolStripMenuItem(label, null, (s, a) => { Track("Folder_BTN"); OpenJobFolder(path); });
             var nodes = App._UserPreferences.SubFolderShortcuts.Select(s => (s.Label, s.ParentGroup, Item(s.Label, Path.Combine(j.mainFolderPath, s.RelativePath))))
                 .Concat(j.ProjectShortcuts.Select(s => (s.Label, s.ParentGroup, Item(s.Label, s.FullPath)))).ToList();
             RalreNia.InjectMissingGroupHeaders(nodes);
@@ -202,14 +211,23 @@ namespace LittleHelper
 
         // ---------- Phone, calendar, timesheet ----------
 
-        /// <summary>A saved phone message or note goes out as an email about the current job.</summary>
-        private void Phone_BTN_Click(object sender, RoutedEventArgs e)
+        /// <summary>A saved phone message or note goes out as an email about the job in the job box, if any.</summary>
+        private async void Phone_BTN_Click(object sender, RoutedEventArgs e)
         {
             if (!ProAllowed(FeatureGate.CanUsePhone, "Phone messages")) return;
             var prompt = new PhoneMessagePrompt { Owner = this };
             prompt.ShowDialog();
             if (!prompt.toSaveOrNotToSave) return;
-            try { RalreNia.CreateEmail(new string[0], new string[0], $"{prompt.SelectedNoteType}: {currentJobInfo?.jobNumberAndJobAddress}", prompt.phoneDescription); }
+            // A job box job that is not found (jobInfo shows its message) leaves the subject without a job,
+            // so the typed note is not lost.
+            jobInfo j = null;
+            if (MainTextbox.Text.Trim() != "")
+            {
+                j = await JobAsync();
+            }
+            // The typed note is plain text: encoded, with its line breaks kept, for the HTML body.
+            string body = System.Net.WebUtility.HtmlEncode(prompt.phoneDescription).Replace("\n", "<br>");
+            try { RalreNia.CreateEmail(new string[0], new string[0], $"{prompt.SelectedNoteType}: {j?.jobNumberAndJobAddress}", body); }
             catch (Exception ex) { MessageBox.Show("Could not start the email in Outlook:\n" + ex.Message); }
         }
 
@@ -253,6 +271,11 @@ namespace LittleHelper
                 "Structural" => RalreNia.GetCurrentStructuralDrawings(j),
                 _ => RalreNia.GetCurrentCivilDrawings(j)
             };
+            if (j != null && path == null)
+            {
+                MessageBox.Show("No current drawings were found for job " + j.jobNumber + ".", "Little Helper");
+                return;
+            }
             if (!RalreNia.OpenFolder(path) && path != null) MessageBox.Show("Could not open " + path);
         }
 
@@ -273,9 +296,10 @@ namespace LittleHelper
             RalreNia.OpenFolder(folder);
         }
 
-        private void DocGenerator_BTN_Click(object sender, RoutedEventArgs e)
+        private async void DocGenerator_BTN_Click(object sender, RoutedEventArgs e)
         {
-            new DocumentGeneratorWindow(currentJobInfo) { Owner = this }.Show();
+            if (await JobAsync() is not jobInfo j) return;
+            new DocumentGeneratorWindow(j) { Owner = this }.Show();
         }
 
         private async void Form15_BTN_Click(object sender, RoutedEventArgs e)

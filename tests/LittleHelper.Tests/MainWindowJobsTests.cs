@@ -101,6 +101,26 @@ namespace LittleHelper.Tests
             Assert.Null(RalreNia.CombinePDFSetFiles(new string[0]));
         }
 
+        // Job 13: a job without current structural or civil drawing folders (jobInfo starts them "") has none.
+        [Fact]
+        public void CurrentDrawingsOfAJobWithoutTheirFoldersAreNone()
+        {
+            var ji = new jobInfo { jobNumber = "25509", mainFolderPath = _dir, departmentReference = "JOBS" };
+            Assert.Null(RalreNia.GetCurrentCivilDrawings(ji));
+            Assert.Null(RalreNia.GetCurrentStructuralDrawings(ji));
+        }
+
+        // Job 14: the Area/Length column of a 100 x 50 unit polygon and polyline at 1:200 (0.0705556 m a unit), from the
+        // vertices as the extractor scales them; its reading and RatioToScale are private to the window, which cannot
+        // load here.
+        [Fact]
+        public void BluebeamPolygonAreaAndPolylineLengthAreInScaledUnits()
+        {
+            var outline = new List<Prompts.MarkupPoint> { new(0, 0), new(7.0556, 0), new(7.0556, 3.5278), new(0, 3.5278) };
+            Assert.Equal(("24.8907", "17.6390", ""), (Prompts.MarkupRow.MeasureAreaLen("Polygon", outline),
+                Prompts.MarkupRow.MeasureAreaLen("PolyLine", outline), Prompts.MarkupRow.MeasureAreaLen("Line", outline)));
+        }
+
         // Job 17: chosen templates are copied into the job and their placeholders filled.
         [Fact]
         public void TemplatesAreCopiedIntoTheJobAndFilledWithoutTouchingTheTemplates()
@@ -167,6 +187,39 @@ namespace LittleHelper.Tests
             Assert.Equal("", RalreNia.TryReadProjectQaFolderPath(_dir, "25510"));
             File.WriteAllText(Path.Combine(_dir, "Little Helper", "25510_JobInfo.json"), "{");
             Assert.Equal("", RalreNia.TryReadProjectQaFolderPath(_dir, "25510"));
+        }
+
+        // Jobs 5, 19 and 20: a job found through the folder index gets back what was saved in its folder, and a
+        // later save keeps it. getJobInfoFromJobCode itself touches TimeSheetPrompt (a WPF window, which cannot load
+        // here), so the test takes the job as StartUpAsync leaves it and reads it back as the lookup then does.
+        [Fact]
+        public async System.Threading.Tasks.Task JobFoundByTheIndexReadsItsSavedDataBack()
+        {
+            Dir("root", "2024", "25509 Smith St");
+            var cache = new JobFolderCache(new JobFolderCache.Options { Roots = { Path.Combine(_dir, "root") }, MaxDepth = 2, CacheFilePath = Path.Combine(_dir, "cache.json") });
+            cache.BuildContainersOnly();
+            jobInfo LookUp()
+            {
+                var ji = new jobInfo { jobNumber = "25509", mainFolderPath = cache.FindOrDedupe("25509"), Valid = true };
+                RalreNia.ReadProjectJobInfo(ji);
+                return ji;
+            }
+
+            var first = LookUp();
+            first.WebInfoData = "Lot#12";
+            first.jobClient = "Bo Homes";
+            first.WhoCategories.Add(new Prompts.WhoCategory { CategoryName = "Builder", Contacts = { new Prompts.WhoContact { DisplayName = "Ann" } } });
+            RalreNia.SaveProjectJobInfo(first);
+            await DataManager.Default.SaveAsync(Path.Combine(first.mainFolderPath, "Little Helper", "25509_DeltekInfo.json"),
+                new Prompts.StructuredProjectPayload { project = { name = "Smith St units" }, client = { name = "Bo Homes Pty" } });
+
+            var again = LookUp();
+            Assert.Equal(("Lot#12", "Bo Homes", "Ann"), (again.WebInfoData, again.jobClient, again.WhoCategories.Single().Contacts.Single().DisplayName));
+            Assert.Equal(("Smith St units", "Bo Homes Pty"), (again.Project.Name, again.Client.Name));
+            again.CustomVarData = "Engineer#Bo";
+            RalreNia.SaveProjectJobInfo(again);
+            var last = LookUp();
+            Assert.Equal(("Lot#12", "Engineer#Bo", 1), (last.WebInfoData, last.CustomVarData, last.WhoCategories.Count));
         }
 
         // Jobs 6 and 7: the placeholders and branded HTML the Outlook step receives.
