@@ -613,6 +613,8 @@ namespace LittleHelper
                             ji.currentFolderPath = ResolveUnderMain(ji.mainFolderPath, prefs.CurrentSubPath);
                         if (string.IsNullOrWhiteSpace(ji.markupsFolderPath))
                             ji.markupsFolderPath = ResolveUnderMain(ji.mainFolderPath, prefs.MarkupsSubPath);
+                        if (string.IsNullOrWhiteSpace(ji.IssuedFolderPath))
+                            ji.IssuedFolderPath = ResolveUnderMain(ji.mainFolderPath, prefs.IssuedSubPath);
                         if (string.IsNullOrWhiteSpace(ji.QAFolderPath))
                             ji.QAFolderPath = ResolveUnderMain(ji.mainFolderPath, prefs.QASubPath);
                         if (string.IsNullOrWhiteSpace(ji.constructionFolderPath))

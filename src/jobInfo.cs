@@ -285,6 +285,7 @@ namespace LittleHelper
             currentFolderPath = ResolveUnderMain(mainFolderPath, userPreferences?.CurrentSubPath);
 
             markupsFolderPath = ResolveUnderMain(mainFolderPath, userPreferences?.MarkupsSubPath);
+            IssuedFolderPath = ResolveUnderMain(mainFolderPath, userPreferences?.IssuedSubPath);
             QAFolderPath = ResolveUnderMain(mainFolderPath, userPreferences?.QASubPath);
             constructionFolderPath = ResolveUnderMain(mainFolderPath, userPreferences?.ConstructionSubPath);
             incomingFolderPath = ResolveUnderMain(mainFolderPath, userPreferences?.IncomingFolderPath);

@@ -7,13 +7,14 @@ using System.Windows;
 namespace LittleHelper.Prompts
 {
     /// <summary>
-    /// The "Settings and account" tab: company profile, manual backups and integrity checks, the Form 15
-    /// tree text, and the signed-in account with its plan, devices and subscription.
+    /// The "Settings and account" tab: company profile, manual backups and integrity checks, the job folder
+    /// paths, the Form 15 tree text, and the signed-in account with its plan, devices and subscription.
     /// </summary>
     public partial class TimeSheetPrompt
     {
         private async void AccountTab_Loaded(object sender, RoutedEventArgs e)
         {
+            ShowFolderPrefs();
             ShowAccount();
             await LoadDevicesAsync(false);
         }
@@ -43,6 +44,55 @@ namespace LittleHelper.Prompts
             bool entries = App._SaveAndLoadHandler.VerifyEntriesIntegrity(App.entriesSaveLocation);
             MessageBox.Show($"Preferences file: {(prefs ? "OK" : "missing or damaged")}\nEntries file: {(entries ? "OK" : "missing or damaged")}",
                 "Integrity Check", MessageBoxButton.OK, prefs && entries ? MessageBoxImage.Information : MessageBoxImage.Warning);
+        }
+
+        /// <summary>
+        /// Fills the folder path boxes from the preferences.
+        /// </summary>
+        private void ShowFolderPrefs()
+        {
+            var prefs = App._UserPreferences;
+            ConstructionSubPathBox.Text = prefs.ConstructionSubPath;
+            CorrespondenceSubPathBox.Text = prefs.CorrespondenceSubPath;
+            IssuedSubPathBox.Text = prefs.IssuedSubPath;
+            MarkupsSubPathBox.Text = prefs.MarkupsSubPath;
+            IncomingFolderPathBox.Text = prefs.IncomingFolderPath;
+            QAPathBox.Text = prefs.QASubPath;
+        }
+
+        /// <summary>
+        /// Saves a folder path box when it loses focus. All the folder boxes share this handler, so it
+        /// tells the box from the sender.
+        /// </summary>
+        private void updateFolderPref(object sender, RoutedEventArgs e)
+        {
+            var prefs = App._UserPreferences;
+            string value = ((System.Windows.Controls.TextBox)sender).Text;
+            if (sender == ConstructionSubPathBox)
+            {
+                prefs.ConstructionSubPath = value;
+            }
+            else if (sender == CorrespondenceSubPathBox)
+            {
+                prefs.CorrespondenceSubPath = value;
+            }
+            else if (sender == IssuedSubPathBox)
+            {
+                prefs.IssuedSubPath = value;
+            }
+            else if (sender == MarkupsSubPathBox)
+            {
+                prefs.MarkupsSubPath = value;
+            }
+            else if (sender == IncomingFolderPathBox)
+            {
+                prefs.IncomingFolderPath = value;
+            }
+            else if (sender == QAPathBox)
+            {
+                prefs.QASubPath = value;
+            }
+            App._SaveAndLoadHandler.SaveUserPreferences();
         }
 
         private void MassEdit_Click(object sender, RoutedEventArgs e)

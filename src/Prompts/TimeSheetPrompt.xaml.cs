@@ -724,12 +724,6 @@ namespace LittleHelper.Prompts
         internal Button UpdatePresets_BTN;
         internal Border Overlay_Presets;
         internal TextBlock NavAnchor_FolderPaths;
-        internal TextBox ConstructionSubPathBox;
-        internal TextBox CorrespondenceSubPathBox;
-        internal TextBox IssuedSubPathBox;
-        internal TextBox MarkupsSubPathBox;
-        internal TextBox IncomingFolderPathBox;
-        internal TextBox QAPathBox;
         internal Border Overlay_FolderPaths;
         internal DataGrid ProjectShortcutPresetsGrid;
         internal TextBox NewPresetLabelBox;
