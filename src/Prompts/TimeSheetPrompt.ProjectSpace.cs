@@ -181,6 +181,30 @@ namespace LittleHelper.Prompts
             return false;
         }
 
+        /// <summary>
+        /// Adds a phase of the typed description to the forecast of the loaded job's company project.
+        /// </summary>
+        private void PS_AddPhase_Click(object sender, RoutedEventArgs e)
+        {
+            if (!NeedJob("Add phase")) return;
+            string description = PS_NewPhase_TB.Text.Trim();
+            if (Repo == null || _psProject == null || description == "")
+            {
+                MessageBox.Show(Repo == null ? "No company database linked." : _psProject == null ? "This job is not in the company database." : "Type the phase's description.", "Add phase");
+                return;
+            }
+            if (_psForecast == null)
+            {
+                _psForecast = new ForecastData();
+            }
+            _psForecast.Phases.Add(new ForecastPhase { Description = description });
+            var detail = JObject.Parse(_psProject.DetailJson ?? "{}");
+            detail["Forecast"] = JToken.FromObject(_psForecast);
+            Repo.UpdateProjectDetailJson(_psProject.Id, detail.ToString(Formatting.None));
+            PS_NewPhase_TB.Text = "";
+            RefreshProjectSpace();
+        }
+
         private void PS_AddGate_Click(object sender, RoutedEventArgs e)
         {
             if (!NeedPhase("Design gate")) return;
