@@ -1,5 +1,6 @@
 using LittleHelper.Data;
 using LittleHelper.Scripts;
+using LittleHelper.Services;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
@@ -208,7 +209,15 @@ namespace LittleHelper.Prompts
         private void PS_AddGate_Click(object sender, RoutedEventArgs e)
         {
             if (!NeedPhase("Design gate")) return;
-            var reviewers = Repo.GetResources().Select(r => new AssigneeOption { ResourceId = r.Id, ResourceName = r.Name, ResourceEmail = r.Email }).ToList();
+            // The team members with their team, as the Teams tab's assign offers them, so the review is filed
+            // under the reviewer's team; someone in no team picks from every team.
+            var teams = TeamService.GetTeamsForResource(TeamDbFolder, MyId);
+            if (teams.Count == 0)
+            {
+                teams = TeamService.GetAllTeams(TeamDbFolder);
+            }
+            var reviewers = teams.SelectMany(t => TeamService.GetTeamMembers(TeamDbFolder, t.TeamId)
+                .Select(m => new AssigneeOption { ResourceId = m.ResourceId, ResourceName = m.ToString(), ResourceEmail = m.ResourceEmail ?? "", TeamId = t.TeamId, TeamName = t.TeamName })).ToList();
             var win = new DesignGatePrompt(reviewers) { Owner = this };
             if (win.ShowDialog() != true) return;
             ((ForecastPhase)PS_Phase_CMB.SelectedItem).Gates.Add(win.Gate);
