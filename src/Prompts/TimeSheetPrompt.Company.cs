@@ -295,7 +295,10 @@ namespace LittleHelper.Prompts
                 Repo.UpsertCompany(company);
                 string contactName = Proposal_ContactName_TB.Text.Trim();
                 var contact = Proposal_ContactName_TB.Tag as ContactRecord;
-                if (contact == null || contact.Name != contactName) contact = contactName == "" ? null : new ContactRecord { Name = contactName };
+                // A contact not picked is the company's contact of that name when it has one, so saving an opened
+                // project adds no second contact of the same name.
+                if (contact == null || contact.Name != contactName) contact = contactName == "" ? null
+                    : Repo.GetContactsForCompany(company.Id).FirstOrDefault(c => c.Name == contactName) ?? new ContactRecord { Name = contactName };
                 if (contact != null)
                 {
                     contact.CompanyId = company.Id;
