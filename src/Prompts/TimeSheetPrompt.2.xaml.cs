@@ -209,6 +209,9 @@ namespace LittleHelper.Prompts
             _allTags = new List<CompanyTag>();
 
             Company_DbEditor_Grid.Visibility = System.Windows.Visibility.Collapsed;
+            // With no database behind it the project list is replaced by the company gate, as the tab shows it
+            // when no database is linked.
+            ShowCompanyGate();
             App._SaveAndLoadHandler.SaveUserPreferences();
             System.Windows.MessageBox.Show(
                 "Company unlinked. Reopen the Company tab to set up again.",
