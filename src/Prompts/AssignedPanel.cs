@@ -23,7 +23,10 @@ namespace LittleHelper.Prompts
             InitializeComponent();
         }
 
-        /// <summary>Loads the lists of every team the user is in, then marks the inbox seen.</summary>
+        /// <summary>
+        /// Loads the lists of every team, not only the user's: someone in no team may assign to any team's
+        /// member, and the badge counts across all teams. Then marks the inbox seen.
+        /// </summary>
         public void Load(string dbFolder, string myResourceId)
         {
             _dbFolder = dbFolder;
@@ -32,7 +35,7 @@ namespace LittleHelper.Prompts
             var outbox = new List<TeamAssignmentRecord>();
             var returned = new List<TeamAssignmentRecord>();
             var withdrawn = new List<TeamAssignmentRecord>();
-            foreach (var team in TeamService.GetTeamsForResource(dbFolder, myResourceId))
+            foreach (var team in TeamService.GetAllTeams(dbFolder))
             {
                 inbox.AddRange(TeamService.LoadInbox(dbFolder, team.TeamId, myResourceId));
                 outbox.AddRange(TeamService.LoadOutboxPending(dbFolder, team.TeamId, myResourceId));
