@@ -922,13 +922,13 @@ namespace LittleHelper.Data
         }
 
         /// <summary>
-        /// All resources, ordered by name.
+        /// The active resources (not deleted in the Company tab), ordered by name.
         /// </summary>
         public List<ResourceRecord> GetResources()
         {
             using (var conn = OpenConnection())
                 return conn.Query<ResourceRecord>(
-                    "SELECT * FROM Resources ORDER BY Name").AsList();
+                    "SELECT * FROM Resources WHERE IsActive = 1 ORDER BY Name").AsList();
         }
 
         // ---- Helpers ----

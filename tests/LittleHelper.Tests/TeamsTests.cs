@@ -1,3 +1,4 @@
+using LittleHelper.Data;
 using LittleHelper.Scripts;
 using LittleHelper.Services;
 using System;
@@ -33,6 +34,16 @@ namespace LittleHelper.Tests
             Assert.Equal("BOB", members[0].ResourceName);
             Assert.False(TeamService.IsMember(db.Path, team.TeamId, "cat"));
             Assert.Equal("Azure", TeamService.GetTeamsForResource(db.Path, "bob").Single().TeamName);
+        }
+
+        // AddEditTeamWindow offers the resources of TeamRepository: one deleted in the Company tab is left out.
+        [Fact]
+        public void TeamEditorOffersOnlyActiveResources()
+        {
+            using var db = new CompanyDbFolder();
+            TeamWith(db, "ann", "bob");
+            db.Repo.DeleteResource("bob");
+            Assert.Equal(new[] { "ann" }, new TeamRepository(db.Path).GetResources().Select(r => r.Id));
         }
 
         [Theory]
