@@ -48,6 +48,43 @@ namespace LittleHelper.Prompts
         #region Apply folder template
 
         /// <summary>
+        /// Offers the sub-folders of the preferences' project folder template path as templates and
+        /// merges the chosen one into the loaded job's main folder.
+        /// </summary>
+        private void LoadFolderTemplate_Click(object sender, System.Windows.RoutedEventArgs e)
+        {
+            if (!NeedJob("Load Folder Template")) return;
+            string templateRoot = App._UserPreferences.ProjectFolderTemplatePath;
+            if (string.IsNullOrWhiteSpace(templateRoot) || !Directory.Exists(templateRoot))
+            {
+                System.Windows.MessageBox.Show("Set the project folder templates path in Settings first.", "Load Folder Template",
+                    System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning);
+                return;
+            }
+
+            var templates = new List<string>();
+            foreach (var dir in Directory.GetDirectories(templateRoot))
+            {
+                templates.Add(System.IO.Path.GetFileName(dir));
+            }
+
+            string? chosen = ShowTemplatePicker(templates, _currentJobInfo.mainFolderPath);
+            if (chosen == null) return;
+
+            try
+            {
+                RalreNia.CopyDirectory(System.IO.Path.Combine(templateRoot, chosen), _currentJobInfo.mainFolderPath, true);
+                System.Windows.MessageBox.Show($"Template \"{chosen}\" merged into the job folder.", "Load Folder Template",
+                    System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Information);
+            }
+            catch (Exception ex)
+            {
+                System.Windows.MessageBox.Show("Failed to load the folder template:\n" + ex.Message,
+                    "Error", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
+            }
+        }
+
+        /// <summary>
         /// Modal picker that lists the given templates so the user can choose
         /// which one to merge into the target folder.
         /// Returns the chosen template, or null if cancelled.

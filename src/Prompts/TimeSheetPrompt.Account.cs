@@ -58,6 +58,7 @@ namespace LittleHelper.Prompts
             MarkupsSubPathBox.Text = prefs.MarkupsSubPath;
             IncomingFolderPathBox.Text = prefs.IncomingFolderPath;
             QAPathBox.Text = prefs.QASubPath;
+            ProjectFolderTemplatePathBox.Text = prefs.ProjectFolderTemplatePath;
         }
 
         /// <summary>
@@ -91,6 +92,10 @@ namespace LittleHelper.Prompts
             else if (sender == QAPathBox)
             {
                 prefs.QASubPath = value;
+            }
+            else if (sender == ProjectFolderTemplatePathBox)
+            {
+                prefs.ProjectFolderTemplatePath = value;
             }
             App._SaveAndLoadHandler.SaveUserPreferences();
         }

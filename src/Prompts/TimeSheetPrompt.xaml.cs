@@ -814,7 +814,6 @@ namespace LittleHelper.Prompts
         internal Border Overlay_ContactInfo;
         internal TextBox TemplateFolderPathBox;
         internal Border Overlay_TemplateFolder;
-        internal TextBox ProjectFolderTemplatePathBox;
         internal Button OpenManual_BTN;
 
         // ── Account tab ───────────────────────────────────────────────────────
