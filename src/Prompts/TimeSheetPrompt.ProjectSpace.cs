@@ -1,5 +1,6 @@
 using LittleHelper.Data;
 using LittleHelper.Scripts;
+using LittleHelper.Services;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
@@ -181,10 +182,42 @@ namespace LittleHelper.Prompts
             return false;
         }
 
+        /// <summary>
+        /// Adds a phase of the typed description to the forecast of the loaded job's company project.
+        /// </summary>
+        private void PS_AddPhase_Click(object sender, RoutedEventArgs e)
+        {
+            if (!NeedJob("Add phase")) return;
+            string description = PS_NewPhase_TB.Text.Trim();
+            if (Repo == null || _psProject == null || description == "")
+            {
+                MessageBox.Show(Repo == null ? "No company database linked." : _psProject == null ? "This job is not in the company database." : "Type the phase's description.", "Add phase");
+                return;
+            }
+            if (_psForecast == null)
+            {
+                _psForecast = new ForecastData();
+            }
+            _psForecast.Phases.Add(new ForecastPhase { Description = description });
+            var detail = JObject.Parse(_psProject.DetailJson ?? "{}");
+            detail["Forecast"] = JToken.FromObject(_psForecast);
+            Repo.UpdateProjectDetailJson(_psProject.Id, detail.ToString(Formatting.None));
+            PS_NewPhase_TB.Text = "";
+            RefreshProjectSpace();
+        }
+
         private void PS_AddGate_Click(object sender, RoutedEventArgs e)
         {
             if (!NeedPhase("Design gate")) return;
-            var reviewers = Repo.GetResources().Select(r => new AssigneeOption { ResourceId = r.Id, ResourceName = r.Name, ResourceEmail = r.Email }).ToList();
+            // The team members with their team, as the Teams tab's assign offers them, so the review is filed
+            // under the reviewer's team; someone in no team picks from every team.
+            var teams = TeamService.GetTeamsForResource(TeamDbFolder, MyId);
+            if (teams.Count == 0)
+            {
+                teams = TeamService.GetAllTeams(TeamDbFolder);
+            }
+            var reviewers = teams.SelectMany(t => TeamService.GetTeamMembers(TeamDbFolder, t.TeamId)
+                .Select(m => new AssigneeOption { ResourceId = m.ResourceId, ResourceName = m.ToString(), ResourceEmail = m.ResourceEmail ?? "", TeamId = t.TeamId, TeamName = t.TeamName })).ToList();
             var win = new DesignGatePrompt(reviewers) { Owner = this };
             if (win.ShowDialog() != true) return;
             ((ForecastPhase)PS_Phase_CMB.SelectedItem).Gates.Add(win.Gate);

@@ -724,12 +724,6 @@ namespace LittleHelper.Prompts
         internal Button UpdatePresets_BTN;
         internal Border Overlay_Presets;
         internal TextBlock NavAnchor_FolderPaths;
-        internal TextBox ConstructionSubPathBox;
-        internal TextBox CorrespondenceSubPathBox;
-        internal TextBox IssuedSubPathBox;
-        internal TextBox MarkupsSubPathBox;
-        internal TextBox IncomingFolderPathBox;
-        internal TextBox QAPathBox;
         internal Border Overlay_FolderPaths;
         internal DataGrid ProjectShortcutPresetsGrid;
         internal TextBox NewPresetLabelBox;
@@ -820,7 +814,6 @@ namespace LittleHelper.Prompts
         internal Border Overlay_ContactInfo;
         internal TextBox TemplateFolderPathBox;
         internal Border Overlay_TemplateFolder;
-        internal TextBox ProjectFolderTemplatePathBox;
         internal Button OpenManual_BTN;
 
         // ── Account tab ───────────────────────────────────────────────────────
