@@ -189,9 +189,19 @@ namespace LittleHelper.Prompts
         {
             if (!NeedJob("Add phase")) return;
             string description = PS_NewPhase_TB.Text.Trim();
-            if (Repo == null || _psProject == null || description == "")
+            if (Repo == null)
             {
-                MessageBox.Show(Repo == null ? "No company database linked." : _psProject == null ? "This job is not in the company database." : "Type the phase's description.", "Add phase");
+                MessageBox.Show("No company database linked.", "Add phase");
+                return;
+            }
+            if (_psProject == null)
+            {
+                MessageBox.Show("This job is not in the company database.", "Add phase");
+                return;
+            }
+            if (description == "")
+            {
+                MessageBox.Show("Type the phase's description.", "Add phase");
                 return;
             }
             if (_psForecast == null)
