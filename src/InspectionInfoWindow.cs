@@ -59,12 +59,16 @@ namespace LittleHelper
 
         private void Button_Click_2(object sender, RoutedEventArgs e)
         {
-            // A null result means no combined PDF was produced, so the label stays blank and the
+            // A null result means no combined PDF was produced, so the label is cleared and the
             // earlier value is replaced with null.
             this.inspectionDrawings = RalreNia.CombinePDFWithStartAtFolder(this.jobInfoRefference);
             if (this.inspectionDrawings != null)
             {
                 this.inspecDrawingLoadedTB.Text = "Loaded";
+            }
+            else
+            {
+                this.inspecDrawingLoadedTB.Text = "";
             }
         }
 
