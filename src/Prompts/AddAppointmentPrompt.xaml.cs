@@ -41,11 +41,12 @@ namespace LittleHelper.Prompts
         private void createBTN_Click(object sender, RoutedEventArgs e)
         {
 
+            if (DateTimeInput.Value == null) return;
+
             // Starts or attaches to Outlook through COM; this throws if Outlook is not installed.
             var calendarApp = new Microsoft.Office.Interop.Outlook.Application();
             var appointment = (AppointmentItem)calendarApp.CreateItem(OlItemType.olAppointmentItem);
-            // Value.Value throws if the picker has been cleared, since the nullable date is read
-            // without a check.
+            // The picker's date is known to be set here, as a cleared picker returns above.
             appointment.Subject = "() " + DateTimeInput.Value.Value.ToString("hh:mm tt") +
                                              " (" + ScopeInput.Text + ") " + JobNumberInput.Text
                                              + " (" + System.Environment.UserName + ")"
