@@ -161,11 +161,11 @@ namespace LittleHelper.Prompts {
             }
 
             try {
-                // Trailing separators are removed first so "X:\Jobs\" and "X:\Jobs" compare the
-                // same. GetFullPath can throw on illegal characters, which the catch below turns
+                // Trailing separators are removed from the full path so "X:\Jobs\" and "X:\Jobs"
+                // compare the same. GetFullPath can throw on illegal characters, which the catch below turns
                 // into an error message.
-                string root = Path.GetFullPath(rootFolder.TrimEnd('\\', '/'));
-                string example = Path.GetFullPath(exampleJobFolder.TrimEnd('\\', '/'));
+                string root = Path.GetFullPath(rootFolder).TrimEnd('\\', '/');
+                string example = Path.GetFullPath(exampleJobFolder).TrimEnd('\\', '/');
 
                 // A plain prefix test alone would accept "X:\Jobs2\A" under "X:\Jobs", so the
                 // character just after the root must be a separator. The root may itself end in a
