@@ -85,6 +85,7 @@ namespace LittleHelper.Prompts {
         private readonly ObservableCollection<MasterStatusViewModel> _statuses = new();
         private readonly ObservableCollection<TeamMemberViewModel> _members = new();
         private List<ResourceRecord> _allResources = new();
+        private bool _loadFailed;
 
         public AddEditTeamWindow(TeamRecord team) {
             InitializeComponent();
@@ -144,6 +145,7 @@ namespace LittleHelper.Prompts {
                     });
                 }
             } catch (Exception ex) {
+                _loadFailed = true;
                 txtStatus.Text = "Could not load team: " + ex.Message;
             }
         }
@@ -248,6 +250,11 @@ namespace LittleHelper.Prompts {
             if (string.IsNullOrWhiteSpace(teamName)) {
                 txtStatus.Text = "Please enter a team name.";
                 MainTabControl.SelectedIndex = 0;
+                return;
+            }
+
+            if (_loadFailed) {
+                txtStatus.Text = "The team could not be loaded, so it cannot be saved.";
                 return;
             }
 
