@@ -198,7 +198,9 @@ namespace LittleHelper.Prompts
                 // In gate mode the team and recipient come from the gate and skip the picker
                 // checks; _gateReviewer is set by the constructor except when it returned early
                 // for missing setup.
-                recipient = _gateReviewer!;
+                if (_gateReviewer == null)
+                { txtStatus.Text = "You need to set up the company database and identify yourself (\"Who are you?\") before assigning tasks."; return; }
+                recipient = _gateReviewer;
             }
             else
             {
