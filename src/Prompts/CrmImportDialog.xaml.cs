@@ -306,7 +306,7 @@ namespace LittleHelper.Prompts
                 string clientInfo = mail.PropertyAccessor.GetProperty(PR_TRANSPORT_MESSAGE_HEADERS) as string ?? "";
                 // Pattern: "From: Name <email@domain.tld>" or bare email
                 var match = System.Text.RegularExpressions.Regex.Match(clientInfo,
-                    @"^From:\s*.+?<?([A-Za-z0-9._%+\-]+@[A-Za-z0-9.\-]+\.[A-Za-z]{2,})>?",
+                    @"^From:\s*.*?<?([A-Za-z0-9._%+\-]+@[A-Za-z0-9.\-]+\.[A-Za-z]{2,})>?",
                     System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.Multiline);
                 if (match.Success)
                     return match.Groups[1].Value.Trim();
