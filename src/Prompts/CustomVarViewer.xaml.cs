@@ -121,7 +121,7 @@ namespace LittleHelper.Prompts
 
             // Pick up description + default value from the global definitions if we know this name.
             var def = App._UserPreferences?.CustomVarDefinitions?
-                .FirstOrDefault(d => d.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
+                .FirstOrDefault(d => string.Equals(d.Name, name, StringComparison.OrdinalIgnoreCase));
 
             var row = new CustomVarRow
             {
