@@ -278,7 +278,7 @@ namespace LittleHelper.Prompts
                 // The current culture is the fallback, for inputs such as "1234,50" where that
                 // culture uses a comma. An unparseable value gives null rather than zero.
                 if (decimal.TryParse(raw,
-                        System.Globalization.NumberStyles.Any,
+                        System.Globalization.NumberStyles.Any & ~System.Globalization.NumberStyles.AllowThousands,
                         System.Globalization.CultureInfo.InvariantCulture,
                         out var d))
                     return d;
