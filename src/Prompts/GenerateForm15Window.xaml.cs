@@ -29,6 +29,7 @@ namespace LittleHelper.Prompts
 
         // Engine used for OCR – created once
         private TesseractEngine _ocrEngine;
+        private Task _ocrTask = Task.CompletedTask;
 
         // Middle-button panning state
         private bool _isMiddlePanning;
@@ -39,6 +40,7 @@ namespace LittleHelper.Prompts
         // ---------------- PDF PREVIEW STATE ----------------
         private PdfDocument? _pdf;
         private string? _currentPdfPath;
+        private Task _renderTask = Task.CompletedTask;
 
         // existing scaffolding / helpers you wrote for preview + drag-rect regions...
         private bool _isDragging;
@@ -159,7 +161,7 @@ namespace LittleHelper.Prompts
             if (string.IsNullOrWhiteSpace(ExistingScopeBox.Text) && string.IsNullOrWhiteSpace(ExistingStandardsBox.Text))
             {
                 _scope15Dirty = false;
-                _scope12Dirty = false;
+                _scope12Dirty = !string.IsNullOrWhiteSpace(ExistingScopeBox12.Text);
                 _standardsDirty = false;
                 UpdateGeneratedTextFromSelection();
             }
@@ -219,6 +221,7 @@ namespace LittleHelper.Prompts
             if (selected == null || !File.Exists(selected))
             {
                 SelectedFileLabel.Text = "";
+                _currentPdfPath = null;
                 ClearPreview();
                 return;
             }
@@ -243,40 +246,43 @@ namespace LittleHelper.Prompts
             // layout.
             Dispatcher.BeginInvoke(new Action(SyncCanvasSize));
 
-            _pdf?.Dispose();
+            var old = _pdf;
             _pdf = null;
+            // The document is disposed once its running render has finished with it.
+            if (old != null) _renderTask.ContinueWith(_ => old.Dispose());
         }
 
         private async Task LoadPdfAndRenderAsync(string path)
         {
             try
             {
-                // Clearing first disposes any previous document before loading the next, so only
-                // one PdfDocument is open for preview.
+                // Clearing first releases any previous document before loading the next; it is
+                // disposed once its running render finishes.
                 ClearPreview();
                 _pdf = PdfDocument.Load(path);
+                var doc = _pdf;
 
                 // ----------------------------
                 // THUMBNAILS (run off UI thread)
                 // ----------------------------
-                await Task.Run(() =>
+                _renderTask = Task.Run(() =>
                 {
-                    // _pdf is read on the worker thread here. It must not be replaced or disposed
-                    // until this task finishes, and ClearPreview disposes it.
-                    int pageCount = _pdf.PageCount;
+                    // doc is read on the worker thread here. ClearPreview defers disposing it
+                    // until this task finishes.
+                    int pageCount = doc.PageCount;
 
                     var items = new PdfThumbItem[pageCount];
 
                     for (int i = 0; i < pageCount; i++)
                     {
-                        var sizePt = _pdf.PageSizes[i];
+                        var sizePt = doc.PageSizes[i];
 
                         const int thumbW = 180;
                         // The thumbnail height keeps the page aspect ratio at a fixed width of
                         // 180. An A4 portrait page of 595 x 842 pt gives 180 x 255 px.
                         int thumbH = (int)Math.Round((sizePt.Height / sizePt.Width) * thumbW);
 
-                        using var bmp = RenderPageToBitmap(_pdf, i, thumbW, thumbH, 96);
+                        using var bmp = RenderPageToBitmap(doc, i, thumbW, thumbH, 96);
                         var bs = ToBitmapSource(bmp);
 
                         items[i] = new PdfThumbItem
@@ -290,11 +296,14 @@ namespace LittleHelper.Prompts
                     // Push into UI collection on UI thread
                     Dispatcher.Invoke(() =>
                     {
+                        if (_pdf != doc) return;
                         _thumbItems.Clear();
                         foreach (var it in items)
                             _thumbItems.Add(it);
                     });
                 });
+                await _renderTask;
+                if (_pdf != doc) return;
 
                 // ----------------------------
                 // LARGE PREVIEW: UI thread
@@ -317,22 +326,28 @@ namespace LittleHelper.Prompts
 
         private async Task ShowBigPreviewAsync(int pageIndex)
         {
-            if (_pdf == null) return;
+            var doc = _pdf;
+            if (doc == null) return;
 
             try
             {
-                var bs = await Task.Run(() =>
+                // doc is read on the worker thread here. ClearPreview defers disposing it until
+                // this render finishes.
+                var render = Task.Run(() =>
                 {
-                    var pageSize = _pdf.PageSizes[pageIndex];
+                    var pageSize = doc.PageSizes[pageIndex];
                     const double dpi = 110.0;
 
                     // Points are 1/72 inch. At 110 dpi an A4 page becomes 909 x 1286 px.
                     int w = (int)Math.Round(pageSize.Width / 72.0 * dpi);
                     int h = (int)Math.Round(pageSize.Height / 72.0 * dpi);
 
-                    using var bmp = RenderPageToBitmap(_pdf, pageIndex, w, h, 110);
+                    using var bmp = RenderPageToBitmap(doc, pageIndex, w, h, 110);
                     return ToBitmapSource(bmp);
                 });
+                _renderTask = render;
+                var bs = await render;
+                if (_pdf != doc) return;
 
                 BigPreviewImage.Source = bs;
 
@@ -841,10 +856,13 @@ namespace LittleHelper.Prompts
         protected override void OnClosed(EventArgs e)
         {
             base.OnClosed(e);
-            // The engine holds native memory and is released when the window closes. A later OCR
-            // call would create a new one.
-            _ocrEngine?.Dispose();
-            _ocrEngine = null;
+            // The engine holds native memory and is released when the window closes, once any
+            // running OCR has finished with it. A later OCR call would create a new one.
+            _ocrTask.ContinueWith(_ =>
+            {
+                _ocrEngine?.Dispose();
+                _ocrEngine = null;
+            });
         }
 
         /// <summary>
@@ -1101,10 +1119,12 @@ namespace LittleHelper.Prompts
 
                 // Run OCR on a background thread.
                 // IMPORTANT: PdfiumViewer/PdfDocument objects are used INSIDE the task only.
-                string finalReferencedDoc = await Task.Run(() =>
+                var ocrTask = Task.Run(() =>
                 {
                     return BuildFinalReferencedDocString(pdfs, progress);
                 });
+                _ocrTask = ocrTask;
+                string finalReferencedDoc = await ocrTask;
 
                 // Append result to the ACTIVE REF DOC TAB
                 var tb = GetSelectedRefDocTextBox();
