@@ -486,7 +486,7 @@ namespace LittleHelper.Prompts
         /// Group 1 is exactly 6 or 8 digits, and any run of separators is then skipped before the
         /// scope. A 7-digit prefix does not match this way.
         /// </summary>
-        private static readonly Regex DatedFolderRegex = new Regex(@"^(\d{6}|\d{8})[-_\s]*(.+)$");
+        private static readonly Regex DatedFolderRegex = new Regex(@"^(\d{8}|\d{6})[-_\s]*(.+)$");
 
         /// <summary>Yields yyMMdd (6-digit) or yyyyMMdd (8-digit) → a concrete date.</summary>
         private static bool TryParseDatePrefix(string digits, out DateTime date)
