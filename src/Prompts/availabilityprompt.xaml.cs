@@ -75,7 +75,7 @@ namespace LittleHelper.Prompts
 
             // At 96 DPI, one pixel equals one device-independent unit, so layout sizes map
             // straight to pixels.
-            var rtb = new System.Windows.Media.Imaging.RenderTargetBitmap(pixelWidth, 160, 96, 96, System.Windows.Media.PixelFormats.Pbgra32);
+            var rtb = new System.Windows.Media.Imaging.RenderTargetBitmap(pixelWidth, (int)Math.Ceiling(height), 96, 96, System.Windows.Media.PixelFormats.Pbgra32);
 
             var dv = new System.Windows.Media.DrawingVisual();
             using (var ctx = dv.RenderOpen())
@@ -87,11 +87,11 @@ namespace LittleHelper.Prompts
                     AlignmentY = System.Windows.Media.AlignmentY.Top
                 };
 
-                // This translation cancels the rectangle's offset, so the brush content starts at
-                // the bitmap origin.
+                // This translation shifts the brush content by the offset, so the region at the
+                // offset starts at the bitmap origin.
                 ctx.PushTransform(new System.Windows.Media.TranslateTransform(-offsetX, -offsetY));
 
-                ctx.DrawRectangle(vb, null, new System.Windows.Rect(offsetX, offsetY, element.RenderSize.Width, element.RenderSize.Height));
+                ctx.DrawRectangle(vb, null, new System.Windows.Rect(0, 0, element.RenderSize.Width, element.RenderSize.Height));
                 ctx.Pop();
             }
 
