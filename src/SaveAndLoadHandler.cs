@@ -31,6 +31,7 @@ namespace LittleHelper
 
         public void SaveUserPreferences()
         {
+            bool mainOverwritten = false;
             try
             {
                 Directory.CreateDirectory(App.UserInfoFolderLocation);
@@ -87,6 +88,7 @@ namespace LittleHelper
                 }
 
                 // Copy temp file to main location
+                mainOverwritten = true;
                 File.Copy(tempPath, mainPath, overwrite: true);
 
                 // Final verification
@@ -108,9 +110,8 @@ namespace LittleHelper
                 // Show user-friendly message
                 string backupPath = Path.Combine(App.UserInfoFolderLocation, USER_PREFS_FILENAME) + BACKUP_SUFFIX;
 
-                // Recovery copies the backup over main whichever step failed, including failures
-                // before main was touched.
-                if (File.Exists(backupPath))
+                // Recovery copies the backup over main only when main was already being overwritten.
+                if (mainOverwritten && File.Exists(backupPath))
                 {
                     try
                     {
@@ -385,6 +386,7 @@ namespace LittleHelper
 
         public void SaveUserEntries(string saveLocation)
         {
+            bool mainOverwritten = false;
             try
             {
                 // The guard comes first so that a session where loading was refused never writes,
@@ -456,6 +458,7 @@ namespace LittleHelper
                 }
 
                 // Copy temp file to main location
+                mainOverwritten = true;
                 File.Copy(tempPath, mainPath, overwrite: true);
 
                 // Final verification
@@ -477,9 +480,8 @@ namespace LittleHelper
                 // Show user-friendly message
                 string backupPath = Path.Combine(saveLocation, USER_ENTRIES_FILENAME) + BACKUP_SUFFIX;
 
-                // If the failure was before main changed, this still overwrites main with the
-                // older backup.
-                if (File.Exists(backupPath))
+                // Main is restored from the backup only when it was already being overwritten.
+                if (mainOverwritten && File.Exists(backupPath))
                 {
                     try
                     {
