@@ -126,22 +126,32 @@ namespace LittleHelper.Scripts
             if (!string.IsNullOrWhiteSpace(dir))
                 Directory.CreateDirectory(dir);
 
-            // This path takes no semaphore; appends rely on the OS append mode and FileShare.Read
+            // Appends take the same per-file semaphore as save and load; FileShare.Read
             // lets readers open the file meanwhile.
-            var stream = new FileStream(
-                filePath,
-                FileMode.Append,
-                FileAccess.Write,
-                FileShare.Read,
-                bufferSize: 4096,
-                useAsync: true);
+            var gate = GetLock(filePath);
+            await gate.WaitAsync(ct);
 
-            using (stream)
-            using (var writer = new StreamWriter(stream))
+            try
             {
-                await writer.WriteLineAsync(line);
-                // Flushed explicitly so the line is on disk before the task completes.
-                await writer.FlushAsync();
+                var stream = new FileStream(
+                    filePath,
+                    FileMode.Append,
+                    FileAccess.Write,
+                    FileShare.Read,
+                    bufferSize: 4096,
+                    useAsync: true);
+
+                using (stream)
+                using (var writer = new StreamWriter(stream))
+                {
+                    await writer.WriteLineAsync(line);
+                    // Flushed explicitly so the line is on disk before the task completes.
+                    await writer.FlushAsync();
+                }
+            }
+            finally
+            {
+                gate.Release();
             }
         }
     }
