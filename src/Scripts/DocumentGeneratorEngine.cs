@@ -298,8 +298,15 @@ namespace LittleHelper.Scripts
                 if (!resolved.TryGetValue(key, out var elems))
                 {
                     warnings.Add($"Placeholder [{key}] has no matching folder.");
-                    if (sectPr != null) ReattachSectPr(sectPr, para);
-                    para.Remove();
+                    if (sectPr != null)
+                    {
+                        ReattachSectPr(sectPr, para);
+                        KeepOnlyParagraphProperties(para);
+                    }
+                    else
+                    {
+                        para.Remove();
+                    }
                     continue;
                 }
 
@@ -307,7 +314,7 @@ namespace LittleHelper.Scripts
 
                 // The section break is moved onto the last inserted element so the section still
                 // ends at the same point in the flow; if nothing was inserted it goes back on the
-                // placeholder, which is then removed together with it.
+                // placeholder, which is emptied and kept so the section survives.
                 if (sectPr != null)
                 {
                     if (lastInserted != null)
@@ -318,13 +325,25 @@ namespace LittleHelper.Scripts
                     else
                     {
                         ReattachSectPr(sectPr, para);
-                        para.Remove();
+                        KeepOnlyParagraphProperties(para);
                     }
                 }
                 else
                 {
                     para.Remove();
                 }
+            }
+        }
+
+        /// <summary>
+        /// Empties a placeholder paragraph that carries a section break, keeping only its
+        /// properties so the section and its page layout survive.
+        /// </summary>
+        private static void KeepOnlyParagraphProperties(Paragraph para)
+        {
+            foreach (var child in para.ChildElements.Where(c => !(c is ParagraphProperties)).ToList())
+            {
+                child.Remove();
             }
         }
 
@@ -567,7 +586,7 @@ namespace LittleHelper.Scripts
                 else
                 {
                     // No table after: emit each paragraph as its own standalone entry
-                    i = savedI;
+                    i = savedI - group.Count;
                     foreach (var g in group)
                     {
                         var entry = new TableEntry();
