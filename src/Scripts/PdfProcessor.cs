@@ -38,7 +38,7 @@ namespace LittleHelper.Scripts
 
             // FreeText annotations go first, so the Widget pass below can skip any object already
             // changed here.
-            foreach (var (objNum, objText) in EnumerateAnnotationDicts(origText))
+            foreach (var (objNum, objText) in LatestAnnotationDicts(origText))
             {
                 if (objText.Contains("/FreeText"))
                 {
@@ -71,7 +71,7 @@ namespace LittleHelper.Scripts
             }
 
             // ── Widget annotations ────────────────────────────────────────────
-            foreach (var (objNum, objText) in EnumerateAnnotationDicts(origText))
+            foreach (var (objNum, objText) in LatestAnnotationDicts(origText))
             {
                 // The /V check is a plain substring test, so it is also true when "/V" appears
                 // inside another name.
@@ -288,6 +288,14 @@ namespace LittleHelper.Scripts
             }
         }
 
+        private static IEnumerable<(int objNum, string objText)> LatestAnnotationDicts(string text)
+        {
+            var latest = new Dictionary<int, string>();
+            foreach (var (objNum, objText) in EnumerateAnnotationDicts(text))
+                latest[objNum] = objText;
+            return latest.Select(kv => (kv.Key, kv.Value));
+        }
+
         /// <summary>
         /// Returns the index just past the "&gt;&gt;" that closes the dictionary opening at start,
         /// or -1 when it is never closed.
@@ -316,6 +324,12 @@ namespace LittleHelper.Scripts
                         if (text[i] == ')') { i++; break; }
                         i++;
                     }
+                    continue;
+                }
+                if (text[i] == '<')
+                {
+                    int close = text.IndexOf('>', i + 1);
+                    i = close < 0 ? text.Length : close + 1;
                     continue;
                 }
                 i++;
@@ -379,15 +393,50 @@ namespace LittleHelper.Scripts
 
             string original = dict.Substring(parenOpen + 1, closeParen - parenOpen - 1);
 
-            string modified = ApplyTokens(original, tokens, ignoreCase);
+            var escaped = tokens.ToDictionary(t => t.Key,
+                t => t.Value?.Replace("\\", "\\\\").Replace("(", "\\(").Replace(")", "\\)"));
+            string modified = ApplyTokens(original, escaped, ignoreCase);
             if (modified == original) return dict;
 
             dirty = true;
             if (countReplacements)
                 total += CountReplacements(original, tokens, ignoreCase);
 
-            // Replacement values are inserted unescaped into the literal string.
+            // Values with characters beyond Latin-1 turn the field into a UTF-16 BE hex string.
+            if (modified.Any(c => c > '\u00FF'))
+                return dict.Substring(0, parenOpen) + "<" +
+                       EncodeUtf16BeHex(ApplyTokens(DecodeLiteralString(original), tokens, ignoreCase)) +
+                       ">" + dict.Substring(closeParen + 1);
+
+            // Replacement values are escaped before being inserted into the literal string.
             return dict.Substring(0, parenOpen + 1) + modified + dict.Substring(closeParen);
+        }
+
+        private static string DecodeLiteralString(string raw)
+        {
+            var sb = new StringBuilder();
+            for (int k = 0; k < raw.Length; k++)
+            {
+                if (raw[k] != '\\' || k + 1 >= raw.Length) { sb.Append(raw[k]); continue; }
+                char n = raw[++k];
+                int oct = "01234567".IndexOf(n);
+                if (oct >= 0)
+                {
+                    for (int d = 0; d < 2 && k + 1 < raw.Length && "01234567".IndexOf(raw[k + 1]) >= 0; d++)
+                        oct = oct * 8 + (raw[++k] - '0');
+                    sb.Append((char)(oct & 0xFF));
+                }
+                else if (n == '\r' || n == '\n')
+                {
+                    if (n == '\r' && k + 1 < raw.Length && raw[k + 1] == '\n') k++;
+                }
+                else
+                    sb.Append(n == 'n' ? '\n' : n == 'r' ? '\r' : n == 't' ? '\t' : n == 'b' ? '\b' : n == 'f' ? '\f' : n);
+            }
+            string s = sb.ToString();
+            if (s.StartsWith("\u00FE\u00FF"))
+                return Encoding.BigEndianUnicode.GetString(Encoding.GetEncoding(28591).GetBytes(s.Substring(2)));
+            return s;
         }
 
         private static string RemoveApEntry(string dict)
@@ -449,7 +498,7 @@ namespace LittleHelper.Scripts
             {
                 sb.AppendLine($"{group[0]} {group.Count}");
                 foreach (int num in group)
-                    sb.Append($"{offsets[num]:D10} 00000 n \r\n");
+                    sb.Append($"{offsets[num]:D10} 00000 n\r\n");
             }
 
             string trailerInner = StripOuterBraces(trailerDict);
@@ -491,9 +540,9 @@ namespace LittleHelper.Scripts
         private static string FindTrailerDict(string text)
         {
             int trIdx = text.LastIndexOf("trailer");
-            // Files with no classic trailer fall back to an empty dictionary, so the new trailer
-            // has no /Root.
-            if (trIdx < 0) return "<< >>";
+            // Files with no classic trailer take their trailer entries from the cross-reference
+            // stream dictionary.
+            if (trIdx < 0) return XRefStreamTrailer(text);
             int dictStart = text.IndexOf("<<", trIdx);
             if (dictStart < 0) return "<< >>";
             int depth = 0, i = dictStart;
@@ -509,6 +558,17 @@ namespace LittleHelper.Scripts
                 i++;
             }
             return text.Substring(dictStart, i - dictStart);
+        }
+
+        private static string XRefStreamTrailer(string text)
+        {
+            int sx = FindStartXref(text);
+            int dictStart = sx > 0 && sx < text.Length ? text.IndexOf("<<", sx, StringComparison.Ordinal) : -1;
+            int dictEnd = dictStart >= 0 ? FindMatchingDictEnd(text, dictStart) : -1;
+            if (dictEnd < 0) return "<< >>";
+            var entries = Regex.Matches(text.Substring(dictStart, dictEnd - dictStart),
+                @"/(?:Root|Info|Encrypt)\s+\d+\s+\d+\s+R|/Size\s+\d+|/ID\s*\[[^\]]*\]");
+            return "<< " + string.Join(" ", entries.Cast<Match>().Select(m => m.Value)) + " >>";
         }
 
         private static string StripOuterBraces(string dict)
@@ -550,9 +610,12 @@ namespace LittleHelper.Scripts
                 // Tokens whose value is empty or null are skipped here but still counted by
                 // CountReplacements, which can raise the total with no visible change.
                 if (string.IsNullOrEmpty(kvp.Value)) continue;
-                int idx;
-                while ((idx = input.IndexOf(search, cmp)) >= 0)
+                int idx = 0;
+                while ((idx = input.IndexOf(search, idx, cmp)) >= 0)
+                {
                     input = input.Remove(idx, search.Length).Insert(idx, kvp.Value);
+                    idx += kvp.Value.Length;
+                }
             }
             return input;
         }
