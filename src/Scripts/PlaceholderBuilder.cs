@@ -153,13 +153,13 @@ namespace LittleHelper.Scripts
                 }
             }
 
-            // Decode CustomVarData (user-defined named extra vars) and merge — does NOT overwrite existing keys
+            // Decode CustomVarData (user-defined named extra vars) and merge — does NOT overwrite existing non-empty values
             if (!string.IsNullOrWhiteSpace(j.CustomVarData))
             {
-                // Runs after WebInfoData, so a name present in both keeps the WebInfoData value.
+                // Runs after WebInfoData, so a name present in both keeps a non-empty WebInfoData value.
                 foreach (var (key, value) in WebInfoDataHelper.Decode(j.CustomVarData))
                 {
-                    if (!dict.ContainsKey(key))
+                    if (!dict.ContainsKey(key) || string.IsNullOrEmpty(dict[key]))
                         dict[key] = value;
                 }
             }
