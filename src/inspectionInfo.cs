@@ -185,18 +185,19 @@ namespace LittleHelper
         }
 
         /// <summary>
-        /// Renames the slip to jobNumber_scope plus today's date, stores the completed state, then
+        /// Renames the slip to jobNumber_scope plus the inspection's date, stores the completed state, then
         /// opens the inspection email with the slip and photos (its Outlook errors go to the caller).
         /// </summary>
         public void FinishInspection()
         {
-            // The slip is renamed to jobNumber_scope plus today's date in " yy-MM-dd" form. For
-            // job 1234 with scope Footings, that gives "1234_Footings yy-MM-dd.pdf" with the date
-            // filled in. The scope is used as typed inside the file name.
-            File.Move(localInspectionSlipFile, localInspectionFolder + @"\" + jobNumber + "_" + scope + DateTime.Now.ToString(" yy-MM-dd") + ".pdf");
+            // The slip is renamed to jobNumber_scope plus the inspection's adjusted date, the
+            // " yy-MM-dd" date it was created with. For job 1234 with scope Footings, that gives
+            // "1234_Footings yy-MM-dd.pdf" with the date filled in. The scope is used as typed
+            // inside the file name.
+            File.Move(localInspectionSlipFile, localInspectionFolder + @"\" + jobNumber + "_" + scope + " " + inspectionDateAdjusted + ".pdf");
             // The stored path has to be updated to the new name, because the old file no longer
             // exists after the move.
-            localInspectionSlipFile = localInspectionFolder + @"\" + jobNumber + "_" + scope + DateTime.Now.ToString(" yy-MM-dd") + ".pdf";
+            localInspectionSlipFile = localInspectionFolder + @"\" + jobNumber + "_" + scope + " " + inspectionDateAdjusted + ".pdf";
 
             // The completed flag is set and written to the info file before the lists are swapped.
             // A later LoadExistingInspections then sorts the inspection into the completed list.
@@ -297,9 +298,8 @@ namespace LittleHelper
                 // method.
                 previousInfo[6] = "Inspection State#InspectionCompleted#" + inspectionCompleted.ToString();
                 previousInfo[3] = "Scope#Scope#" + scope;
-                // The slip name is rebuilt with today's date, so it differs from the created file
-                // when the refresh runs on a later day.
-                previousInfo[9] = "Local Inspection Slip File#InspectionSlip#" + localInspectionFolder + "\\" + jobNumber + "_" + scope + DateTime.Now.ToString(" yy-MM-dd") + ".pdf";
+                // The slip name is rebuilt with the inspection's adjusted date, matching the created file.
+                previousInfo[9] = "Local Inspection Slip File#InspectionSlip#" + localInspectionFolder + "\\" + jobNumber + "_" + scope + " " + inspectionDateAdjusted + ".pdf";
                 File.WriteAllLines(inspectionInfoFile, previousInfo);
             }
         }
@@ -323,6 +323,10 @@ namespace LittleHelper
                 File.Copy(file, phoneBackupFolderLocation + "\\" + Path.GetFileName(file), false);
                 // Move takes each photo off the phone folder, and the backup copy above is the
                 // only other copy left.
+                while (File.Exists(localInspectionPhotoFolder + "\\" + "Photo_" + currentImageNumber.ToString() + ".jpg"))
+                {
+                    currentImageNumber = currentImageNumber + 1;
+                }
                 File.Move(file, localInspectionPhotoFolder + "\\" + "Photo_" + currentImageNumber.ToString() + ".jpg");
 
                 currentImageNumber = currentImageNumber + 1;
