@@ -60,6 +60,29 @@ namespace LittleHelper.Tests
             Assert.Equal("Job 2401|Beta|Alpha Bridge", Text(path));
         }
 
+        // A fragment's paragraphs after a blank one are kept, and slots left empty keep the section breaks they carry.
+        [Fact]
+        public void EveryParagraphOfAFragmentIsKeptAndEmptySlotsKeepTheirSectionBreaks()
+        {
+            Docx(@"Report/Report.docx", "[Scope]", "[Appendix]", "[Notes]");
+            using (var master = WordprocessingDocument.Open(Path.Combine(_root, @"Report/Report.docx"), true))
+            {
+                foreach (var slot in master.MainDocumentPart.Document.Body.Elements<Paragraph>().Skip(1))
+                    slot.PrependChild(new ParagraphProperties(new SectionProperties(new PageSize { Orient = PageOrientationValues.Landscape })));
+            }
+            Docx(@"Report/Scope/A.docx", "Alpha", "Beta", "", "Gamma");
+            Docx(@"Report/Appendix/D.docx", "Delta");
+            var tree = DocumentGeneratorEngine.BuildDocumentTree(_root, "Report");
+            tree.Children.Single(c => c.Name == "Scope").IsSelected = true;
+
+            var (path, warnings) = DocumentGeneratorEngine.GenerateToTemp(tree);
+
+            Assert.Contains("[Notes]", warnings.Single());
+            Assert.Equal("Alpha|Beta||Gamma||", Text(path));
+            using var result = WordprocessingDocument.Open(path, false);
+            Assert.Equal(2, result.MainDocumentPart.Document.Body.Descendants<SectionProperties>().Count());
+        }
+
         [Fact]
         public void AFolderWithASubmasterFillsItsOwnSlots()
         {

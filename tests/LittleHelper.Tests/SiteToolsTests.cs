@@ -42,10 +42,12 @@ namespace LittleHelper.Tests
             Assert.Equal("site@example.com", loaded.emailRecipientsString);
             Assert.Equal(1, PdfSharp.Pdf.IO.PdfReader.Open(loaded.localInspectionSlipFile).PageCount);
 
-            // Finish: the slip is renamed, the state stored, and the email ends in Outlook's absence.
+            // Finish on a later day than the inspection's: the slip is renamed with the inspection's date,
+            // the state stored, and the email ends in Outlook's absence.
             loaded.scope = "Footings";
+            loaded.inspectionDateAdjusted = "24-01-02";
             Assert.Throws<COMException>(() => loaded.FinishInspection());
-            string slip = loaded.localInspectionFolder + @"\1234_Footings" + DateTime.Now.ToString(" yy-MM-dd") + ".pdf";
+            string slip = loaded.localInspectionFolder + @"\1234_Footings 24-01-02.pdf";
             Assert.True(File.Exists(slip));
             var finished = new inspectionInfo();
             finished.GetInspectionInfo(created.inspectionInfoFile);

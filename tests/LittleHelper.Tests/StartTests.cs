@@ -125,6 +125,13 @@ namespace LittleHelper.Tests
 
                 Assert.Equal("Second", App._UserPreferences.Company);
                 Assert.Contains("First", File.ReadAllText(Path.Combine(App.UserInfoFolderLocation, "UserPreferences.json.backup")));
+
+                // A save that fails before main is written leaves main as last saved (its MessageBox can't show here).
+                Directory.CreateDirectory(Path.Combine(App.UserInfoFolderLocation, "UserPreferences.json.tmp"));
+                App._UserPreferences = new UserPreferences { Company = "Third" };
+                try { handler.SaveUserPreferences(); } catch (Exception) { }
+                handler.LoadUserPreferences();
+                Assert.Equal("Second", App._UserPreferences.Company);
             }
             finally { Directory.Delete(App.UserInfoFolderLocation, true); }
         }

@@ -113,6 +113,8 @@ namespace LittleHelper.Tests
 
             byte[] after = File.ReadAllBytes(path);
             Assert.Equal(before, after.Take(before.Length).ToArray());
+            // Each cross-reference entry of the update is exactly 20 bytes.
+            Assert.Matches(@"\n\d{10} 00000 n\r\ntrailer", Encoding.Latin1.GetString(after, before.Length, after.Length - before.Length));
             using var reopened = PdfSharp.Pdf.IO.PdfReader.Open(path, PdfSharp.Pdf.IO.PdfDocumentOpenMode.Import);
             var filled = reopened.Pages[0].Elements.GetArray("/Annots").Elements.GetDictionary(0);
             Assert.Equal(("Job 24-118", false), (filled.Elements.GetString(field), filled.Elements.ContainsKey("/AP")));
