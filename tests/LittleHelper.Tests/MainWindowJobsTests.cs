@@ -25,7 +25,7 @@ namespace LittleHelper.Tests
 
         private string Dir(params string[] parts) => Directory.CreateDirectory(Path.Combine(new[] { _dir }.Concat(parts).ToArray())).FullName;
 
-        // Job 5: the job box's lookup through the job-folder cache.
+        // The job box's lookup through the job-folder cache.
         [Fact]
         public void JobLookupPrefersTheFolderStartingWithTheNumberAndSkipsArchives()
         {
@@ -41,7 +41,7 @@ namespace LittleHelper.Tests
             Assert.Equal("Smith St", jobInfo.GetFolderDescription(Path.GetFileName(job), "25509"));
         }
 
-        // Job 5: a lookup is saved with the containers and read back at the next start.
+        // A lookup is saved with the containers and read back at the next start.
         [Fact]
         public void JobCacheIsReadBackAtTheNextStart()
         {
@@ -56,7 +56,7 @@ namespace LittleHelper.Tests
             Assert.Equal((1, job), (next.ContainerCount, next.TryGet("25509")));
         }
 
-        // Jobs 5 and 16: each button's event is logged and read back by the time-saved window.
+        // Each button's event is logged and read back by the time-saved window.
         [Fact]
         public void TrackedEventsAreReadBackAndFilteredByTime()
         {
@@ -73,7 +73,7 @@ namespace LittleHelper.Tests
             Assert.Empty(RalreNia.GetUsageEvents(DateTime.UtcNow.AddMinutes(5)));
         }
 
-        // Job 13: Lighten lays a translucent white veil over each page.
+        // Lighten lays a translucent white veil over each page.
         [Fact]
         public void LightenCoversThePageWithSeventyPercentWhite()
         {
@@ -85,7 +85,7 @@ namespace LittleHelper.Tests
             Assert.Contains("/ExtGState/ca 0.698", File.ReadAllText(lightened));
         }
 
-        // Job 13: Combine joins every page of the chosen PDFs, in order, into one file.
+        // Combine joins every page of the chosen PDFs, in order, into one file.
         [Fact]
         public void CombineJoinsEveryPageOfTheChosenPdfs()
         {
@@ -101,7 +101,7 @@ namespace LittleHelper.Tests
             Assert.Null(RalreNia.CombinePDFSetFiles(new string[0]));
         }
 
-        // Job 13: a job without current structural or civil drawing folders (jobInfo starts them "") has none.
+        // A job without current structural or civil drawing folders (jobInfo starts them "") has none.
         [Fact]
         public void CurrentDrawingsOfAJobWithoutTheirFoldersAreNone()
         {
@@ -110,7 +110,7 @@ namespace LittleHelper.Tests
             Assert.Null(RalreNia.GetCurrentStructuralDrawings(ji));
         }
 
-        // Job 14: the Area/Length column of a 100 x 50 unit polygon and polyline at 1:200 (0.0705556 m a unit), from the
+        // The Area/Length column of a 100 x 50 unit polygon and polyline at 1:200 (0.0705556 m a unit), from the
         // vertices as the extractor scales them; its reading and RatioToScale are private to the window, which cannot
         // load here.
         [Fact]
@@ -121,7 +121,7 @@ namespace LittleHelper.Tests
                 Prompts.MarkupRow.MeasureAreaLen("PolyLine", outline), Prompts.MarkupRow.MeasureAreaLen("Line", outline)));
         }
 
-        // Job 17: chosen templates are copied into the job and their placeholders filled.
+        // Chosen templates are copied into the job and their placeholders filled.
         [Fact]
         public void TemplatesAreCopiedIntoTheJobAndFilledWithoutTouchingTheTemplates()
         {
@@ -148,7 +148,7 @@ namespace LittleHelper.Tests
             using (var wb = new XLWorkbook(Path.Combine(job, "Fee.xlsx"))) Assert.Equal("25509", wb.Worksheet(1).Cell("A1").GetString());
         }
 
-        // Job 19: web fields and custom variables survive an edit and a save with '#' and '|' in values.
+        // Web fields and custom variables survive an edit and a save with '#' and '|' in values.
         [Theory]
         [InlineData("Zone", "R2", "Lot#1|Plan#SP1|Zone#R2")]
         [InlineData("Plan", "SP#2|B", "Lot#1|Plan#SP\\#2\\|B")]
@@ -161,7 +161,7 @@ namespace LittleHelper.Tests
             Assert.Null(WebInfoDataHelper.Read(stored, "Council"));
         }
 
-        // Job 19: the preset custom variables fill only the names the job lacks; the first of a name wins.
+        // The preset custom variables fill only the names the job lacks; the first of a name wins.
         [Fact]
         public void CustomVariablesAreSeededFromThePresets()
         {
@@ -178,7 +178,7 @@ namespace LittleHelper.Tests
             finally { App._UserPreferences = saved; }
         }
 
-        // Jobs 18 and 19: the job's data is saved in <main>/Little Helper/<job>_JobInfo.json and read back from there.
+        // The job's data is saved in <main>/Little Helper/<job>_JobInfo.json and read back from there.
         [Fact]
         public void JobInfoIsSavedInTheJobFolderAndItsQaFolderReadBack()
         {
@@ -189,7 +189,7 @@ namespace LittleHelper.Tests
             Assert.Equal("", RalreNia.TryReadProjectQaFolderPath(_dir, "25510"));
         }
 
-        // Jobs 5, 19 and 20: a job found through the folder index gets back what was saved in its folder, and a
+        // A job found through the folder index gets back what was saved in its folder, and a
         // later save keeps it. getJobInfoFromJobCode itself touches TimeSheetPrompt (a WPF window, which cannot load
         // here), so the test takes the job as StartUpAsync leaves it and reads it back as the lookup then does.
         [Fact]
@@ -222,7 +222,7 @@ namespace LittleHelper.Tests
             Assert.Equal(("Lot#12", "Engineer#Bo", 1), (last.WebInfoData, last.CustomVarData, last.WhoCategories.Count));
         }
 
-        // Jobs 6 and 7: the placeholders and branded HTML the Outlook step receives.
+        // The placeholders and branded HTML the Outlook step receives.
         [Fact]
         public void EmailPlaceholdersFillBothBracketStylesAndJobFieldsWinOverWebFields()
         {

@@ -106,7 +106,7 @@ namespace LittleHelper.Tests
             if (ok) Assert.Equal((lat, lon), (la, lo));
         }
 
-        // Job 25, set up the job folder: the job's and the user's values go into every Word, Excel and PDF file below it.
+        // Set up the job folder: the job's and the user's values go into every Word, Excel and PDF file below it.
         [Fact]
         public void SetUpJobFolderFillsWordExcelAndPdfFilesBelowIt()
         {
