@@ -8,7 +8,7 @@ using System.Windows;
 using System.Windows.Controls;
 using LittleHelper.Data;
 using LittleHelper.Scripts;
-using NetFwdForms = global::System.Windows.Forms;
+using WinForms = global::System.Windows.Forms;
 
 namespace LittleHelper.Prompts
 {
@@ -121,7 +121,7 @@ namespace LittleHelper.Prompts
 
         private void PickFiles_Click(object sender, RoutedEventArgs e)
         {
-            var dlg = new NetFwdForms.OpenFileDialog
+            var dlg = new WinForms.OpenFileDialog
             {
                 InitialDirectory = Directory.Exists(_jobFolder) ? _jobFolder : "",
                 Multiselect = true,
@@ -130,7 +130,7 @@ namespace LittleHelper.Prompts
             };
 
             // A cancelled dialog leaves the previous selection untouched.
-            if (dlg.ShowDialog() != NetFwdForms.DialogResult.OK || dlg.FileNames.Length == 0)
+            if (dlg.ShowDialog() != WinForms.DialogResult.OK || dlg.FileNames.Length == 0)
                 return;
 
             _selectedFiles   = dlg.FileNames;
@@ -140,12 +140,12 @@ namespace LittleHelper.Prompts
 
         private void PickFolder_Click(object sender, RoutedEventArgs e)
         {
-            using (var dlg = new NetFwdForms.FolderBrowserDialog())
+            using (var dlg = new WinForms.FolderBrowserDialog())
             {
                 dlg.Description = "Select the folder that already contains the issued files";
                 if (Directory.Exists(_jobFolder)) dlg.SelectedPath = _jobFolder;
 
-                if (dlg.ShowDialog() != NetFwdForms.DialogResult.OK) return;
+                if (dlg.ShowDialog() != WinForms.DialogResult.OK) return;
 
                 _selectedExistingFolder = dlg.SelectedPath;
                 // Lists only the top level. Sub-folders are not shown here and are not registered
