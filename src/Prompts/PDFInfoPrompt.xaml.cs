@@ -23,8 +23,8 @@ namespace LittleHelper.Prompts
         private async void OpenPDF_btn_Click(object sender, RoutedEventArgs e)
         {
             var job = await RalreNia.getJobInfoFromJobCode(JobCode.Text);
-            var mainFolder = RalreNia.ChooseSinglePDFFromJobFolder(job);
-            var pdfViewerApp = PdfSharp.Pdf.IO.PdfReader.Open(mainFolder);
+            var pdfPath = RalreNia.ChooseSinglePDFFromJobFolder(job);
+            var pdfDocument = PdfSharp.Pdf.IO.PdfReader.Open(pdfPath);
             
 
 
