@@ -1027,8 +1027,8 @@ namespace LittleHelper.Prompts
                 {
                     // Shapes with /Vertices use that array, and everything else uses /L, the two
                     // end points of a line.
-                    bool isDim = System.Text.RegularExpressions.Regex.IsMatch(body, @"/Vertices\s*\[");
-                    string arrKey = isDim ? "Vertices" : "L";
+                    bool hasVertices = System.Text.RegularExpressions.Regex.IsMatch(body, @"/Vertices\s*\[");
+                    string arrKey = hasVertices ? "Vertices" : "L";
                     var arrM = System.Text.RegularExpressions.Regex.Match(
                         body, $@"/{arrKey}\s*\[\s*([\s\d.\-]+?)\s*\]",
                         System.Text.RegularExpressions.RegexOptions.Singleline);
@@ -1349,10 +1349,10 @@ namespace LittleHelper.Prompts
                     nx = px; ny = rawH - py;
                     break;
             }
-            double rawX = Math.Round(nx * scaleC, 4);
-            double rawY = Math.Round(ny * scaleC, 4);
+            double scaledX = Math.Round(nx * scaleC, 4);
+            double scaledY = Math.Round(ny * scaleC, 4);
 
-            return new MarkupPoint(rawX, rawY);
+            return new MarkupPoint(scaledX, scaledY);
         }
 
         // ── Parse floats from a numeric array string ──────────────────
