@@ -303,9 +303,9 @@ namespace LittleHelper.Prompts
                 const string PR_TRANSPORT_MESSAGE_HEADERS = "http://schemas.microsoft.com/mapi/proptag/0x007D001E";
                 // Headers are absent on mail that never crossed a transport, which leaves an empty
                 // string and no match.
-                string clientInfo = mail.PropertyAccessor.GetProperty(PR_TRANSPORT_MESSAGE_HEADERS) as string ?? "";
+                string transportHeaders = mail.PropertyAccessor.GetProperty(PR_TRANSPORT_MESSAGE_HEADERS) as string ?? "";
                 // Pattern: "From: Name <email@domain.tld>" or bare email
-                var match = System.Text.RegularExpressions.Regex.Match(clientInfo,
+                var match = System.Text.RegularExpressions.Regex.Match(transportHeaders,
                     @"^From:\s*.*?<?([A-Za-z0-9._%+\-]+@[A-Za-z0-9.\-]+\.[A-Za-z]{2,})>?",
                     System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.Multiline);
                 if (match.Success)
