@@ -172,7 +172,7 @@ namespace LittleHelper.Prompts
                 {
                     // Only To and CC recipients become candidates; BCC and any other recipient
                     // type are ignored.
-                    int type = (int)r.Type;
+                    int type = r.Type;
                     if (type != (int)Microsoft.Office.Interop.Outlook.OlMailRecipientType.olTo &&
                         type != (int)Microsoft.Office.Interop.Outlook.OlMailRecipientType.olCC)
                         continue;
