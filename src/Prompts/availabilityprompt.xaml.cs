@@ -47,15 +47,15 @@ namespace LittleHelper.Prompts
             {
                 SnapshotPanel.UpdateLayout();
 
-                double nx = 0;
+                double offsetX = 0;
                 // Skips the empty 50-unit-high spacer row at the top of SnapshotPanel. With a
                 // 94-unit panel, the height left is 44, which is one button row of 40 plus 2+2
                 // margin.
-                double ny = 50;
-                double ww = SnapshotPanel.RenderSize.Width - nx;
-                double hh = SnapshotPanel.RenderSize.Height - ny;
+                double offsetY = 50;
+                double width = SnapshotPanel.RenderSize.Width - offsetX;
+                double height = SnapshotPanel.RenderSize.Height - offsetY;
 
-                CaptureWithOffset(SnapshotPanel, nx, ny, ww, hh);
+                CaptureWithOffset(SnapshotPanel, offsetX, offsetY, width, height);
 
                 System.Windows.MessageBox.Show("Image captured and copied to clipboard.");
             }, System.Windows.Threading.DispatcherPriority.Render);
