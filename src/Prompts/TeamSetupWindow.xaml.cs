@@ -45,8 +45,8 @@ namespace LittleHelper.Prompts
                 {
                     // One member query per team; the count is captured now and goes stale until
                     // the next reload.
-                    var roster = repo.GetTeamMembers(team.TeamId).Count();
-                    _teams.Add(new TeamListItem { Team = team, MemberCount = roster });
+                    var memberCount = repo.GetTeamMembers(team.TeamId).Count();
+                    _teams.Add(new TeamListItem { Team = team, MemberCount = memberCount });
                 }
                 // Success text is overwritten by the add, edit and delete handlers after they
                 // reload.
