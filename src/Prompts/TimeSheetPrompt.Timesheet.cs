@@ -114,9 +114,9 @@ namespace LittleHelper.Prompts
         {
             // The hours boxes bind with an explicit trigger, so the week is saved only when a box was edited.
             var box = (TextBox)sender;
-            var hours = box.GetBindingExpression(TextBox.TextProperty);
-            if (hours == null || !hours.IsDirty || box.DataContext is not TimeSheetEntry entry) return;
-            hours.UpdateSource();
+            var binding = box.GetBindingExpression(TextBox.TextProperty);
+            if (binding == null || !binding.IsDirty || box.DataContext is not TimeSheetEntry entry) return;
+            binding.UpdateSource();
             entry.UpdateTimeSheetRowTotal();
             RefreshRow(TimesheetListView.ContainerFromElement(box));
             SaveTimesheetWeek();
