@@ -1370,18 +1370,18 @@ namespace LittleHelper
         {
             string temporaryFile = null;
 
-            System.Windows.Forms.OpenFileDialog folderBrowserDialog = new System.Windows.Forms.OpenFileDialog();
+            System.Windows.Forms.OpenFileDialog openFileDialog = new System.Windows.Forms.OpenFileDialog();
 
-            folderBrowserDialog.InitialDirectory = currentJobInfo.mainFolderPath;
+            openFileDialog.InitialDirectory = currentJobInfo.mainFolderPath;
 
-            folderBrowserDialog.Multiselect = false;
-            folderBrowserDialog.Filter = "Pdf Files (*.pdf)|*.pdf|All files (*.*)|*.*";
-            folderBrowserDialog.ShowDialog();
+            openFileDialog.Multiselect = false;
+            openFileDialog.Filter = "Pdf Files (*.pdf)|*.pdf|All files (*.*)|*.*";
+            openFileDialog.ShowDialog();
             // A cancelled dialog leaves FileNames empty, so cancelling returns null.
-            if (folderBrowserDialog.FileNames.Length > 0)
+            if (openFileDialog.FileNames.Length > 0)
             {
 
-                temporaryFile = folderBrowserDialog.FileNames[0];
+                temporaryFile = openFileDialog.FileNames[0];
             }
             else
             { temporaryFile = null; }
@@ -1397,15 +1397,15 @@ namespace LittleHelper
             string temporaryFile = null;
 
             //Pdf actual looks grayish when lightened
-            System.Windows.Forms.OpenFileDialog folderBrowserDialog = new System.Windows.Forms.OpenFileDialog();
-            folderBrowserDialog.Multiselect = true;
-            folderBrowserDialog.Filter = "Pdf Files (*.pdf)|*.pdf|All files (*.*)|*.*";
-            folderBrowserDialog.ShowDialog();
+            System.Windows.Forms.OpenFileDialog openFileDialog = new System.Windows.Forms.OpenFileDialog();
+            openFileDialog.Multiselect = true;
+            openFileDialog.Filter = "Pdf Files (*.pdf)|*.pdf|All files (*.*)|*.*";
+            openFileDialog.ShowDialog();
             // Every selected PDF is merged into one document first, and then each page is covered
             // with the translucent overlay.
-            if (folderBrowserDialog.FileNames.Length > 0)
+            if (openFileDialog.FileNames.Length > 0)
             {
-                string[] pdfNames = folderBrowserDialog.FileNames;
+                string[] pdfNames = openFileDialog.FileNames;
                 PdfDocument docOut = new PdfDocument();
                 foreach (var pdfName in pdfNames)
                 {
@@ -1493,17 +1493,17 @@ namespace LittleHelper
         public static string CombinePDF()
         {
             string temporaryFile = null;
-            System.Windows.Forms.OpenFileDialog folderBrowserDialog = new System.Windows.Forms.OpenFileDialog();
-            folderBrowserDialog.Multiselect = true;
-            folderBrowserDialog.Filter = "Pdf Files (*.pdf)|*.pdf|All files (*.*)|*.*";
-            folderBrowserDialog.ShowDialog();
+            System.Windows.Forms.OpenFileDialog openFileDialog = new System.Windows.Forms.OpenFileDialog();
+            openFileDialog.Multiselect = true;
+            openFileDialog.Filter = "Pdf Files (*.pdf)|*.pdf|All files (*.*)|*.*";
+            openFileDialog.ShowDialog();
             // Two or more files are merged. A single file is returned as it was chosen, without a
             // copy. Cancelling returns null.
-            if (folderBrowserDialog.FileNames.Length > 1)
+            if (openFileDialog.FileNames.Length > 1)
             {
                 try
                 {
-                    string[] pdfNames = folderBrowserDialog.FileNames;
+                    string[] pdfNames = openFileDialog.FileNames;
                     PdfDocument docOut = new PdfDocument();
                     foreach (var pdfName in pdfNames)
                     {
@@ -1539,9 +1539,9 @@ namespace LittleHelper
 
                 }
             }
-            else if (folderBrowserDialog.FileNames.Length == 1)
+            else if (openFileDialog.FileNames.Length == 1)
             {
-                temporaryFile = folderBrowserDialog.FileNames[0];
+                temporaryFile = openFileDialog.FileNames[0];
             }
             else
             {
@@ -1575,20 +1575,20 @@ namespace LittleHelper
         {
             string temporaryFile = null;
 
-            System.Windows.Forms.OpenFileDialog folderBrowserDialog = new System.Windows.Forms.OpenFileDialog();
+            System.Windows.Forms.OpenFileDialog openFileDialog = new System.Windows.Forms.OpenFileDialog();
             // The dialog starts in the main folder only when the department is exactly "HOUSING".
             // Otherwise the dialog uses its own default folder.
             if (currentJobInfo.department == "HOUSING")
-                folderBrowserDialog.InitialDirectory = currentJobInfo.mainFolderPath;
+                openFileDialog.InitialDirectory = currentJobInfo.mainFolderPath;
 
-            folderBrowserDialog.Multiselect = true;
-            folderBrowserDialog.Filter = "Pdf Files (*.pdf)|*.pdf|All files (*.*)|*.*";
-            folderBrowserDialog.ShowDialog();
-            if (folderBrowserDialog.FileNames.Length > 1)
+            openFileDialog.Multiselect = true;
+            openFileDialog.Filter = "Pdf Files (*.pdf)|*.pdf|All files (*.*)|*.*";
+            openFileDialog.ShowDialog();
+            if (openFileDialog.FileNames.Length > 1)
             {
                 try
                 {
-                    string[] pdfNames = folderBrowserDialog.FileNames;
+                    string[] pdfNames = openFileDialog.FileNames;
                     PdfDocument docOut = new PdfDocument();
                     foreach (var pdfName in pdfNames)
                     {
@@ -1622,9 +1622,9 @@ namespace LittleHelper
 
                 }
             }
-            else if (folderBrowserDialog.FileNames.Length == 1)
+            else if (openFileDialog.FileNames.Length == 1)
             {
-                temporaryFile = folderBrowserDialog.FileNames[0];
+                temporaryFile = openFileDialog.FileNames[0];
             }
             else
             {
