@@ -1770,17 +1770,17 @@ namespace LittleHelper
 
 
 
-        public static void SetEnviroment(string infoTextFile, string enviromentString)
+        public static void SetEnviroment(string infoTextFile, string environmentString)
         {
             if (File.Exists(infoTextFile))
             {
                 var lines = File.ReadAllLines(infoTextFile);
                 // This overwrites the first line, which must be the environment entry.
-                lines[0] = $@"Enviroment@enviroment@{enviromentString}";
+                lines[0] = $@"Enviroment@enviroment@{environmentString}";
                 File.WriteAllLines(infoTextFile, lines);
             }
             // The start window is chosen from the preferences, so the choice is kept there too.
-            App._UserPreferences.startEnviroment = enviromentString;
+            App._UserPreferences.startEnviroment = environmentString;
             App._SaveAndLoadHandler.SaveUserPreferences();
         }
 
@@ -1811,7 +1811,7 @@ namespace LittleHelper
         //Simple way to get the current environment string from the infoTextFile
         public static string GetEnviroment(string infoTextFile)
         {
-            string enviroString = null;
+            string environmentString = null;
             if (File.Exists(infoTextFile))
             {
 
@@ -1822,12 +1822,12 @@ namespace LittleHelper
                     // wins.
                     string[] words = line.Split('@');//Second word of each line is the relavent key
 
-                    if (words[1] == "enviroment") { enviroString = words[2]; }
+                    if (words[1] == "enviroment") { environmentString = words[2]; }
                 }
 
             }
 
-            return enviroString;
+            return environmentString;
         }
 
 
@@ -2098,7 +2098,7 @@ namespace LittleHelper
         public static FolderId GetFolderIDOfPublicFolder(string publicFolderName)
         {
 
-            FolderId calenderFolderId = null;
+            FolderId calendarFolderId = null;
             try
             {
                 FolderId publicFolderId = new FolderId(WellKnownFolderName.PublicFoldersRoot);
@@ -2113,7 +2113,7 @@ namespace LittleHelper
                     if (folder.DisplayName == publicFolderName)
                     {
 
-                        calenderFolderId = folder.Id;
+                        calendarFolderId = folder.Id;
                         break;
                     }
                     else
@@ -2124,7 +2124,7 @@ namespace LittleHelper
 
                             if (folder2.DisplayName == publicFolderName)
                             {
-                                calenderFolderId = folder2.Id;
+                                calendarFolderId = folder2.Id;
                                 break;
                             }
                         }
@@ -2135,12 +2135,12 @@ namespace LittleHelper
             {
                 // Errors are shown as a message and return null. The caller treats null as "no
                 // appointments".
-                calenderFolderId = null;
+                calendarFolderId = null;
                 MessageBox.Show(ex.ToString());
             }
 
 
-            return calenderFolderId;
+            return calendarFolderId;
         }
 
 
