@@ -2543,9 +2543,9 @@ namespace LittleHelper
             // The width and height are transformed as if they were a point, so the result is the
             // working area's size in DIPs, not its bottom-right corner. That works as a size
             // because the rectangle's last two arguments are width and height.
-            Point bottomRight = fromDevice.Transform(new Point(work.Width, work.Height));
+            Point size = fromDevice.Transform(new Point(work.Width, work.Height));
 
-            return new Rect(topLeft.X, topLeft.Y, bottomRight.X, bottomRight.Y);
+            return new Rect(topLeft.X, topLeft.Y, size.X, size.Y);
         }
 
 
