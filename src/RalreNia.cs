@@ -461,8 +461,7 @@ namespace LittleHelper
         public static string GetBuilderNameFromJobCode(jobInfo jobInfo)
         {
             string[] arrayOfWords = jobInfo.mainFolderPath.Split('\\');
-            string builderName = arrayOfWords[arrayOfWords.Length - 2];
-            return builderName;
+            return arrayOfWords[arrayOfWords.Length - 2];
         }
 
 
