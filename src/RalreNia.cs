@@ -461,8 +461,7 @@ namespace LittleHelper
         public static string GetBuilderNameFromJobCode(jobInfo jobInfo)
         {
             string[] arrayOfWords = jobInfo.mainFolderPath.Split('\\');
-            string builderName = arrayOfWords[arrayOfWords.Length - 2];
-            return builderName;
+            return arrayOfWords[arrayOfWords.Length - 2];
         }
 
 
@@ -1370,18 +1369,18 @@ namespace LittleHelper
         {
             string temporaryFile = null;
 
-            System.Windows.Forms.OpenFileDialog folderBrowserDialog = new System.Windows.Forms.OpenFileDialog();
+            System.Windows.Forms.OpenFileDialog openFileDialog = new System.Windows.Forms.OpenFileDialog();
 
-            folderBrowserDialog.InitialDirectory = currentJobInfo.mainFolderPath;
+            openFileDialog.InitialDirectory = currentJobInfo.mainFolderPath;
 
-            folderBrowserDialog.Multiselect = false;
-            folderBrowserDialog.Filter = "Pdf Files (*.pdf)|*.pdf|All files (*.*)|*.*";
-            folderBrowserDialog.ShowDialog();
+            openFileDialog.Multiselect = false;
+            openFileDialog.Filter = "Pdf Files (*.pdf)|*.pdf|All files (*.*)|*.*";
+            openFileDialog.ShowDialog();
             // A cancelled dialog leaves FileNames empty, so cancelling returns null.
-            if (folderBrowserDialog.FileNames.Length > 0)
+            if (openFileDialog.FileNames.Length > 0)
             {
 
-                temporaryFile = folderBrowserDialog.FileNames[0];
+                temporaryFile = openFileDialog.FileNames[0];
             }
             else
             { temporaryFile = null; }
@@ -1397,15 +1396,15 @@ namespace LittleHelper
             string temporaryFile = null;
 
             //Pdf actual looks grayish when lightened
-            System.Windows.Forms.OpenFileDialog folderBrowserDialog = new System.Windows.Forms.OpenFileDialog();
-            folderBrowserDialog.Multiselect = true;
-            folderBrowserDialog.Filter = "Pdf Files (*.pdf)|*.pdf|All files (*.*)|*.*";
-            folderBrowserDialog.ShowDialog();
+            System.Windows.Forms.OpenFileDialog openFileDialog = new System.Windows.Forms.OpenFileDialog();
+            openFileDialog.Multiselect = true;
+            openFileDialog.Filter = "Pdf Files (*.pdf)|*.pdf|All files (*.*)|*.*";
+            openFileDialog.ShowDialog();
             // Every selected PDF is merged into one document first, and then each page is covered
             // with the translucent overlay.
-            if (folderBrowserDialog.FileNames.Length > 0)
+            if (openFileDialog.FileNames.Length > 0)
             {
-                string[] pdfNames = folderBrowserDialog.FileNames;
+                string[] pdfNames = openFileDialog.FileNames;
                 PdfDocument docOut = new PdfDocument();
                 foreach (var pdfName in pdfNames)
                 {
@@ -1493,17 +1492,17 @@ namespace LittleHelper
         public static string CombinePDF()
         {
             string temporaryFile = null;
-            System.Windows.Forms.OpenFileDialog folderBrowserDialog = new System.Windows.Forms.OpenFileDialog();
-            folderBrowserDialog.Multiselect = true;
-            folderBrowserDialog.Filter = "Pdf Files (*.pdf)|*.pdf|All files (*.*)|*.*";
-            folderBrowserDialog.ShowDialog();
+            System.Windows.Forms.OpenFileDialog openFileDialog = new System.Windows.Forms.OpenFileDialog();
+            openFileDialog.Multiselect = true;
+            openFileDialog.Filter = "Pdf Files (*.pdf)|*.pdf|All files (*.*)|*.*";
+            openFileDialog.ShowDialog();
             // Two or more files are merged. A single file is returned as it was chosen, without a
             // copy. Cancelling returns null.
-            if (folderBrowserDialog.FileNames.Length > 1)
+            if (openFileDialog.FileNames.Length > 1)
             {
                 try
                 {
-                    string[] pdfNames = folderBrowserDialog.FileNames;
+                    string[] pdfNames = openFileDialog.FileNames;
                     PdfDocument docOut = new PdfDocument();
                     foreach (var pdfName in pdfNames)
                     {
@@ -1539,9 +1538,9 @@ namespace LittleHelper
 
                 }
             }
-            else if (folderBrowserDialog.FileNames.Length == 1)
+            else if (openFileDialog.FileNames.Length == 1)
             {
-                temporaryFile = folderBrowserDialog.FileNames[0];
+                temporaryFile = openFileDialog.FileNames[0];
             }
             else
             {
@@ -1575,20 +1574,20 @@ namespace LittleHelper
         {
             string temporaryFile = null;
 
-            System.Windows.Forms.OpenFileDialog folderBrowserDialog = new System.Windows.Forms.OpenFileDialog();
+            System.Windows.Forms.OpenFileDialog openFileDialog = new System.Windows.Forms.OpenFileDialog();
             // The dialog starts in the main folder only when the department is exactly "HOUSING".
             // Otherwise the dialog uses its own default folder.
             if (currentJobInfo.department == "HOUSING")
-                folderBrowserDialog.InitialDirectory = currentJobInfo.mainFolderPath;
+                openFileDialog.InitialDirectory = currentJobInfo.mainFolderPath;
 
-            folderBrowserDialog.Multiselect = true;
-            folderBrowserDialog.Filter = "Pdf Files (*.pdf)|*.pdf|All files (*.*)|*.*";
-            folderBrowserDialog.ShowDialog();
-            if (folderBrowserDialog.FileNames.Length > 1)
+            openFileDialog.Multiselect = true;
+            openFileDialog.Filter = "Pdf Files (*.pdf)|*.pdf|All files (*.*)|*.*";
+            openFileDialog.ShowDialog();
+            if (openFileDialog.FileNames.Length > 1)
             {
                 try
                 {
-                    string[] pdfNames = folderBrowserDialog.FileNames;
+                    string[] pdfNames = openFileDialog.FileNames;
                     PdfDocument docOut = new PdfDocument();
                     foreach (var pdfName in pdfNames)
                     {
@@ -1622,9 +1621,9 @@ namespace LittleHelper
 
                 }
             }
-            else if (folderBrowserDialog.FileNames.Length == 1)
+            else if (openFileDialog.FileNames.Length == 1)
             {
-                temporaryFile = folderBrowserDialog.FileNames[0];
+                temporaryFile = openFileDialog.FileNames[0];
             }
             else
             {
@@ -1770,17 +1769,17 @@ namespace LittleHelper
 
 
 
-        public static void SetEnviroment(string infoTextFile, string enviromentString)
+        public static void SetEnviroment(string infoTextFile, string environmentString)
         {
             if (File.Exists(infoTextFile))
             {
                 var lines = File.ReadAllLines(infoTextFile);
                 // This overwrites the first line, which must be the environment entry.
-                lines[0] = $@"Enviroment@enviroment@{enviromentString}";
+                lines[0] = $@"Enviroment@enviroment@{environmentString}";
                 File.WriteAllLines(infoTextFile, lines);
             }
             // The start window is chosen from the preferences, so the choice is kept there too.
-            App._UserPreferences.startEnviroment = enviromentString;
+            App._UserPreferences.startEnviroment = environmentString;
             App._SaveAndLoadHandler.SaveUserPreferences();
         }
 
@@ -1811,7 +1810,7 @@ namespace LittleHelper
         //Simple way to get the current environment string from the infoTextFile
         public static string GetEnviroment(string infoTextFile)
         {
-            string enviroString = null;
+            string environmentString = null;
             if (File.Exists(infoTextFile))
             {
 
@@ -1822,12 +1821,12 @@ namespace LittleHelper
                     // wins.
                     string[] words = line.Split('@');//Second word of each line is the relavent key
 
-                    if (words[1] == "enviroment") { enviroString = words[2]; }
+                    if (words[1] == "enviroment") { environmentString = words[2]; }
                 }
 
             }
 
-            return enviroString;
+            return environmentString;
         }
 
 
@@ -2098,7 +2097,7 @@ namespace LittleHelper
         public static FolderId GetFolderIDOfPublicFolder(string publicFolderName)
         {
 
-            FolderId calenderFolderId = null;
+            FolderId calendarFolderId = null;
             try
             {
                 FolderId publicFolderId = new FolderId(WellKnownFolderName.PublicFoldersRoot);
@@ -2113,7 +2112,7 @@ namespace LittleHelper
                     if (folder.DisplayName == publicFolderName)
                     {
 
-                        calenderFolderId = folder.Id;
+                        calendarFolderId = folder.Id;
                         break;
                     }
                     else
@@ -2124,7 +2123,7 @@ namespace LittleHelper
 
                             if (folder2.DisplayName == publicFolderName)
                             {
-                                calenderFolderId = folder2.Id;
+                                calendarFolderId = folder2.Id;
                                 break;
                             }
                         }
@@ -2135,12 +2134,12 @@ namespace LittleHelper
             {
                 // Errors are shown as a message and return null. The caller treats null as "no
                 // appointments".
-                calenderFolderId = null;
+                calendarFolderId = null;
                 MessageBox.Show(ex.ToString());
             }
 
 
-            return calenderFolderId;
+            return calendarFolderId;
         }
 
 
@@ -2543,9 +2542,9 @@ namespace LittleHelper
             // The width and height are transformed as if they were a point, so the result is the
             // working area's size in DIPs, not its bottom-right corner. That works as a size
             // because the rectangle's last two arguments are width and height.
-            Point bottomRight = fromDevice.Transform(new Point(work.Width, work.Height));
+            Point size = fromDevice.Transform(new Point(work.Width, work.Height));
 
-            return new Rect(topLeft.X, topLeft.Y, bottomRight.X, bottomRight.Y);
+            return new Rect(topLeft.X, topLeft.Y, size.X, size.Y);
         }
 
 
