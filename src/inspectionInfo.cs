@@ -138,11 +138,11 @@ namespace LittleHelper
 
             // Import mode allows the template page to be copied into a new document, which then
             // replaces the copied slip file.
-            PdfDocument sourlipDocument = PdfReader.Open(localInspectionSlipFile, PdfDocumentOpenMode.Import);
+            PdfDocument sourceSlipDocument = PdfReader.Open(localInspectionSlipFile, PdfDocumentOpenMode.Import);
 
             PdfDocument editSlipDocument = new PdfDocument();
-            PdfPage clipPage = editSlipDocument.AddPage(sourlipDocument.Pages[0]);
-            XGraphics gfx = XGraphics.FromPdfPage(clipPage);
+            PdfPage slipPage = editSlipDocument.AddPage(sourceSlipDocument.Pages[0]);
+            XGraphics gfx = XGraphics.FromPdfPage(slipPage);
             XFont font = new XFont("Times New Roman", 11, XFontStyleEx.Regular);
             XTextFormatter tf = new XTextFormatter(gfx);
 
