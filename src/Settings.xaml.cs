@@ -108,8 +108,8 @@ namespace LittleHelper
         }
         private void ColorBackground_Changed(object sender, RoutedPropertyChangedEventArgs<Color?> e)
         {
-            System.Windows.Media.Color selectedBackgroudColor = (System.Windows.Media.Color)BackgroundColorPicker.SelectedColor;
-            string hexValue = "#" + selectedBackgroudColor.R.ToString("X2") + selectedBackgroudColor.G.ToString("X2") + selectedBackgroudColor.B.ToString("X2");
+            System.Windows.Media.Color selectedBackgroundColor = (System.Windows.Media.Color)BackgroundColorPicker.SelectedColor;
+            string hexValue = "#" + selectedBackgroundColor.R.ToString("X2") + selectedBackgroundColor.G.ToString("X2") + selectedBackgroundColor.B.ToString("X2");
             App._UserPreferences.backgroundColour = hexValue;
 
             MainWindow.MainWindowInstance.UpdateAppearance();
