@@ -370,11 +370,11 @@ namespace LittleHelper
             {
                 // Path.Combine with one argument returns that argument unchanged. No separator is
                 // added, so directoryInWhichToSearch must end with one.
-                var temp1 = Path.Combine(yearReference);
-                System.IO.DirectoryInfo temp2 = new DirectoryInfo(directoryInWhichToSearch + temp1);
+                var yearFolder = Path.Combine(yearReference);
+                System.IO.DirectoryInfo yearDirectory = new DirectoryInfo(directoryInWhichToSearch + yearFolder);
                 // Every entry whose name contains the job number matches; the last one enumerated
                 // wins, and a missing directory yields "".
-                foreach (var item in temp2.GetFileSystemInfos("*" + jobNumber + "*"))
+                foreach (var item in yearDirectory.GetFileSystemInfos("*" + jobNumber + "*"))
                 {
                     folderPath = item.FullName;
                 }
@@ -442,29 +442,29 @@ namespace LittleHelper
         private string[] SplitInputedJobNumber(string jobNumber, string jobNumberType)
         {
             string[] outputArray = new string[2];
-            int variable;
+            int numericJobNumber;
             try
             {
                 // Text that is not a number, or that overflows an int, becomes 0, so both parts
                 // come out "0".
-                variable = int.Parse(jobNumber);
+                numericJobNumber = int.Parse(jobNumber);
             }
             catch
             {
-                variable = 0;
+                numericJobNumber = 0;
             }
             if (jobNumberType == "Normal")
             {
                 // Example: 39501234 gives "3950" and "1234", splitting at the last four digits.
-                outputArray[0] = (variable / 10000).ToString();
-                outputArray[1] = (variable - (int.Parse(outputArray[0]) * 10000)).ToString();
+                outputArray[0] = (numericJobNumber / 10000).ToString();
+                outputArray[1] = (numericJobNumber - (int.Parse(outputArray[0]) * 10000)).ToString();
             }
             else
             {
                 // The first part uses /1000 - 200 while the remainder still multiplies by 10000.
                 // Example: 250123 gives "50", then 250123 - 500000 = "-249877".
-                outputArray[0] = (variable / 1000 - 200).ToString();
-                outputArray[1] = (variable - (int.Parse(outputArray[0]) * 10000)).ToString();
+                outputArray[0] = (numericJobNumber / 1000 - 200).ToString();
+                outputArray[1] = (numericJobNumber - (int.Parse(outputArray[0]) * 10000)).ToString();
             }
             return outputArray;
         }
