@@ -69,7 +69,7 @@ namespace LittleHelper
         public List<jobInfo> testlist;
 
         public bool Valid;
-        public string[] splitJobNumber => SplitInputedJobNumber(jobNumber, jobNumberType);
+        public string[] splitJobNumber => SplitInputtedJobNumber(jobNumber, jobNumberType);
 
         // Clean properties for binding
         public ProjectInfo Project { get; set; }
@@ -439,7 +439,7 @@ namespace LittleHelper
         }
         #endregion
 
-        private string[] SplitInputedJobNumber(string jobNumber, string jobNumberType)
+        private string[] SplitInputtedJobNumber(string jobNumber, string jobNumberType)
         {
             string[] outputArray = new string[2];
             int numericJobNumber;
