@@ -802,7 +802,7 @@ namespace LittleHelper.Scripts
             {
                 // Elements are cloned on insert so the same resolved list can be inserted more
                 // than once without moving nodes out of an earlier location.
-                var cloned = (OpenXmlElement)de.Element.CloneNode(true);
+                var cloned = de.Element.CloneNode(true);
 
                 // Relationship ids in the fragment point into the source package; they are
                 // rewritten to ids of image parts added to the target, or the pictures would
@@ -892,7 +892,7 @@ namespace LittleHelper.Scripts
                         }
                         else
                         {
-                            var elemClone = (OpenXmlElement)e.CloneNode(true);
+                            var elemClone = e.CloneNode(true);
                             StripLeafSectionProperties(elemClone);
                             result.Add(new DocElement
                             {
