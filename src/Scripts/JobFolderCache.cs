@@ -725,8 +725,8 @@ namespace LittleHelper.Scripts
         private static string DefaultCacheFilePath()
         {
             // %AppData%\Little Helper\job_cache.json
-            var local = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-            return Path.Combine(local, "Little Helper", "job_cache.json");
+            var appData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+            return Path.Combine(appData, "Little Helper", "job_cache.json");
         }
 
         /// <summary>
