@@ -14,7 +14,7 @@ using Xunit;
 
 namespace LittleHelper.Tests
 {
-    /// <summary>The parts of the main window's jobs (5 to 22) that run without WPF windows.</summary>
+    /// <summary>The parts of the main window's jobs that run without WPF windows.</summary>
     // Not here: the sub-folder shortcut tree (every ToolStripMenuItem asks USER32 for the screen's DPI) and the
     // Bluebeam markup reading (private methods of the BluebeamExtractor window).
     [Collection("App state")]
