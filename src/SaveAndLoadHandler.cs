@@ -261,9 +261,11 @@ namespace LittleHelper
                 if (loadedPrefs == null)
                     return false;
 
-                // Additional validation - check if it has reasonable content
-                // This ensures we're not just getting an empty object back
-                if (string.IsNullOrWhiteSpace(loadedPrefs.ProjectDirectory) &&
+                // Additional validation - once first run is done, check if it has reasonable content
+                // This ensures we're not just getting an empty object back. A fresh file saved
+                // before first-run setup holds only the defaults and is still valid.
+                if (loadedPrefs.HasCompletedFirstRun &&
+                    string.IsNullOrWhiteSpace(loadedPrefs.ProjectDirectory) &&
                     string.IsNullOrWhiteSpace(loadedPrefs.Company) &&
                     string.IsNullOrWhiteSpace(loadedPrefs.userName) &&
                     string.IsNullOrWhiteSpace(loadedPrefs.LastLoginEmail))
@@ -334,9 +336,8 @@ namespace LittleHelper
         /// </summary>
         private void CreateFreshPreferences()
         {
-            // The two-field default passes the save size check but fails
-            // TryLoadPreferencesFromFile's blank-field check. Until one of those four fields is
-            // set, a later load rejects it and falls back to the backup.
+            // The two-field default passes the save size check, and TryLoadPreferencesFromFile
+            // skips its blank-field check until first run is completed.
             App._UserPreferences = new UserPreferences
             {
                 HasCompletedFirstRun = false,

@@ -133,11 +133,11 @@ namespace LittleHelper
             {
 
                 // The loop walks a copy because Remove changes the collection during the loop.
-                // Entries are matched by job number, so each entry with the same number gets its
-                // own prompt. Answering No stops at that point.
+                // Only the selected entry is matched, so other inspections of the same job keep
+                // their folders.
                 foreach (inspectionInfo c in currentInspectionList.ToList())
                 {
-                    if (c.jobNumber == selectedInspectionInfo.jobNumber)
+                    if (c == selectedInspectionInfo)
                     {
                         System.Windows.Forms.DialogResult d = System.Windows.Forms.MessageBox.Show("Are you sure you want to delete " + selectedInspectionInfo.address + ".", "Check", System.Windows.Forms.MessageBoxButtons.YesNo);
                         if (d == System.Windows.Forms.DialogResult.Yes)

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Data;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Windows;
@@ -347,7 +348,7 @@ namespace LittleHelper.Prompts
                 Header = header,
                 Binding = new System.Windows.Data.Binding(binding),
                 Width = new DataGridLength(
-                    double.Parse(width.TrimEnd('*')),
+                    double.Parse(width.TrimEnd('*'), CultureInfo.InvariantCulture),
                     width.EndsWith("*") ? DataGridLengthUnitType.Star : DataGridLengthUnitType.Pixel),
                 MinWidth = minWidth,
                 ElementStyle = new Style(typeof(TextBlock))
@@ -723,10 +724,11 @@ namespace LittleHelper.Prompts
                                .Select(g => (g.Key, g.ToList()))
                                .ToList();
                 case "subject":
-                    // Grouping here is case-sensitive, unlike the subject checkbox list. Subjects
-                    // differing only in case go into separate files.
+                    // Grouping ignores case, like the subject checkbox list, so subjects differing
+                    // only in case share one file instead of overwriting each other's.
                     return rows.GroupBy(r =>
-                                string.IsNullOrEmpty(r.Subject) ? "(no subject)" : r.Subject)
+                                string.IsNullOrEmpty(r.Subject) ? "(no subject)" : r.Subject,
+                                StringComparer.OrdinalIgnoreCase)
                                .OrderBy(g => g.Key)
                                .Select(g => (g.Key, g.ToList()))
                                .ToList();
@@ -960,7 +962,7 @@ namespace LittleHelper.Prompts
                             // Extract /Rotation — FreeText only, not QuadPoints shapes
                             var rotM = System.Text.RegularExpressions.Regex.Match(
                                 body, @"/Rotation\s+(-?[\d.]+)");
-                            double pdfRot = rotM.Success ? double.Parse(rotM.Groups[1].Value) : 0;
+                            double pdfRot = rotM.Success ? double.Parse(rotM.Groups[1].Value, CultureInfo.InvariantCulture) : 0;
                             if (pdfRot != 0)
                             {
                                 // Step one unit along the negated PDF rotation and measure
@@ -1058,7 +1060,7 @@ namespace LittleHelper.Prompts
                                 double leaderLen;
                                 var llM = System.Text.RegularExpressions.Regex.Match(
                                     body, @"/LL\s+(-?[\d.]+)");
-                                if (llM.Success) leaderLen = double.Parse(llM.Groups[1].Value);
+                                if (llM.Success) leaderLen = double.Parse(llM.Groups[1].Value, CultureInfo.InvariantCulture);
                                 else
                                 {
                                     // Without /LL, the default offset in mm is turned into PDF
@@ -1280,8 +1282,8 @@ namespace LittleHelper.Prompts
                     {
                         // The width is the absolute difference of the box corners. For example, [0
                         // 0 1190 842] gives 1190 × 842.
-                        defW = Math.Abs(double.Parse(mb.Groups[3].Value) - double.Parse(mb.Groups[1].Value));
-                        defH = Math.Abs(double.Parse(mb.Groups[4].Value) - double.Parse(mb.Groups[2].Value));
+                        defW = Math.Abs(double.Parse(mb.Groups[3].Value, CultureInfo.InvariantCulture) - double.Parse(mb.Groups[1].Value, CultureInfo.InvariantCulture));
+                        defH = Math.Abs(double.Parse(mb.Groups[4].Value, CultureInfo.InvariantCulture) - double.Parse(mb.Groups[2].Value, CultureInfo.InvariantCulture));
                     }
                     var ro = System.Text.RegularExpressions.Regex.Match(v, @"/Rotate\s+(-?\d+)");
                     if (ro.Success) defRotate = int.Parse(ro.Groups[1].Value) % 360;
@@ -1305,8 +1307,8 @@ namespace LittleHelper.Prompts
                 double w = defW, h = defH;
                 if (mb.Success)
                 {
-                    w = Math.Abs(double.Parse(mb.Groups[3].Value) - double.Parse(mb.Groups[1].Value));
-                    h = Math.Abs(double.Parse(mb.Groups[4].Value) - double.Parse(mb.Groups[2].Value));
+                    w = Math.Abs(double.Parse(mb.Groups[3].Value, CultureInfo.InvariantCulture) - double.Parse(mb.Groups[1].Value, CultureInfo.InvariantCulture));
+                    h = Math.Abs(double.Parse(mb.Groups[4].Value, CultureInfo.InvariantCulture) - double.Parse(mb.Groups[2].Value, CultureInfo.InvariantCulture));
                 }
 
                 var ro = System.Text.RegularExpressions.Regex.Match(raw, @"/Rotate\s+(-?\d+)");
@@ -1337,13 +1339,13 @@ namespace LittleHelper.Prompts
                 // The rotation cases use the width or height that matches the axis after turning.
                 // Only 90, 180 and 270 are special-cased, and any other value is treated as 0.
                 case 90:
-                    nx = py; ny = rawW - px;
+                    nx = py; ny = px;
                     break;
                 case 180:
                     nx = rawW - px; ny = py;
                     break;
                 case 270:
-                    nx = rawH - py; ny = px;
+                    nx = rawH - py; ny = rawW - px;
                     break;
                 default: // 0
                     nx = px; ny = rawH - py;
@@ -1363,7 +1365,7 @@ namespace LittleHelper.Prompts
             return System.Text.RegularExpressions.Regex
                 .Matches(s, @"-?[\d]+(?:\.[\d]+)?")
                 .Cast<System.Text.RegularExpressions.Match>()
-                .Select(m => double.Parse(m.Value))
+                .Select(m => double.Parse(m.Value, CultureInfo.InvariantCulture))
                 .ToArray();
         }
 
@@ -1419,9 +1421,9 @@ namespace LittleHelper.Prompts
             if (!cm.Success) return "";
             // Each component is scaled to 0–255 and printed as hex. For example, [1 0 0.5] gives
             // #FF0080, because 127.5 rounds to the even 128.
-            int r = (int)Math.Round(double.Parse(cm.Groups[1].Value) * 255);
-            int g = (int)Math.Round(double.Parse(cm.Groups[2].Value) * 255);
-            int b = (int)Math.Round(double.Parse(cm.Groups[3].Value) * 255);
+            int r = (int)Math.Round(double.Parse(cm.Groups[1].Value, CultureInfo.InvariantCulture) * 255);
+            int g = (int)Math.Round(double.Parse(cm.Groups[2].Value, CultureInfo.InvariantCulture) * 255);
+            int b = (int)Math.Round(double.Parse(cm.Groups[3].Value, CultureInfo.InvariantCulture) * 255);
             return $"#{r:X2}{g:X2}{b:X2}";
         }
 
@@ -1478,7 +1480,7 @@ namespace LittleHelper.Prompts
                 var numM = System.Text.RegularExpressions.Regex.Match(raw,
                     @"/Type\s*/NumberFormat\s*/U\s*\(m\)\s*/C\s+([\d.]+)");
                 if (numM.Success)
-                    return double.Parse(numM.Groups[1].Value);
+                    return double.Parse(numM.Groups[1].Value, CultureInfo.InvariantCulture);
 
                 // Fallback: search objMap for any NumberFormat with (m) unit
                 foreach (var v in objMap.Values)
@@ -1494,7 +1496,7 @@ namespace LittleHelper.Prompts
                                 var cm = System.Text.RegularExpressions.Regex.Match(v, @"/C\s+([\d.]+)");
                                 if (cm.Success)
                                 {
-                                    double sc = double.Parse(cm.Groups[1].Value);
+                                    double sc = double.Parse(cm.Groups[1].Value, CultureInfo.InvariantCulture);
                                     if (sc > 0) return sc;
                                 }
                             }

@@ -115,6 +115,9 @@ namespace LittleHelper.Tests
                 handler.LoadUserPreferences(); // no files: fresh preferences, first run still to do
                 Assert.False(App._UserPreferences.HasCompletedFirstRun);
                 Assert.Equal(3, App._UserPreferences.MaxIndexDepth);
+                App._UserPreferences = null;
+                handler.LoadUserPreferences(); // a restart before first-run setup reads the fresh file back
+                Assert.Equal(3, App._UserPreferences.MaxIndexDepth);
 
                 App._UserPreferences = new UserPreferences { Company = "First" };
                 handler.SaveUserPreferences();
